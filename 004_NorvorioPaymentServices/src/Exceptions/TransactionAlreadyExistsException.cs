@@ -1,0 +1,22 @@
+using System;
+
+namespace Norvorio.Payment.Services.Exceptions
+{
+    public class TransactionAlreadyExistsException : Exception
+    {
+        public string SaleClientKey { get; }
+
+        public string ClientOrderId { get; }
+
+        /// <summary>
+        /// The first parameter is stored as ClientOrderId; together with SaleClientKey it
+        /// identifies the duplicated order.
+        /// </summary>
+        public TransactionAlreadyExistsException(string clientOrderOrderId, string saleClientKey, string message) 
+            : base(message)
+        {
+            ClientOrderId = clientOrderOrderId;
+            SaleClientKey = saleClientKey;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Norvorio.Payment.WebServices.Attributes.Enums
+{
+    public enum DocumentType
+    {
+        Person,
+        Enterprise
+    }
+}

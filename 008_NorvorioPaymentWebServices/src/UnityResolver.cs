@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Web.Http.Dependencies;
+using Microsoft.Practices.Unity;
+
+
+namespace Norvorio.Payment.WebServices
+{
+    public class UnityResolver : IDependencyResolver
+    {
+        private readonly IUnityContainer _container;
+        public UnityResolver(IUnityContainer container)
+        {
+            if (container == null)
+            {
+                throw new ArgumentNullException("container");
+            }
+            _container = container;
+        }
+
+        public IDependencyScope BeginScope()
+        {
+            return new UnityResolver(_container.CreateChildContainer());
+        }
+
+        public void Dispose()
+        {
+            _container.Dispose();
+        }
+
+        public object GetService(Type serviceType)
+        {
+            try
+            {
+                return _container.Resolve(serviceType);
+            }
+            catch (ResolutionFailedException)
+            {
+                return null;
+            }
+        }
+
+        public IEnumerable<object> GetServices(Type serviceType)
+        {
+            try
+            {
+                return _container.ResolveAll(serviceType);
+            }
+            catch (ResolutionFailedException)
+            {
+                return new List<object>();
+            }
+        }
+    }
+}

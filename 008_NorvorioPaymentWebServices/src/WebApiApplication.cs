@@ -1,0 +1,23 @@
+using System;
+using System.Web.Http;
+
+namespace Norvorio.Payment.WebServices
+{
+    public class WebApiApplication : System.Web.HttpApplication
+    {
+        protected void Application_Start()
+        {
+            GlobalConfiguration.Configure(WebApiConfig.Register);
+        }
+
+        protected void Application_Error()
+        {
+
+        }
+
+        protected void Application_BeginRequest(Object source, EventArgs e)
+        {
+            GlobalConfiguration.Configure(WebApiConfig.UpdatePaymentService);
+        }
+    }
+}
