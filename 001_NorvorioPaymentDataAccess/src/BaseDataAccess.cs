@@ -15,7 +15,7 @@ namespace Norvorio.Payment.DataAccess
             pCommand.AddOutputParameter("P_RESULT_MSG", Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 255);
         }
 
-        public static void AddVersionParameters(this BaseCommand pCommand, int pProcedureVersionNumber)
+        public static void AddVersionParameters(this BaseCommand pCommand, int pProcedureVersionNumber = 17001)
         {
             pCommand.AddInputParameter("P_PROC_VERSION", Oracle.ManagedDataAccess.Client.OracleDbType.Int64, pProcedureVersionNumber);
         }

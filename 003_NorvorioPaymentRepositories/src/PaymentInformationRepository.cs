@@ -217,5 +217,13 @@ namespace Norvorio.Payment.Repositories
                 }
             }
         }
+
+        /// <summary>
+        /// Declared by the interface; nothing calls it.
+        /// </summary>
+        public void UpdateQRCode(string transactionId)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -16,9 +16,8 @@ namespace Norvorio.Payment.Repositories
         public log4net.ILog _log;
 
         /// <summary>
-        /// The logger must be set before RegisterTransaction is called. Its catch block writes to
-        /// _log, so with no logger a failed insert would surface as a NullReferenceException rather
-        /// than the original error.
+        /// Optional logger for RegisterTransaction's catch block; without one the original error
+        /// is rethrown unlogged.
         /// </summary>
         public void setLog(log4net.ILog log)
         {
@@ -79,9 +78,9 @@ namespace Norvorio.Payment.Repositories
                     // The generated transaction key comes back in this output parameter. It is
                     // read only after the result code has been checked.
                     cmd.AddOutputParameter("P_TRANSACTIONID", Oracle.ManagedDataAccess.Client.OracleDbType.Int64, 38);
-                    // A null OrderStatusId is stored as 1, so every inserted row gets an order
+                    // A zero OrderStatusId is stored as 1, so every inserted row gets an order
                     // status.
-                    cmd.AddInputParameter("P_ORDERSTATUSID", Oracle.ManagedDataAccess.Client.OracleDbType.Int64, transaction.OrderStatusId ?? 1, 128);
+                    cmd.AddInputParameter("P_ORDERSTATUSID", Oracle.ManagedDataAccess.Client.OracleDbType.Int64, transaction.OrderStatusId > 0 ? transaction.OrderStatusId : 1, 128);
                     // A PaymentModeCode of zero or below is replaced by 1. For example, 0 or -3
                     // both become 1, while 2 is kept.
                     cmd.AddInputParameter("P_PM_CODE", Oracle.ManagedDataAccess.Client.OracleDbType.Int32, (transaction.PaymentModeCode > 0 ? transaction.PaymentModeCode : 1), 128);
@@ -104,8 +103,8 @@ namespace Norvorio.Payment.Repositories
             catch (Exception ex)
             {
                 // Both the message and the stack trace are logged at Info level before rethrowing.
-                _log.Info("ERRO: " + ex.Message);
-                _log.Info("ERRO: " + ex.StackTrace);
+                _log?.Info("ERRO: " + ex.Message);
+                _log?.Info("ERRO: " + ex.StackTrace);
                 // A bare throw keeps the original stack trace for the caller.
                 throw;
             }

@@ -79,7 +79,7 @@ namespace Norvorio.Payment.Logs.Entities
         /// <param name="layer">Camada onde ocorreu o registro de log</param>
         /// <param name="contextId">Identificador de transação que agrega vários registros de log</param>
         /// <returns></returns>
-        public static Log CreateInformationLog(string info, string details, Layers layer, string contextId = null)
+        public static Log CreateInformationLog(string info, string details = null, Layers layer = Layers.Unknow, string contextId = null)
         {
             return new Log(info, details, layer, Categories.Information, contextId);
         }
@@ -92,7 +92,7 @@ namespace Norvorio.Payment.Logs.Entities
         /// <param name="layer">Camada onde ocorreu o registro de log</param>
         /// <param name="contextId">Identificador de transação que agrega vários registros de log</param>
         /// <returns></returns>
-        public static Log CreateDebugLog(string info, string details, Layers layer, string contextId = null)
+        public static Log CreateDebugLog(string info, string details = null, Layers layer = Layers.Unknow, string contextId = null)
         {
             return new Log(info, details, layer, Categories.Debug, contextId);
         }
@@ -105,7 +105,7 @@ namespace Norvorio.Payment.Logs.Entities
         /// <param name="layer">Camada onde ocorreu o registro de log</param>
         /// <param name="contextId">Identificador de transação que agrega vários registros de log</param>
         /// <returns></returns>
-        public static Log CreateWarningLog(string info, string details, Layers layer, string contextId = null)
+        public static Log CreateWarningLog(string info, string details = null, Layers layer = Layers.Unknow, string contextId = null)
         {
             return new Log(info, details, layer, Categories.Warning, contextId);
         }

@@ -29,7 +29,11 @@ namespace Norvorio.Payment.Logs.Entities.Enums
         /// Registro de eventual falha completa, onde detalhes incluem stack de exceção inclusive, para identificar problemas em sua raíz (interna ou causada por mau uso consecutivo)
         /// </summary>
         [Description("Falha")]
-        Failure = 4
+        Failure = 4,
+
+        // Categories named by the callers, numbered on from 5.
+        BusinessRule, Data, ERROR, Error, Exception, GeneralInformation, Infrastructure, Request, Response, Success,
+        TRACE, Unauthorized, UnknownException, WARNING, Warn
     }
 
 }

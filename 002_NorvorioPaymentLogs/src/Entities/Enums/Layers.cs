@@ -35,7 +35,11 @@ namespace Norvorio.Payment.Logs.Entities.Enums
         /// Representa a camada de aplicação para as operações de One-Click Buy (Compra em um Clique)
         /// </summary>
         [Description("Operação One-Click Buy")]
-        InstantBuyOperation = 5
+        InstantBuyOperation = 5,
+
+        // Layers named by the callers, numbered on from 6.
+        AntiCorruption, Business, BusinessLogic, Controller, Data, External, ExternalCommunication, ExternalWs, Google, INTEGRATION,
+        ML, PL, Rest, Service, Services, Unknow, WEBSERVICES, Web, WebService, Webservice
     }
 
 }
