@@ -9,14 +9,11 @@ using Norvorio.Payment.Logs.Services;
 using Norvorio.Payment.Repositories;
 using Norvorio.Payment.Repositories.Entities;
 using Norvorio.Payment.Repositories.Interfaces;
-using Norvorio.Payment.Repositories.Persistence;
 using Norvorio.Payment.Services.Entities;
 using Norvorio.Payment.Services.Exceptions;
 using Norvorio.Payment.Services.Extensions;
 using Norvorio.Payment.Services.Interfaces;
 using Norvorio.Payment.Services.Properties;
-using Norvorio.Payment.Services.Requests;
-using Norvorio.Payment.Services.Responses;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -169,7 +166,7 @@ namespace Norvorio.Payment.Services
 
             // The user is resolved by the instant-buy key within this sale client. When several
             // users match, the first one is used.
-            var vUser = _userRepository.GetUsers(null,null,vSalesConfiguration.SaleClientId,instantBuyKey).FirstOrDefault();
+            var vUser = _userRepository.GetUsers(null,null,(int)vSalesConfiguration.SaleClientId,instantBuyKey).FirstOrDefault();
             if (vUser == null)
                 throw new NoDataFoundException("Nenhum usuário encontrado com a Instant Buy Key " + instantBuyKey);
 
@@ -604,6 +601,30 @@ namespace Norvorio.Payment.Services
         {
             _paymentInformationRepository.Update(paymentInformation);
         }
+
+        // Operations of the other gateways' controllers: not offered here.
+        public PaymentTransaction Include(string clientSaleId, User user, string instantBuyKey, string securityCode, int valueInCents, string clientOrderId, ILogService logService = null) => throw new NotSupportedException();
+        public PaymentTransaction Include(string clientSaleId, User user, string instantBuyKey, string securityCode, int valueInCents, string clientOrderId, string cavv, string xid, int eci, ILogService logService = null) => throw new NotSupportedException();
+        public void IncludeSafetypay(string clientSaleId, User user, Address address, SafetypayTransaction paymentTransaction, ILogService logService = null) => throw new NotSupportedException();
+        public Repositories.Entities.Transaction Include(PaymentTransaction paymentTransaction, string terminalId, string clientSaleId, ILogService logService = null) => throw new NotSupportedException();
+        public Repositories.Entities.Transaction Register(PaymentTransaction transactionRequest, string saleClientId, ILogService logService) => throw new NotSupportedException();
+        public void UpdateStatus(TransactionNotification notification, ILogService logService = null) => throw new NotSupportedException();
+        public bool UpdatePaymentStatusFromNotification(string pTransaction, bool pIsPaid) => throw new NotSupportedException();
+        public bool UpdatePaymentStatusFromNotificationRef(string pTransaction, bool pIsPaid) => throw new NotSupportedException();
+        public CancelTransaction Cancel(string salesClientId, string orderKey, ILogService logService = null) => throw new NotSupportedException();
+        public Repositories.Entities.Transaction CancelTran(string salesClientId, string userExternalId, string saleTransactionId, ILogService logService = null) => throw new NotSupportedException();
+        public bool CancelPaymentById(string transactionId, string saleClientId, long appLogId) => throw new NotSupportedException();
+        public string GetPaymentConfirmationFromMP(string transactionId, string saleClientId) => throw new NotSupportedException();
+        public Repositories.Entities.Transaction GetPayment(string transactionId) => throw new NotSupportedException();
+        public string GetPayment(string id, ILogService _logService, string saleClientId) => throw new NotSupportedException();
+        public Repositories.Entities.Transaction GetLinkAndQR(PaymentTransaction transactionRequest, string saleClientId, ILogService logService) => throw new NotSupportedException();
+        public Repositories.Entities.Transaction GetStatus(string transactionId, string saleClientId) => throw new NotSupportedException();
+        public GetToken3DS GetToken(string clientSaleId, string tokenModel) => throw new NotSupportedException();
+        public bool ClientNotify(string transactions, ILogService _logService) => throw new NotSupportedException();
+        public object ValidateCard(PaymentTransaction cardInfo, string saleClientId) => throw new NotSupportedException();
+        public IEnumerable<Repositories.Entities.Transaction> GenerateTransactionReport(string InitDate, string EndDate, string saleClientId) => throw new NotSupportedException();
+        public object RetryCapture(Array RequestIds, string saleClientId) => throw new NotSupportedException();
+        public Array GetNotCapturedTransaction() => throw new NotSupportedException();
 
         #endregion
 

@@ -40,7 +40,7 @@ namespace Norvorio.Payment.Services
         /// </summary>
         public User GetUser(string userId)
         {
-            return _repository.GetUsers(userId: userId).FirstOrDefault();
+            return _repository.GetUsers(externalUserId: userId).FirstOrDefault();
         }
 
         public User GetUserByFiscalDocument(string saleClientKey, string fiscalDocument)
@@ -53,7 +53,7 @@ namespace Norvorio.Payment.Services
 
             // Convert.ToInt32 throws OverflowException if SaleClientId exceeds Int32 range. A
             // missing customer returns null, not an exception.
-            return _repository.GetUsers(fiscalDocument: fiscalDocument, saleClientId: Convert.ToInt32(configuration.SaleClientId)).FirstOrDefault();
+            return _repository.GetUsers(fiscalDocument: fiscalDocument, saleClientKey: Convert.ToInt32(configuration.SaleClientId)).FirstOrDefault();
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace Norvorio.Payment.Services
             // The lookup is scoped to the merchant's SaleClientId, so an external id that belongs
             // to another merchant's customer yields NoDataFoundException rather than an update
             // across merchants.
-            var userDatabase = _repository.GetUsers(userId: user.ExternalId, saleClientId: Convert.ToInt32(configuration.SaleClientId)).FirstOrDefault();
+            var userDatabase = _repository.GetUsers(externalUserId: user.ExternalId, saleClientKey: Convert.ToInt32(configuration.SaleClientId)).FirstOrDefault();
             if (userDatabase == null)
             {
                 throw new NoDataFoundException("Usuário com id externo " + user.ExternalId + " não foi encontrado");
@@ -132,7 +132,7 @@ namespace Norvorio.Payment.Services
         {
             // SingleOrDefault throws when more than one customer shares the saved-card key, so the
             // key is expected to be unique across all merchants; no match returns null.
-            return _repository.GetUsers(instantKey: instantKey).SingleOrDefault();
+            return _repository.GetUsers(instantBuyKey: instantKey).SingleOrDefault();
         }
     }
 }

@@ -24,10 +24,10 @@ namespace Norvorio.Payment.Services.MercadoPago.MercadoPago
 
         public ApiClient() { }
 
-        public ApiClient(SalesConfiguration pSalesConfiguration, ILogService pLogService)
+        public ApiClient(SalesConfiguration pSalesConfiguration, ILogService logService)
         {
             SalesConfiguration = pSalesConfiguration;
-            LogService = pLogService;
+            LogService = logService;
         }
 
         /// <summary>

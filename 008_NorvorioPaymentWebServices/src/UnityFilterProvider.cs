@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
-using Microsoft.Practices.Unity;
+using Unity;
 
 
 namespace Norvorio.Payment.WebServices

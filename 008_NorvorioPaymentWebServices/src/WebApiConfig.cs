@@ -5,7 +5,8 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Filters;
 using AutoMapper;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Newtonsoft.Json.Serialization;
 using Norvorio.Payment.Logs.Repositories;
 using Norvorio.Payment.Logs.Services;
@@ -109,6 +110,8 @@ namespace Norvorio.Payment.WebServices
 
                 expression.CreateMap<Norvorio.Payment.Services.Entities.SafetypayTransaction, Norvorio.Payment.WebServices.Models.SafetypayModel>()
                 .ReverseMap(); ;
+
+                expression.CreateMap<Norvorio.Payment.Services.Cielo.Cielo.ValidationReturn, Norvorio.Payment.Services.Cielo.Cielo.ValidationReturn>();
             });
 
             config.MapHttpAttributeRoutes();

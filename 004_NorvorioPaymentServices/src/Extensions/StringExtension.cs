@@ -1,5 +1,6 @@
 using GatewayApiClient.DataContracts.EnumTypes;
 using System;
+using System.Linq;
 
 namespace Norvorio.Payment.Services.Extensions
 {
@@ -168,6 +169,27 @@ namespace Norvorio.Payment.Services.Extensions
             }
 
             return maskedNumber;
+        }
+
+        /// <summary>
+        /// Reverses cycleNumbers rounds (at least one) of AES-CBC over Base64 text, each round's
+        /// cipher bytes starting with its 16-byte IV.
+        /// </summary>
+        internal static string DecryptInformation(this string encrypted, byte[] key, int cycleNumbers)
+        {
+            for (int cycle = 0; cycle < Math.Max(1, cycleNumbers); cycle++)
+            {
+                byte[] cipher = Convert.FromBase64String(encrypted);
+                using (var aes = System.Security.Cryptography.Aes.Create())
+                using (var decryptor = aes.CreateDecryptor(key, cipher.Take(16).ToArray()))
+                    encrypted = System.Text.Encoding.UTF8.GetString(decryptor.TransformFinalBlock(cipher, 16, cipher.Length - 16));
+            }
+            return encrypted;
+        }
+
+        internal static byte[] HexToByte(this string hex)
+        {
+            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
         }
     }
 }

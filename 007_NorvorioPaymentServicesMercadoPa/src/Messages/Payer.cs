@@ -1,19 +1,15 @@
 namespace Norvorio.Payment.Services.MercadoPago.MercadoPago.Messages
 {
     /// <summary>
-    /// The constructor fills only email; the name and identification it takes go to private fields
-    /// that are not serialized, so first_name and identification stay null.
+    /// The constructor fills first_name, email and identification, the fields sent to the API.
     /// </summary>
     public class Payer
     {                
-        string name;
-        Identification lIdentification;
-
         public Payer(string name, string email, Identification lIdentification)
         {
-            this.name = name;
+            this.first_name = name;
             this.email = email;
-            this.lIdentification = lIdentification;
+            this.identification = lIdentification;
         }    
 
         public string first_name { get; set; }

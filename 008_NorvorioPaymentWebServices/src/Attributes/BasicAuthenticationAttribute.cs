@@ -5,7 +5,7 @@ using System.Text;
 using System.Web;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
-using Microsoft.Practices.Unity;
+using Unity;
 using Norvorio.Payment.Repositories.Interfaces;
 
 namespace Norvorio.Payment.WebServices.Attributes

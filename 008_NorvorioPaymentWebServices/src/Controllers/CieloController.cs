@@ -17,7 +17,7 @@ using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
-using static Norvorio.Payment.Services.Cielo.Cielo;
+using Norvorio.Payment.Services.Cielo.Cielo;
 using Transaction = Norvorio.Payment.Repositories.Entities.Transaction;
 
 namespace Norvorio.Payment.WebServices.Controllers

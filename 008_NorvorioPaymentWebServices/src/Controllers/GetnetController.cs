@@ -220,7 +220,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                         type,
                         null,
                         transactionId,
-                        fetchPaymentTransactions: true));
+                        requestToAquirer: true));
 
                 return this.Ok(payment);
             }

@@ -102,7 +102,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             catch (DataAccessException ex)
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, $"Falha de acesso a dados ao obter transações para o usuário {instantBuyKey}", ex.ToString()));
-                return GetResultFromDataAccessFailure(ex);
+                return this.GetResultFromDataAccessFailure(ex);
             }
             catch (Exception ex)
             {
@@ -167,7 +167,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             catch (DataAccessException ex)
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, $"Falha de acesso a dados ao obter transação {transactionId} para o usuário {instantBuyKey}", ex.ToString()));
-                return GetResultFromDataAccessFailure(ex);
+                return this.GetResultFromDataAccessFailure(ex);
             }
             catch (Exception ex)
             {
@@ -232,7 +232,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             catch (DataAccessException ex)
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, $"Falha de acesso a dados ao obter transação {clientOrderId} para o usuário {instantBuyKey}", ex.ToString()));
-                return GetResultFromDataAccessFailure(ex);
+                return this.GetResultFromDataAccessFailure(ex);
             }
             catch (Exception ex)
             {
@@ -557,7 +557,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, $"Falha de acesso a dados ao obter transação para o usuário {fullPaymentModel?.User.FiscalDocument ?? "NAO DEFINIDO"}", dataAccessException.ToString()));
                 LogWrite($"DataAccessException - {dataAccessException.Message}");
-                return GetResultFromDataAccessFailure(dataAccessException);
+                return this.GetResultFromDataAccessFailure(dataAccessException);
             }
             catch (CieloTransactionException exception)
             {
@@ -716,7 +716,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             catch (DataAccessException dataAccessException)
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, $"Falha de acesso a dados ao obter transação para o usuário {instantPaymentModel.InstantKey}", dataAccessException.ToString()));
-                return GetResultFromDataAccessFailure(dataAccessException);
+                return this.GetResultFromDataAccessFailure(dataAccessException);
             }
             catch (Exception exception)
             {
@@ -805,7 +805,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             catch (DataAccessException dataAccessException)
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, $"Falha de acesso a dados ao obter transação {transactionId} para o usuário {instantBuyKey}", dataAccessException.ToString()));
-                return GetResultFromDataAccessFailure(dataAccessException);
+                return this.GetResultFromDataAccessFailure(dataAccessException);
             }
 
             catch (CieloTransactionCancelException exception)

@@ -9,7 +9,6 @@ using Norvorio.Payment.Services.Cielo;
 using Norvorio.Payment.Services.Exceptions;
 using Norvorio.Payment.Services.Interfaces;
 using Norvorio.Payment.WebServices.Extensions;
-using Norvorio.Payment.WebServices.Filters;
 using Norvorio.Payment.WebServices.Models;
 using Norvorio.Payment.WebServices.Properties;
 using AutoMapper;

@@ -91,7 +91,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 objModel.Body = JsonConvert.SerializeObject(transaction);
 
                 var restLog = new RestLogs();
-                long logId = restLog.saveLog(objModel, 1, businessId);
+                long logId = restLog.saveLog(objModel, 1, businessId, 0);
                 transaction.ApcId = logId;
 
                 var clientMessage = _paymentService.GetLinkAndQR(transaction, acquirerCode, _logService);
@@ -169,7 +169,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 objModel.Body = JsonConvert.SerializeObject(transaction);
 
                 var restLog = new RestLogs();
-                long logId = restLog.saveLog(objModel, 1, businessId);
+                long logId = restLog.saveLog(objModel, 1, businessId, 0);
                 transaction.ApcId = logId;
 
                 var clientMessage = _paymentService.GetLinkAndQR(transaction, acquirerCode, _logService);
@@ -219,7 +219,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             objModel.Body = "TransactionID: " + payment.TransactionId;
 
             var restLog = new RestLogs();
-            long logId = restLog.saveLog(objModel, 1, businessId);
+            long logId = restLog.saveLog(objModel, 1, businessId, 0);
 
             PaymentRepository paymentRepository = new PaymentRepository();
             var paymentDto = paymentRepository.GetPayment(payment.TransactionId);

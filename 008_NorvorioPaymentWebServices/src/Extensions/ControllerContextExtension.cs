@@ -102,7 +102,7 @@ namespace Norvorio.Payment.WebServices.Extensions
             try
             {
                 string req = String.Empty;
-                using (var inputStream = new System.IO.StreamReader(HttpContext.Current.Request.InputStream))
+                using (var inputStream = new System.IO.StreamReader(HttpContext.Current.Request.InputStream, Encoding.UTF8, true, 1024, true))
                 {
                     req = inputStream.ReadToEnd();
                 }

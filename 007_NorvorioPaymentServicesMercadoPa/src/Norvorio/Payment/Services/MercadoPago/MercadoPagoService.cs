@@ -594,5 +594,46 @@ namespace Norvorio.Payment.Services.MercadoPago
         {
             return _paymentRepository.GetPaymentByTransactionId(transactionId);
         }
+
+        #region Não suportados
+
+        // Operations Mercado Pago does not offer here throw NotSupportedException, as in GetnetService.
+        public IEnumerable<Transaction> GetPayments(string salesClientId, string userExternalId = null, string cardIdinstantbuy = null) => throw new NotSupportedException();
+        public Transaction GetPayment(string salesClientId, string userExternalId = null, string saleTransactionId = null, string clientNsu = null, string cardIdinstantbuy = null, bool requestToAquirer = true) => throw new NotSupportedException();
+        public PaymentTransaction Include(string clientSaleId, string instantBuyKey, string clientSerialNumber, int valueInCents, ILogService logService = null, User user = null) => throw new NotSupportedException();
+        public PaymentTransaction Include(string clientSaleId, User user, string instantBuyKey, string securityCode, int valueInCents, string clientOrderId, ILogService logService = null) => throw new NotSupportedException();
+        public PaymentTransaction Include(string clientSaleId, User user, string instantBuyKey, string securityCode, int valueInCents, string clientOrderId, string cavv, string xid, int eci, ILogService logService = null) => throw new NotSupportedException();
+        public void Include(string clientSaleId, User user, Address address, PaymentInfomation paymentInfo, PaymentTransaction paymentTransaction, ILogService logService = null) => throw new NotSupportedException();
+        public void IncludeSafetypay(string clientSaleId, User user, Address address, SafetypayTransaction paymentTransaction, ILogService logService = null) => throw new NotSupportedException();
+        public void Include(string userExternalId, string clientSaleId, PaymentTransaction paymentTransaction, ILogService logService = null) => throw new NotSupportedException();
+        public void Update(TransactionNotification notification, ILogService logService = null) => throw new NotSupportedException();
+        public void UpdateStatus(TransactionNotification notification, ILogService logService = null) => throw new NotSupportedException();
+        public void Cancel(string salesClientId, string userExternalId, string saleTransactionId, long pApcId, ILogService logService = null) => throw new NotSupportedException();
+        public CancelTransaction Cancel(string salesClientId, string orderKey, ILogService logService = null) => throw new NotSupportedException();
+        public Transaction CancelTran(string salesClientId, string userExternalId, string saleTransactionId, ILogService logService = null) => throw new NotSupportedException();
+        public string GetUserByClientNsu(string saleClientId, string clientNsu) => throw new NotSupportedException();
+        public IEnumerable<CompleteTransaction> GetAdminPayments(DateTime startDate, DateTime endDate, string commaDelimitedSelectedOperations, string commaDelimitedSelectedTransactionStatus, string commaDelimitedSelectedOrderStatus, int pageSize, int pageNumber, out int totalCount, string saleTransactionId = null, string userExternalId = null, string saleClientKey = null) => throw new NotSupportedException();
+        public IEnumerable<CompleteTransaction> GetAdminPayments(DateTime startDate, DateTime endDate, string commaDelimitedSelectedOperations = null, string commaDelimitedSelectedTransactionStatus = null, string commaDelimitedSelectedOrderStatus = null, string saleTransactionId = null, string userExternalId = null, string saleClientKey = null) => throw new NotSupportedException();
+        public IEnumerable<CompleteTransaction> GetPaymentHistories(string saleTransactionId) => throw new NotSupportedException();
+        public Transaction GetLinkAndQR(PaymentTransaction transactionRequest, string saleClientId, ILogService logService) => throw new NotSupportedException();
+        public Error GetTransactionError(string saleClientId, string clientOrderId) => throw new NotSupportedException();
+        public Error GetTransactionError(string saleTransactionId) => throw new NotSupportedException();
+        public IEnumerable<AntiFraudAnalysis> GetTransactionAnalyses(string saleTransactionId) => throw new NotSupportedException();
+        public void CaptureTransaction(string saleTransactionId) => throw new NotSupportedException();
+        public GetToken3DS GetToken(string clientSaleId, string tokenModel) => throw new NotSupportedException();
+        public Transaction GetStatus(string transactionId, string saleClientId) => throw new NotSupportedException();
+        public bool CancelPaymentById(string transactionId, string saleClientId, long appLogId) => throw new NotSupportedException();
+        public object ValidateCard(PaymentTransaction cardInfo, string saleClientId) => throw new NotSupportedException();
+        public object RetryCapture(Array RequestIds, string saleClientId) => throw new NotSupportedException();
+        public Array GetNotCapturedTransaction() => throw new NotSupportedException();
+
+        /// <summary>
+        /// Left empty, as in GetnetService: this service logs through ILogService.
+        /// </summary>
+        public void setLog(log4net.ILog log)
+        {
+        }
+
+        #endregion Não suportados
     }
 }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Norvorio.Payment.WebServices.WebApiApplication" Language="C#" %>

@@ -1,0 +1,6 @@
+namespace Norvorio.Payment.WebServices.Models
+{
+    public class GetnetFullPaymentModel : FullPaymentModel
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Norvorio.Payment.WebServices.Models.MercadoPago
+{
+    public class Account
+    {
+    }
+}
