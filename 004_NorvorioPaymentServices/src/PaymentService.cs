@@ -602,6 +602,11 @@ namespace Norvorio.Payment.Services
             _paymentInformationRepository.Update(paymentInformation);
         }
 
+        /// <summary>
+        /// Gateway notifications carry no client header, so they reach the default service; the update is the database's.
+        /// </summary>
+        public bool UpdatePaymentStatusFromNotificationRef(string pTransaction, bool pIsPaid) => _paymentRepository.UpdatePaymentStatusByReferenceId(pTransaction, pIsPaid);
+
         // Operations of the other gateways' controllers: not offered here.
         public PaymentTransaction Include(string clientSaleId, User user, string instantBuyKey, string securityCode, int valueInCents, string clientOrderId, ILogService logService = null) => throw new NotSupportedException();
         public PaymentTransaction Include(string clientSaleId, User user, string instantBuyKey, string securityCode, int valueInCents, string clientOrderId, string cavv, string xid, int eci, ILogService logService = null) => throw new NotSupportedException();
@@ -610,7 +615,6 @@ namespace Norvorio.Payment.Services
         public Repositories.Entities.Transaction Register(PaymentTransaction transactionRequest, string saleClientId, ILogService logService) => throw new NotSupportedException();
         public void UpdateStatus(TransactionNotification notification, ILogService logService = null) => throw new NotSupportedException();
         public bool UpdatePaymentStatusFromNotification(string pTransaction, bool pIsPaid) => throw new NotSupportedException();
-        public bool UpdatePaymentStatusFromNotificationRef(string pTransaction, bool pIsPaid) => throw new NotSupportedException();
         public CancelTransaction Cancel(string salesClientId, string orderKey, ILogService logService = null) => throw new NotSupportedException();
         public Repositories.Entities.Transaction CancelTran(string salesClientId, string userExternalId, string saleTransactionId, ILogService logService = null) => throw new NotSupportedException();
         public bool CancelPaymentById(string transactionId, string saleClientId, long appLogId) => throw new NotSupportedException();

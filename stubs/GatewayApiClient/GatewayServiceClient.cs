@@ -112,7 +112,7 @@ namespace GatewayApiClient
         private static CreditCardTransactionResult Authorize(CreditCardTransaction transaction, Buyer buyer, bool antiFraud)
         {
             var card = transaction.CreditCard.InstantBuyKey == null ? transaction.CreditCard : Cards[transaction.CreditCard.InstantBuyKey.Value];
-            string code = !Luhn(card.CreditCardNumber) ? "14" : Expired(card.ExpMonth, card.ExpYear) ? "54" : transaction.AmountInCents <= 0 ? "13" : "00";
+            string code = CardRules.ReturnCode(card.CreditCardNumber, card.ExpMonth, card.ExpYear, transaction.AmountInCents);
             var instantBuyKey = transaction.CreditCard.InstantBuyKey;
             if (code == "00" && instantBuyKey == null)
             {
@@ -145,25 +145,6 @@ namespace GatewayApiClient
                     ? new AntiFraudAnalysisResult { AntiFraudAnalysisStatus = AntiFraudAnalysisStatusEnum.Approved, ReturnCode = "00", ReturnMessage = "Aprovado", Score = 0 }
                     : new AntiFraudAnalysisResult { AntiFraudAnalysisStatus = AntiFraudAnalysisStatusEnum.Reproved, ReturnCode = "01", ReturnMessage = "Comprador sem documento ou e-mail", Score = 100 }
             };
-        }
-
-        private static bool Luhn(string number)
-        {
-            if (string.IsNullOrEmpty(number) || number.Length < 12 || !number.All(char.IsDigit))
-                return false;
-            int sum = 0;
-            for (int i = 0; i < number.Length; i++)
-            {
-                int digit = number[number.Length - 1 - i] - '0';
-                sum += i % 2 == 0 ? digit : digit > 4 ? 2 * digit - 9 : 2 * digit;
-            }
-            return sum % 10 == 0;
-        }
-
-        private static bool Expired(int month, int year)
-        {
-            year += year < 100 ? 2000 : 0;
-            return month < 1 || month > 12 || year < 1 || year > 9998 || new DateTime(year, month, 1).AddMonths(1) <= DateTime.Today;
         }
 
         private static ErrorItem Error(string field, string description)

@@ -68,7 +68,7 @@ namespace MundiAPI.PCL
             CreateCardRequest card = null;
             if (cardId == null ? (card = payment.CreditCard.Card) == null : !Cards.TryGetValue(cardId, out card))
                 card = new CreateCardRequest();
-            string code = !Luhn(card.Number) ? "14" : Expired(card.ExpMonth, card.ExpYear) ? "54" : payment.Amount <= 0 ? "13" : "00";
+            string code = CardRules.ReturnCode(card.Number, card.ExpMonth, card.ExpYear, payment.Amount);
             if (code == "00" && cardId == null)
             {
                 cardId = "card_" + Guid.NewGuid().ToString("N");
@@ -90,25 +90,6 @@ namespace MundiAPI.PCL
                 HolderName = card.HolderName
             };
             return new GetChargeResponse { Id = chargeId, Status = code == "00" ? "paid" : "failed", Amount = payment.Amount, PaymentMethod = payment.PaymentMethod, LastTransaction = transaction };
-        }
-
-        private static bool Luhn(string number)
-        {
-            if (string.IsNullOrEmpty(number) || number.Length < 12 || !number.All(char.IsDigit))
-                return false;
-            int sum = 0;
-            for (int i = 0; i < number.Length; i++)
-            {
-                int digit = number[number.Length - 1 - i] - '0';
-                sum += i % 2 == 0 ? digit : digit > 4 ? 2 * digit - 9 : 2 * digit;
-            }
-            return sum % 10 == 0;
-        }
-
-        private static bool Expired(int month, int year)
-        {
-            year += year < 100 ? 2000 : 0;
-            return month < 1 || month > 12 || year < 1 || year > 9998 || new DateTime(year, month, 1).AddMonths(1) <= DateTime.Today;
         }
     }
 

@@ -3,7 +3,8 @@
 clientUrl, for local runs and tests only; it is not the vendors' servers. One HTTP server on 127.0.0.1
 (port from argv[1], else GATEWAY_PORT, else 8091) answering the calls the service's own clients make,
 each answer computed from the request and from what it keeps in memory. A card is valid when its number
-passes the Luhn check and its expiry is not past. Pix and PicPay charges stay unpaid until a call to
+passes the Luhn check and its expiry is not past; a Cielo sale of a card ending in 2 is not authorized, and a Cielo
+debit sale is captured when authorized (Status 2). Pix and PicPay charges stay unpaid until a call to
 /control/... pays them (only tests or a person make that call); it then notifies the service as the
 gateway would. Cielo paths are also answered without the /cielo prefix, because CreditCielo's HttpClient
 calls use paths with a leading slash, which drop the path part of AquirerUrl."""
@@ -124,6 +125,8 @@ def cielo_sale(h, q, b):
     given = p[kind]
     card = (CARDS.get(given['CardToken']) if given.get('CardToken') else given) or {}
     code, msg = cielo_check(card)
+    if code == '00' and str(card.get('CardNumber')).endswith('2'):  # as in Cielo's sandbox: a card ending in 2 is not authorized
+        code, msg = '05', 'Nao Autorizada'
     token = given.get('CardToken')
     if code == '00' and not token and given.get('SaveCard'):
         token = str(uuid.uuid4())
@@ -131,7 +134,7 @@ def cielo_sale(h, q, b):
     sale = {'PaymentId': str(uuid.uuid4()), 'Type': kind, 'Amount': p.get('Amount') or 0, 'Installments': p.get('Installments') or 1,
             'Authenticate': bool(p.get('Authenticate')), 'Currency': 'BRL', 'Country': 'BRA', 'ReceivedDate': now(),
             'Tid': digits(20), 'ProofOfSale': digits(6), 'AuthorizationCode': digits(6) if code == '00' else None,
-            'Status': 1 if code == '00' else 3, 'ReturnCode': '4' if code == '00' else code,
+            'Status': (2 if kind == 'DebitCard' else 1) if code == '00' else 3, 'ReturnCode': '4' if code == '00' else code,
             'ReturnMessage': 'Operacao realizada com sucesso' if code == '00' else msg,
             kind: {'CardNumber': mask(card.get('CardNumber') or ''), 'Holder': card.get('Holder'), 'ExpirationDate': card.get('ExpirationDate'),
                    'SaveCard': bool(given.get('SaveCard')), 'Brand': given.get('Brand') or card.get('Brand'), 'CardToken': token}}

@@ -101,6 +101,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 }
 
                 var address = Mapper.Map<AddressModel>(result);
+                address.AddressType = result.Type == AddressType.Commercial ? 'C' : 'R';
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.Controller, Categories.Data, $"Endereço encontrado para o usuário ID {userId}", JsonConvert.SerializeObject(address)));
                 return Ok(address);
             }
@@ -198,6 +199,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 _addressService.Include(userId, address);
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.Controller, Categories.Success, $"Endereços obtidos com sucesso", JsonConvert.SerializeObject(addressModel)));
                 addressModel = Mapper.Map<AddressModel>(address);
+                addressModel.AddressType = address.Type == AddressType.Commercial ? 'C' : 'R';
                 return Created($"api/users/{userId}/addresses/{address.ExternalId}", addressModel);
             }
             catch (DataAccessException e)
@@ -243,6 +245,8 @@ namespace Norvorio.Payment.WebServices.Controllers
                 }
 
                 var address = Mapper.Map<Address>(addressModel);
+                address.ExternalId = id;
+                address.Type = addressModel.AddressType.GetAddressType();
                 _addressService.Update(userId, address);
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.Controller, Categories.Success, $"Endereço {id} atualizado para o usuário {userId}", $"Retornando resultado 202"));
                 return StatusCode(HttpStatusCode.Accepted);
@@ -278,6 +282,10 @@ namespace Norvorio.Payment.WebServices.Controllers
                 _addressService.Inactivate(userId, id);
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.Controller, Categories.Success, $"Endereço {id} desativado para o usuário {userId}", $"Retornando resultado 202"));
                 return StatusCode(HttpStatusCode.Accepted);
+            }
+            catch (Services.Exceptions.NoDataFoundException)
+            {
+                return NotFound();
             }
             catch (DataAccessException e)
             {

@@ -151,7 +151,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                             PaymentModeCode = transaction.PaymentModeCode
                         });
             }
-            catch (CieloTransactionException ex)
+            catch (Exception ex) when (ex is CieloTransactionException || ex is CieloZeroAuthException)
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.BusinessLogic, Categories.Error, $"Falha ao realizar transação com a cielo para o usuário {fullPaymentModel?.User.FiscalDocument ?? "NAO DEFINIDO"}", ex.ToString()));
                 return BadRequest(ex.Message);

@@ -164,6 +164,10 @@ namespace Norvorio.Payment.WebServices.Controllers
 
                 return Ok(response);
             }
+            catch (NoDataFoundException)
+            {
+                return NotFound();
+            }
             catch (DataAccessException ex)
             {
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, $"Falha de acesso a dados ao obter transação {transactionId} para o usuário {instantBuyKey}", ex.ToString()));
@@ -228,6 +232,10 @@ namespace Norvorio.Payment.WebServices.Controllers
                 var response = Mapper.Map<InstantPaymentResponse>(_paymentService.GetPayment(authorizerKey, externalId, null, clientOrderId, _instantBuyKey,true));
 
                 return Ok(response);
+            }
+            catch (NoDataFoundException)
+            {
+                return NotFound();
             }
             catch (DataAccessException ex)
             {
@@ -784,6 +792,11 @@ namespace Norvorio.Payment.WebServices.Controllers
                 _logService.AddToBatch(ControllerContext.CreateLogFromContext(Logs.Entities.Enums.Layers.WebService, Logs.Entities.Enums.Categories.Information, $"Iniciando solicitação de cancelamento de crédito pela autorizadora {authorizerKey} para o orderkey {transactionId}"));
                                 
                 var teste = new PaymentRepository().GetPayment(transactionId);
+
+                if (teste == null)
+                {
+                    return NotFound();
+                }
 
                 if (teste.IsLocked)
                 {

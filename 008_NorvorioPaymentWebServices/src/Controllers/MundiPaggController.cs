@@ -373,7 +373,7 @@ namespace Norvorio.Payment.WebServices.Controllers
 
                 var databaseTransaction = _paymentService.GetPayment(client, user.ExternalId, transaction.TransactionId);
 
-                if (_userService.GetUserByInstantBuyKey(databaseTransaction.CardIdInstantBuy) == null)
+                if (databaseTransaction.CardIdInstantBuy != null && _userService.GetUserByInstantBuyKey(databaseTransaction.CardIdInstantBuy) == null)
                 {
                     _paymentInformationService.AddInstantBuy(user, address, paymentInformation, databaseTransaction.CardIdInstantBuy);
                 }

@@ -89,6 +89,10 @@ namespace Norvorio.Payment.WebServices.Controllers
                 _logService.AddToBatch(this.ControllerContext.CreateLogWithResponse(Layers.Web, Categories.Request, $"Transação {id} obtida com sucesso para o usuário ID {userId}", JsonConvert.SerializeObject(model)));
                 return Ok(model);
             }
+            catch (NoDataFoundException)
+            {
+                return NotFound();
+            }
             catch (DataAccessException ex)
             {
                 _logService.AddToBatch(this.ControllerContext.CreateLogWithResponse(Layers.Web, Categories.Failure, $"Falha de acesso a dados ao obter transação {id} para o usuário {userId}", ex.ToString()));
@@ -130,6 +134,10 @@ namespace Norvorio.Payment.WebServices.Controllers
                 var model = Mapper.Map<TransactionModel>(transaction);
                 _logService.AddToBatch(this.ControllerContext.CreateLogWithResponse(Layers.Web, Categories.Request, $"Transação {id} obtida com sucesso para o usuário ID {userId}", JsonConvert.SerializeObject(model)));
                 return Ok(model);
+            }
+            catch (NoDataFoundException)
+            {
+                return NotFound();
             }
             catch (DataAccessException ex)
             {

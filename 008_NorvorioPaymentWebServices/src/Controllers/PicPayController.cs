@@ -222,9 +222,9 @@ namespace Norvorio.Payment.WebServices.Controllers
             long logId = restLog.saveLog(objModel, 1, businessId, 0);
 
             PaymentRepository paymentRepository = new PaymentRepository();
-            var paymentDto = paymentRepository.GetPayment(payment.TransactionId);
+            var paymentDto = paymentRepository.GetPaymentByTransactionId(payment.TransactionId);
 
-            if (paymentDto.IsLocked)
+            if (paymentDto?.IsLocked == true)
                 return StatusCode(HttpStatusCode.Accepted);
 
             try

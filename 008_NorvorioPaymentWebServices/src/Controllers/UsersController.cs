@@ -301,6 +301,10 @@ namespace Norvorio.Payment.WebServices.Controllers
                     "Atualização de usuário realizada com sucesso", JsonConvert.SerializeObject(userModel)));
                 return StatusCode(HttpStatusCode.Accepted);
             }
+            catch (NoDataFoundException)
+            {
+                return NotFound();
+            }
             catch (DataAccess.DataAccessException dataAccessException)
             {
                 _logService.AddToBatch(ControllerContext.CreateFailureLogFromContext(Layers.Rest,

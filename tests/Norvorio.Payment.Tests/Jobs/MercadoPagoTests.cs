@@ -1,0 +1,146 @@
+using System;
+using System.Configuration;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using MySqlConnector;
+using Newtonsoft.Json.Linq;
+using Norvorio.Payment.Repositories;
+using Xunit;
+
+namespace Norvorio.Payment.Tests.Jobs.MercadoPago
+{
+    /// <summary>
+    /// The MercadoPago controller's jobs called over HTTP on the started service as mercadopago-client,
+    /// through the gateway stand-in, whose control call pays a Pix and sends MercadoPago's notification.
+    /// </summary>
+    public class MercadoPagoTests
+    {
+        static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
+        static readonly string Service = ConfigurationManager.AppSettings["serviceUrl"], Gateway = ConfigurationManager.AppSettings["gatewayUrl"];
+
+        static (HttpStatusCode status, string body) Send(string path, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, Service + "api/mercadopago/" + path)
+            { Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json") };
+            request.Headers.Add("Norvorio-Payment-Client", "mercadopago-client");
+            var response = Http.SendAsync(request).Result;
+            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+        }
+
+        static object Order(string clientOrderId = null) => new
+        {
+            ClientOrderId = clientOrderId ?? Guid.NewGuid().ToString("N"), ValueInCents = 1050,
+            Payer = new { Name = "Ana Souza", Email = "ana@example.com", Identification = new { Type = "CPF", Number = "52998224725" } }
+        };
+
+        static string Pix() => (string)JObject.Parse(Send("pix", Order()).body)["transactionId"];
+
+        static Repositories.Entities.Transaction Stored(string id) => new PaymentRepository().GetPaymentByTransactionId(id);
+
+        /// <summary>Pays the MercadoPago payment (or checkout preference) at the stand-in, which then notifies the service.</summary>
+        static JObject Pay(string mercadoPagoId) =>
+            JObject.Parse(Http.PostAsync(Gateway + "control/mercadopago/" + mercadoPagoId + "/pay", new StringContent("")).Result.Content.ReadAsStringAsync().Result);
+
+        [Fact]
+        public void Pix_answers_the_qr_code_and_stores_it_unpaid()
+        {
+            var (status, body) = Send("pix", Order());
+
+            Assert.Equal(HttpStatusCode.Created, status);
+            var answer = JObject.Parse(body);
+            Assert.StartsWith("000201", (string)answer["qrCode"]);
+            Assert.NotEmpty((string)answer["qrCodeImage"]);
+            var stored = Stored((string)answer["transactionId"]);
+            Assert.Equal(('A', false, 1050L), (stored.Status, stored.Success, stored.AmmountInCents));
+        }
+
+        [Fact]
+        public void Notification_stores_the_paid_pix_and_notifies_the_client()
+        {
+            var id = Pix();
+
+            var paid = Pay(Stored(id).RequestKey);
+
+            Assert.Equal(200, (int)paid["notification_status"]);
+            Assert.True(Stored(id).Success);
+            var received = JArray.Parse(Http.GetStringAsync(Gateway + "control/client").Result);
+            Assert.Contains(received, r => (string)r["body"]["TransactionId"] == id && (string)r["body"]["PaymentStatus"] == "paid");
+        }
+
+        [Fact]
+        public void Local_confirmation_is_unpaid_until_the_pix_is_paid()
+        {
+            var id = Pix();
+            Assert.Equal(HttpStatusCode.InternalServerError, Send("pix/getconfirmation", new { id }).status);
+
+            Pay(Stored(id).RequestKey);
+
+            Assert.Equal(HttpStatusCode.OK, Send("pix/getconfirmation", new { id }).status);
+        }
+
+        [Fact]
+        public void Local_confirmation_of_an_unknown_transaction_is_not_found()
+        {
+            Assert.Equal(HttpStatusCode.NotFound, Send("pix/getconfirmation", new { id = "0" }).status);
+        }
+
+        [Fact]
+        public void Gateway_confirmation_stores_the_pix_paid_once_approved()
+        {
+            var id = Pix();
+            Assert.Equal((HttpStatusCode.OK, "\"pending\""), Send("pix/getpaymentconfirmation", new { id }));
+
+            Pay(Stored(id).RequestKey);
+            // The notification already stored it paid: undo that, as if it had been lost.
+            using (var connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString))
+            using (var command = new MySqlCommand("UPDATE CPS_TRANSACTIONS SET SUCCESS = 0 WHERE TRANSACTIONID = @id", connection))
+            {
+                command.Parameters.AddWithValue("@id", id);
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+
+            Assert.Equal((HttpStatusCode.OK, "\"approved\""), Send("pix/getpaymentconfirmation", new { id }));
+            Assert.True(Stored(id).Success);
+        }
+
+        [Fact]
+        public void Checkout_answers_the_link_whose_payment_is_stored_paid()
+        {
+            var (status, body) = Send("mpcheckout", new { ClientOrderId = Guid.NewGuid().ToString("N"), ValueInCents = 2500 });
+
+            Assert.Equal(HttpStatusCode.Created, status);
+            var answer = JObject.Parse(body);
+            var link = (string)answer["init_Point"];
+            Assert.StartsWith(Gateway + "checkout/", link);
+            var id = (string)answer["transactionId"];
+            Assert.False(Stored(id).Success);
+            Pay(link.Substring(link.IndexOf("pref_id=") + 8));
+            Assert.True(Stored(id).Success);
+        }
+
+        [Fact]
+        public void Report_lists_the_clients_transactions_of_the_period()
+        {
+            var id = long.Parse(Pix());
+            var today = DateTime.Now.ToString("yyyy-MM-dd");
+
+            var (status, body) = Send("getreport", new { InitDate = today, EndDate = today });
+
+            Assert.Equal(HttpStatusCode.Created, status);
+            Assert.Contains(JArray.Parse(body), r => (long)r["transactionId"] == id && (int)r["amountInCents"] == 1050 && !(bool)r["success"]);
+        }
+
+        [Theory]
+        [InlineData("pix")]
+        [InlineData("mpcheckout")]
+        public void An_order_id_already_stored_for_the_client_is_refused(string path)
+        {
+            var clientOrderId = Guid.NewGuid().ToString("N");
+            Assert.Equal(HttpStatusCode.Created, Send("pix", Order(clientOrderId)).status);
+
+            Assert.Equal(HttpStatusCode.BadRequest, Send(path, Order(clientOrderId)).status);
+        }
+    }
+}
