@@ -18,22 +18,17 @@ namespace Norvorio.Payment.Tests.DataAccess
 
         public TestProcedures()
         {
-            Run("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_OK(IN P_PROC_VERSION BIGINT, OUT P_RESULT BIGINT, OUT P_RESULT_MSG VARCHAR(255)) " +
+            Api.Row("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_OK(IN P_PROC_VERSION BIGINT, OUT P_RESULT BIGINT, OUT P_RESULT_MSG VARCHAR(255)) " +
                 "BEGIN SET P_RESULT = 0, P_RESULT_MSG = NULL; SELECT 1 AS ID, 'one' AS DESCR UNION ALL SELECT P_PROC_VERSION, NULL; END");
-            Run("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_FAIL(IN P_PROC_VERSION BIGINT, OUT P_RESULT BIGINT, OUT P_RESULT_MSG VARCHAR(255)) " +
+            Api.Row("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_FAIL(IN P_PROC_VERSION BIGINT, OUT P_RESULT BIGINT, OUT P_RESULT_MSG VARCHAR(255)) " +
                 "BEGIN SET P_RESULT = 20001, P_RESULT_MSG = 'refused'; SELECT 1 AS ID, 'one' AS DESCR; END");
-            Run("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_OUT(OUT P_DEC DECIMAL(38,0), OUT P_TEXT VARCHAR(10), OUT P_NULL BIGINT) " +
+            Api.Row("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_OUT(OUT P_DEC DECIMAL(38,0), OUT P_TEXT VARCHAR(10), OUT P_NULL BIGINT) " +
                 "BEGIN SET P_DEC = 42, P_TEXT = '17', P_NULL = NULL; END");
         }
 
         public void Dispose()
         {
-            foreach (string name in Names) Run("DROP PROCEDURE IF EXISTS " + name);
-        }
-
-        static void Run(string sql)
-        {
-            using (var cmd = new BaseCommand(Payments, sql, CommandType.Text)) cmd.ExecuteNonQuery();
+            foreach (string name in Names) Api.Row("DROP PROCEDURE IF EXISTS " + name);
         }
     }
 

@@ -1,60 +1,12 @@
 using System;
-using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.Jobs.Cielo
 {
-    /// <summary>Calls of the started service (serviceUrl) and of PAYMENTSDB shared by the card gateway job tests.</summary>
-    internal static class Api
-    {
-        static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
-
-        /// <summary>Calls the service (or url) with the client header and further header name, value pairs.</summary>
-        public static (HttpStatusCode status, JToken body) Send(HttpMethod method, string path, string client, object body = null, string url = null, params string[] headers)
-        {
-            var request = new HttpRequestMessage(method, (url ?? ConfigurationManager.AppSettings["serviceUrl"]) + path);
-            request.Headers.Add("Norvorio-Payment-Client", client);
-            for (var i = 0; i < headers.Length; i += 2)
-                request.Headers.Add(headers[i], headers[i + 1]);
-            if (body != null)
-                request.Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-            var response = Http.SendAsync(request).Result;
-            var text = response.Content.ReadAsStringAsync().Result;
-            return (response.StatusCode, text.StartsWith("{") || text.StartsWith("[") ? JToken.Parse(text) : new JValue(text));
-        }
-
-        /// <summary>The first row of a query (@p0, @p1... are the args), or null.</summary>
-        public static JObject Row(string sql, params object[] args)
-        {
-            using (var connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString))
-            using (var command = new MySqlCommand(sql, connection))
-            {
-                for (var i = 0; i < args.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, args[i]);
-                connection.Open();
-                using (var reader = command.ExecuteReader())
-                    return reader.Read() ? new JObject(Enumerable.Range(0, reader.FieldCount).Select(i => new JProperty(reader.GetName(i), reader.IsDBNull(i) ? null : reader.GetValue(i)))) : null;
-            }
-        }
-
-        public static JObject Stored(string clientOrderId) => Row("SELECT * FROM CPS_TRANSACTIONS WHERE CLIENTORDERID = @p0", clientOrderId);
-
-        public static string NewOrder(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 12);
-
-        public static object FullPayment(string clientOrderId, string cardNumber, string cardType = null) => new
-        {
-            user = new { fullName = "Maria Teste", email = "maria@example.com", birthDate = "1990-05-10", fiscalDocument = "52998224725", gender = "F", ddd = 11, phoneNumber = 912345678 },
-            address = new { street = "Rua A", houseNumber = 10, district = "Centro", city = "Sao Paulo", state = "SP", country = "Brasil", zipCode = "01001000", addressType = "R" },
-            paymentInformation = new { clientOrderId, valueInCents = 1500, cardNumber, validThru = "2030-12-01", securityCode = "123", holderName = "MARIA TESTE", creditCardBrand = "Visa", cardType }
-        };
-    }
-
     /// <summary>Jobs of api/cielo/instant (client cielo-client) through CieloService and the gateway stand-in.</summary>
     public class CieloTests
     {
@@ -199,10 +151,12 @@ namespace Norvorio.Payment.Tests.Jobs.Cielo
         [Fact]
         public void Retry_captures_the_queued_not_captured_sales()
         {
-            // An authorised, not captured sale at the gateway, queued as the capture failure path would.
+            // An authorised, not captured sale at the gateway, queued as the capture failure path would; the retry
+            // goes through every pending row, so rows left by earlier runs (unknown to a restarted stand-in) are cleared first.
+            Api.Row("UPDATE NOTCAPTUREDTRAN SET PENDING = @p0 WHERE PENDING = @p1", 0, 1);
             var merchant = Api.Row("SELECT ACLIENTID, MERCHANTKEY FROM CONFIGURATIONS WHERE CLIENTID = @p0", Client);
             var sale = new { MerchantOrderId = Api.NewOrder("CIELO"), Payment = new { Type = "CreditCard", Amount = 900, CreditCard = new { CardNumber = "4111111111111111", ExpirationDate = "12/2030" } } };
-            var paymentId = (string)Api.Send(HttpMethod.Post, "cielo/1/sales/", Client, sale, ConfigurationManager.AppSettings["gatewayUrl"],
+            var paymentId = (string)Api.Send(HttpMethod.Post, "cielo/1/sales/", Client, sale, Api.Gateway,
                 "MerchantId", (string)merchant["ACLIENTID"], "MerchantKey", (string)merchant["MERCHANTKEY"]).body["Payment"]["PaymentId"];
             var paymentInfoId = 1000000000L + new Random().Next(1, int.MaxValue);
             Api.Row("INSERT INTO NOTCAPTUREDTRAN (REQUESTID, REGDATE, PAYMENTINFOID, APIERRORRESPONSE, USERID, AMOUNT) VALUES (@p0, NOW(), @p1, 'timeout', 0, 900)", paymentId, paymentInfoId);

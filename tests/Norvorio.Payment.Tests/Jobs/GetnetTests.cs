@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using Norvorio.Payment.Services;
 using Norvorio.Payment.Services.Getnet.GetNet.API.Request;
-using Norvorio.Payment.Tests.Jobs.Cielo;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.Jobs.Getnet
@@ -78,7 +77,7 @@ namespace Norvorio.Payment.Tests.Jobs.Getnet
         {
             // A sale client of mode getnet whose OAuth client secret is missing, so the gateway refuses the token.
             Api.Row("INSERT IGNORE INTO SALECLIENTS (SALECLIENTID, CONFIGURATIONID, DESCRIPTION, SALECLIENTKEY) VALUES (1101, 1101, 'Getnet without OAuth secret', @p0)", "getnet-refused-client");
-            Api.Row("INSERT IGNORE INTO CONFIGURATIONS (CONFIGURATIONID, CLIENTID, CLIENTSECRET, MERCHANTKEY, ACLIENTID, ACLIENTSECRET, DESCRIPTION, AQUIRERURL, OAUTHURL, CARDTOKENURL, SALECLIENTID, CSMID) " +
+            Api.Row("REPLACE INTO CONFIGURATIONS (CONFIGURATIONID, CLIENTID, CLIENTSECRET, MERCHANTKEY, ACLIENTID, ACLIENTSECRET, DESCRIPTION, AQUIRERURL, OAUTHURL, CARDTOKENURL, SALECLIENTID, CSMID) " +
                 "SELECT 1101, @p0, CLIENTSECRET, MERCHANTKEY, ACLIENTID, NULL, DESCRIPTION, AQUIRERURL, OAUTHURL, CARDTOKENURL, 1101, CSMID FROM CONFIGURATIONS WHERE CLIENTID = @p1", "getnet-refused-client", Client);
             var order = Api.NewOrder("GETNET");
 

@@ -2,8 +2,6 @@ using System;
 using System.Configuration;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Norvorio.Payment.Repositories;
 using Xunit;
@@ -16,17 +14,7 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
     /// </summary>
     public class MercadoPagoTests
     {
-        static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
-        static readonly string Service = ConfigurationManager.AppSettings["serviceUrl"], Gateway = ConfigurationManager.AppSettings["gatewayUrl"];
-
-        static (HttpStatusCode status, string body) Send(string path, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, Service + "api/mercadopago/" + path)
-            { Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json") };
-            request.Headers.Add("Norvorio-Payment-Client", "mercadopago-client");
-            var response = Http.SendAsync(request).Result;
-            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
-        }
+        static (HttpStatusCode status, JToken body) Send(string path, object body) => Api.Send(HttpMethod.Post, "api/mercadopago/" + path, "mercadopago-client", body);
 
         static object Order(string clientOrderId = null) => new
         {
@@ -34,25 +22,39 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
             Payer = new { Name = "Ana Souza", Email = "ana@example.com", Identification = new { Type = "CPF", Number = "52998224725" } }
         };
 
-        static string Pix() => (string)JObject.Parse(Send("pix", Order()).body)["transactionId"];
+        static string Pix() => (string)Send("pix", Order()).body["transactionId"];
 
         static Repositories.Entities.Transaction Stored(string id) => new PaymentRepository().GetPaymentByTransactionId(id);
 
         /// <summary>Pays the MercadoPago payment (or checkout preference) at the stand-in, which then notifies the service.</summary>
-        static JObject Pay(string mercadoPagoId) =>
-            JObject.Parse(Http.PostAsync(Gateway + "control/mercadopago/" + mercadoPagoId + "/pay", new StringContent("")).Result.Content.ReadAsStringAsync().Result);
+        static JToken Pay(string mercadoPagoId) => Api.Send(HttpMethod.Post, "control/mercadopago/" + mercadoPagoId + "/pay", null, null, Api.Gateway).body;
+
+        static (HttpStatusCode, string) Confirmation(string id)
+        {
+            var (status, body) = Send("pix/getpaymentconfirmation", new { id });
+            return (status, (string)body);
+        }
 
         [Fact]
         public void Pix_answers_the_qr_code_and_stores_it_unpaid()
         {
-            var (status, body) = Send("pix", Order());
+            var clientOrderId = Guid.NewGuid().ToString("N");
+
+            var (status, body) = Send("pix", Order(clientOrderId));
 
             Assert.Equal(HttpStatusCode.Created, status);
-            var answer = JObject.Parse(body);
-            Assert.StartsWith("000201", (string)answer["qrCode"]);
-            Assert.NotEmpty((string)answer["qrCodeImage"]);
-            var stored = Stored((string)answer["transactionId"]);
+            Assert.StartsWith("000201", (string)body["qrCode"]);
+            Assert.NotEmpty((string)body["qrCodeImage"]);
+            var stored = Stored((string)body["transactionId"]);
             Assert.Equal(('A', false, 1050L), (stored.Status, stored.Success, stored.AmmountInCents));
+            Assert.Equal((3, clientOrderId), (stored.PaymentModeCode, stored.ClientOrderId));
+            // The payment the gateway holds: the stored reference, the amount in reais and the payer sent.
+            var payment = Api.Send(HttpMethod.Get, "v1/payments/" + stored.RequestKey, null, null, Api.Gateway, "Authorization", "Bearer " + ConfigurationManager.AppSettings["mpConsultKey"]).body;
+            Assert.Equal((string)payment["external_reference"], stored.SaleTransactionId);
+            Assert.Equal((string)payment["point_of_interaction"]["transaction_data"]["qr_code"], (string)body["qrCode"]);
+            Assert.Equal(10.5, (double)payment["transaction_amount"]);
+            Assert.Equal("Ana Souza", (string)payment["payer"]["first_name"]);
+            Assert.Equal("52998224725", (string)payment["payer"]["identification"]["number"]);
         }
 
         [Fact]
@@ -64,7 +66,7 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
 
             Assert.Equal(200, (int)paid["notification_status"]);
             Assert.True(Stored(id).Success);
-            var received = JArray.Parse(Http.GetStringAsync(Gateway + "control/client").Result);
+            var received = Api.Send(HttpMethod.Get, "control/client", null, null, Api.Gateway).body;
             Assert.Contains(received, r => (string)r["body"]["TransactionId"] == id && (string)r["body"]["PaymentStatus"] == "paid");
         }
 
@@ -89,19 +91,13 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
         public void Gateway_confirmation_stores_the_pix_paid_once_approved()
         {
             var id = Pix();
-            Assert.Equal((HttpStatusCode.OK, "\"pending\""), Send("pix/getpaymentconfirmation", new { id }));
+            Assert.Equal((HttpStatusCode.OK, "\"pending\""), Confirmation(id));
 
             Pay(Stored(id).RequestKey);
             // The notification already stored it paid: undo that, as if it had been lost.
-            using (var connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString))
-            using (var command = new MySqlCommand("UPDATE CPS_TRANSACTIONS SET SUCCESS = 0 WHERE TRANSACTIONID = @id", connection))
-            {
-                command.Parameters.AddWithValue("@id", id);
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            Api.Row("UPDATE CPS_TRANSACTIONS SET SUCCESS = 0 WHERE TRANSACTIONID = @p0", id);
 
-            Assert.Equal((HttpStatusCode.OK, "\"approved\""), Send("pix/getpaymentconfirmation", new { id }));
+            Assert.Equal((HttpStatusCode.OK, "\"approved\""), Confirmation(id));
             Assert.True(Stored(id).Success);
         }
 
@@ -111,10 +107,9 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
             var (status, body) = Send("mpcheckout", new { ClientOrderId = Guid.NewGuid().ToString("N"), ValueInCents = 2500 });
 
             Assert.Equal(HttpStatusCode.Created, status);
-            var answer = JObject.Parse(body);
-            var link = (string)answer["init_Point"];
-            Assert.StartsWith(Gateway + "checkout/", link);
-            var id = (string)answer["transactionId"];
+            var link = (string)body["init_Point"];
+            Assert.StartsWith(Api.Gateway + "checkout/", link);
+            var id = (string)body["transactionId"];
             Assert.False(Stored(id).Success);
             Pay(link.Substring(link.IndexOf("pref_id=") + 8));
             Assert.True(Stored(id).Success);
@@ -129,7 +124,7 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
             var (status, body) = Send("getreport", new { InitDate = today, EndDate = today });
 
             Assert.Equal(HttpStatusCode.Created, status);
-            Assert.Contains(JArray.Parse(body), r => (long)r["transactionId"] == id && (int)r["amountInCents"] == 1050 && !(bool)r["success"]);
+            Assert.Contains(body, r => (long)r["transactionId"] == id && (int)r["amountInCents"] == 1050 && !(bool)r["success"]);
         }
 
         [Theory]

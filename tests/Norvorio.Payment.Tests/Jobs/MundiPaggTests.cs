@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using Norvorio.Payment.Tests.Jobs.Cielo;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.Jobs.MundiPagg

@@ -1,9 +1,6 @@
 using System;
-using System.Configuration;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Norvorio.Payment.Repositories;
 using Xunit;
@@ -16,27 +13,15 @@ namespace Norvorio.Payment.Tests.Jobs.PicPay
     /// </summary>
     public class PicPayTests
     {
-        static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
-        static readonly string Service = ConfigurationManager.AppSettings["serviceUrl"], Gateway = ConfigurationManager.AppSettings["gatewayUrl"];
+        static (HttpStatusCode status, JToken body) Send(string path, object body) => Api.Send(HttpMethod.Post, "api/picpay/" + path, "picpay-client", body);
 
-        static (HttpStatusCode status, JObject body) Send(string path, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, Service + "api/picpay/" + path)
-            { Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json") };
-            request.Headers.Add("Norvorio-Payment-Client", "picpay-client");
-            var response = Http.SendAsync(request).Result;
-            var text = response.Content.ReadAsStringAsync().Result;
-            return (response.StatusCode, text.StartsWith("{") ? JObject.Parse(text) : null);
-        }
-
-        static JObject Create(string path = "getpaymenturl") =>
+        static JToken Create(string path = "getpaymenturl") =>
             Send(path, new { ClientOrderId = Guid.NewGuid().ToString("N"), ValueInCents = 1990, CPF = "52998224725" }).body;
 
         static Repositories.Entities.Transaction Stored(string id) => new PaymentRepository().GetPaymentByTransactionId(id);
 
         /// <summary>Pays the payment at the stand-in, which then posts PicPay's notification to the service.</summary>
-        static JObject Pay(string id) =>
-            JObject.Parse(Http.PostAsync(Gateway + "control/picpay/" + Stored(id).SaleTransactionId + "/pay", new StringContent("")).Result.Content.ReadAsStringAsync().Result);
+        static JToken Pay(string id) => Api.Send(HttpMethod.Post, "control/picpay/" + Stored(id).SaleTransactionId + "/pay", null, null, Api.Gateway).body;
 
         [Fact]
         public void Payment_url_is_answered_and_stored_unpaid()
@@ -44,7 +29,7 @@ namespace Norvorio.Payment.Tests.Jobs.PicPay
             var (status, body) = Send("getpaymenturl", new { ClientOrderId = Guid.NewGuid().ToString("N"), ValueInCents = 1990 });
 
             Assert.Equal(HttpStatusCode.Created, status);
-            Assert.StartsWith(Gateway + "picpay/checkout/", (string)body["init_Point"]);
+            Assert.StartsWith(Api.Gateway + "picpay/checkout/", (string)body["init_Point"]);
             var stored = Stored((string)body["transactionId"]);
             Assert.Equal(('A', false, 1990L), (stored.Status, stored.Success, stored.AmmountInCents));
         }
@@ -66,13 +51,7 @@ namespace Norvorio.Payment.Tests.Jobs.PicPay
 
             Pay(id);
             // The notification already stored it paid: undo that, as if it had been lost.
-            using (var connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString))
-            using (var command = new MySqlCommand("UPDATE CPS_TRANSACTIONS SET SUCCESS = 0 WHERE TRANSACTIONID = @id", connection))
-            {
-                command.Parameters.AddWithValue("@id", id);
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            Api.Row("UPDATE CPS_TRANSACTIONS SET SUCCESS = 0 WHERE TRANSACTIONID = @p0", id);
 
             Assert.Equal(HttpStatusCode.OK, Send("getpaymentstatus", new { TransactionId = id }).status);
             Assert.True(Stored(id).Success);
@@ -99,9 +78,7 @@ namespace Norvorio.Payment.Tests.Jobs.PicPay
 
             var stored = Stored(id);
             Assert.Equal(('I', false, true), (stored.Status, stored.Success, stored.IsLocked));
-            var request = new HttpRequestMessage(HttpMethod.Get, Gateway + "picpay/payments/" + reference + "/status");
-            request.Headers.Add("x-picpay-token", "picpay-token");
-            Assert.Equal("refunded", (string)JObject.Parse(Http.SendAsync(request).Result.Content.ReadAsStringAsync().Result)["status"]);
+            Assert.Equal("refunded", (string)Api.Send(HttpMethod.Get, "picpay/payments/" + reference + "/status", null, null, Api.Gateway, "x-picpay-token", "picpay-token").body["status"]);
         }
 
         [Theory]

@@ -1,8 +1,6 @@
 using System;
-using System.Configuration;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -16,21 +14,20 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
     /// </summary>
     public class StoneTests
     {
-        static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(ConfigurationManager.AppSettings["serviceUrl"]), Timeout = TimeSpan.FromSeconds(60) };
+        const string Client = "stone-client";
 
         static string Order() => "stone-" + Guid.NewGuid().ToString("N").Substring(0, 16);
 
         /// <summary>Stored TRANSACTIONSTATUSID,SUCCESS,ISLOCKED of a sale.</summary>
         static string Stored(string saleTransactionId) =>
-            (string)Scalar("SELECT CONCAT_WS(',', TRANSACTIONSTATUSID, SUCCESS, ISLOCKED) FROM CPS_TRANSACTIONS WHERE SALETRANSACTIONID = @p0", saleTransactionId);
+            (string)Api.Scalar("SELECT CONCAT_WS(',', TRANSACTIONSTATUSID, SUCCESS, ISLOCKED) FROM CPS_TRANSACTIONS WHERE SALETRANSACTIONID = @p0", saleTransactionId);
 
         static (string userId, string order, string transactionId) Charge(string cardNumber = "4111111111111111")
         {
             var userId = NewUser();
             NewAddress(userId);
             var order = Order();
-            var (status, body) = Send(HttpMethod.Post, $"api/users/{userId}/payments",
-                new { clientOrderId = order, valueInCents = 1500, cardNumber, validThru = "2030-12-01", securityCode = "123", holderName = "MARIA SILVA", creditCardBrand = "Visa" });
+            var (status, body) = Api.Send(HttpMethod.Post, $"api/users/{userId}/payments", Client, new { clientOrderId = order, valueInCents = 1500, cardNumber, validThru = "2030-12-01", securityCode = "123", holderName = "MARIA SILVA", creditCardBrand = "Visa" });
             Assert.Equal(HttpStatusCode.Created, status);
             return (userId, order, (string)body["transactionId"]);
         }
@@ -44,18 +41,13 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
 
         static JToken Full(string order)
         {
-            var (status, body) = Send(HttpMethod.Post, "api/instant/full", FullBody(order));
+            var (status, body) = Api.Send(HttpMethod.Post, "api/instant/full", Client, FullBody(order));
             Assert.Equal(HttpStatusCode.Created, status);
             return body;
         }
 
-        static HttpStatusCode Notify(string credentials, object notification)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, "api/notifications") { Content = new StringContent(JObject.FromObject(notification).ToString(), Encoding.UTF8, "application/json") };
-            if (credentials != null)
-                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
-            return Http.SendAsync(request).Result.StatusCode;
-        }
+        static HttpStatusCode Notify(string credentials, object notification) => Api.Send(HttpMethod.Post, "api/notifications", null, notification, null,
+            credentials == null ? new string[0] : new[] { "Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)) }).status;
 
         [Theory]
         [InlineData("4111111111111111", true, "6,1,0")]   // approved, then captured
@@ -65,25 +57,25 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
             var (userId, _, transactionId) = Charge(cardNumber);
 
             Assert.Equal(stored, Stored(transactionId));
-            Assert.Equal(approved, (bool)Send(HttpMethod.Get, $"api/users/{userId}/payments/{transactionId}").body["success"]);
-            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM ERRORS E JOIN CPS_TRANSACTIONS T ON T.TRANSACTIONID = E.TRANSACTIONID WHERE T.SALETRANSACTIONID = @p0", transactionId));
+            Assert.Equal(approved, (bool)Api.Send(HttpMethod.Get, $"api/users/{userId}/payments/{transactionId}", Client).body["success"]);
+            Assert.Equal(0L, Api.Scalar("SELECT COUNT(*) FROM ERRORS E JOIN CPS_TRANSACTIONS T ON T.TRANSACTIONID = E.TRANSACTIONID WHERE T.SALETRANSACTIONID = @p0", transactionId));
         }
 
         [Fact]
         public void Look_up_payments_of_a_user_and_store_the_anti_fraud_answer()
         {
             (string userId, string order, string transactionId) sale;
-            Scalar("UPDATE SALECLIENTS SET ENABLEANTIFRAUD = 1 WHERE SALECLIENTKEY = 'stone-client'");
+            Api.Scalar("UPDATE SALECLIENTS SET ENABLEANTIFRAUD = @p0 WHERE SALECLIENTKEY = @p1", 1, Client);
             try { sale = Charge(); }
-            finally { Scalar("UPDATE SALECLIENTS SET ENABLEANTIFRAUD = 0 WHERE SALECLIENTKEY = 'stone-client'"); }
+            finally { Api.Scalar("UPDATE SALECLIENTS SET ENABLEANTIFRAUD = @p0 WHERE SALECLIENTKEY = @p1", 0, Client); }
 
-            var list = Send(HttpMethod.Get, $"api/users/{sale.userId}/payments").body;
-            var byId = Send(HttpMethod.Get, $"api/users/{sale.userId}/payments/{sale.transactionId}").body;
-            var byOrder = Send(HttpMethod.Get, $"api/users/0/payments/clientNsu/{sale.order}").body;
+            var list = Api.Send(HttpMethod.Get, $"api/users/{sale.userId}/payments", Client).body;
+            var byId = Api.Send(HttpMethod.Get, $"api/users/{sale.userId}/payments/{sale.transactionId}", Client).body;
+            var byOrder = Api.Send(HttpMethod.Get, $"api/users/0/payments/clientNsu/{sale.order}", Client).body;
 
             Assert.Equal(sale.transactionId, (string)Assert.Single(list)["saleTransactionId"]);
             Assert.Equal(6, (int)byId["transactionStatusId"]);
-            Assert.Equal("Aprovado", Scalar("SELECT F.RETURNMESSAGE FROM FRAUDANALYSIS F JOIN CPS_TRANSACTIONS T ON T.TRANSACTIONID = F.TRANSACTIONID WHERE T.SALETRANSACTIONID = @p0", sale.transactionId));
+            Assert.Equal("Aprovado", Api.Scalar("SELECT F.RETURNMESSAGE FROM FRAUDANALYSIS F JOIN CPS_TRANSACTIONS T ON T.TRANSACTIONID = F.TRANSACTIONID WHERE T.SALETRANSACTIONID = @p0", sale.transactionId));
             Assert.Equal(sale.transactionId, (string)byOrder["saleTransactionId"]);
         }
 
@@ -92,7 +84,7 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
         {
             var (userId, _, transactionId) = Charge();
 
-            Assert.Equal(HttpStatusCode.Accepted, Send(HttpMethod.Delete, $"api/users/{userId}/payments/{transactionId}").status);
+            Assert.Equal(HttpStatusCode.Accepted, Api.Send(HttpMethod.Delete, $"api/users/{userId}/payments/{transactionId}", Client).status);
 
             Assert.Equal("8,1,1", Stored(transactionId));
         }
@@ -103,7 +95,7 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
             var order = Order();
 
             var sale = Full(order);
-            var again = Send(HttpMethod.Post, "api/instant/full", FullBody(order));
+            var again = Api.Send(HttpMethod.Post, "api/instant/full", Client, FullBody(order));
 
             Assert.True(Guid.TryParse((string)sale["instantBuyKey"], out _));
             Assert.Equal("6,1,0", Stored((string)sale["saleTransactionId"]));
@@ -115,7 +107,7 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
         {
             var key = (string)Full(Order())["instantBuyKey"];
 
-            var (status, body) = Send(HttpMethod.Post, "api/instant", new { instantKey = key, securityCode = "321", valueInCents = 990, clientOrderId = Order() });
+            var (status, body) = Api.Send(HttpMethod.Post, "api/instant", Client, new { instantKey = key, securityCode = "321", valueInCents = 990, clientOrderId = Order() });
 
             Assert.Equal(HttpStatusCode.Created, status);
             Assert.Equal("6,1,0", Stored((string)body["saleTransactionId"]));
@@ -128,9 +120,9 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
             var sale = Full(order);
             string key = (string)sale["instantBuyKey"], transactionId = (string)sale["saleTransactionId"];
 
-            var list = Send(HttpMethod.Get, $"api/instant/{key}").body;
-            var byId = Send(HttpMethod.Get, $"api/instant/{key}/payments/{transactionId}").body;
-            var byOrder = Send(HttpMethod.Get, $"api/instant/{key}/payments/clientOrder/{order}").body;
+            var list = Api.Send(HttpMethod.Get, $"api/instant/{key}", Client).body;
+            var byId = Api.Send(HttpMethod.Get, $"api/instant/{key}/payments/{transactionId}", Client).body;
+            var byOrder = Api.Send(HttpMethod.Get, $"api/instant/{key}/payments/clientOrder/{order}", Client).body;
 
             Assert.Contains(list, t => (string)t["saleTransactionId"] == transactionId);
             Assert.Equal(order, (string)byId["clientOrderId"]);
@@ -144,22 +136,22 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
             var path = $"api/instant/{sale["instantBuyKey"]}/payments/{sale["saleTransactionId"]}";
             const string histories = "SELECT COUNT(*) FROM CPS_TRANSACTIONHISTS H JOIN CPS_TRANSACTIONS T ON T.TRANSACTIONID = H.TRANSACTIONID WHERE T.SALETRANSACTIONID = @p0";
 
-            Assert.Equal(HttpStatusCode.Accepted, Send(HttpMethod.Delete, path).status);
+            Assert.Equal(HttpStatusCode.Accepted, Api.Send(HttpMethod.Delete, path, Client).status);
             Assert.Equal("8,1,1", Stored((string)sale["saleTransactionId"]));
-            var updates = Scalar(histories, (string)sale["saleTransactionId"]);
+            var updates = Api.Scalar(histories, (string)sale["saleTransactionId"]);
 
-            Assert.Equal(HttpStatusCode.Accepted, Send(HttpMethod.Delete, path).status);
-            Assert.Equal(updates, Scalar(histories, (string)sale["saleTransactionId"]));
+            Assert.Equal(HttpStatusCode.Accepted, Api.Send(HttpMethod.Delete, path, Client).status);
+            Assert.Equal(updates, Api.Scalar(histories, (string)sale["saleTransactionId"]));
         }
 
         [Fact]
         public void Chargebacks_of_a_period()
         {
             var transactionId = (string)Full(Order())["saleTransactionId"];
-            Scalar("UPDATE CPS_TRANSACTIONS SET TRANSACTIONSTATUSID = 12 WHERE SALETRANSACTIONID = @p0", transactionId);
+            Api.Scalar("UPDATE CPS_TRANSACTIONS SET TRANSACTIONSTATUSID = 12 WHERE SALETRANSACTIONID = @p0", transactionId);
             var today = DateTime.Today.ToString("dd-MM-yyyy");
 
-            var (status, body) = Send(HttpMethod.Get, $"api/instant/chargeback/start/{today}/end/{today}");
+            var (status, body) = Api.Send(HttpMethod.Get, $"api/instant/chargeback/start/{today}/end/{today}", Client);
 
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Contains(body, t => (string)t["saleTransactionId"] == transactionId && (int)t["transactionStatusId"] == 12);
@@ -171,11 +163,11 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
             // A saved card the Stone stand-in does not know: it refuses the sale (400) with its error rows.
             var key = (string)Full(Order())["instantBuyKey"];
             var unknownKey = Guid.NewGuid().ToString();
-            Scalar("INSERT INTO INSTANTBUY (INSTANTBUYKEY, USERID, ADDRESSID, PAYMENTINFOID) SELECT @p0, USERID, ADDRESSID, PAYMENTINFOID FROM INSTANTBUY WHERE INSTANTBUYKEY = @p1", unknownKey, key);
+            Api.Scalar("INSERT INTO INSTANTBUY (INSTANTBUYKEY, USERID, ADDRESSID, PAYMENTINFOID) SELECT @p0, USERID, ADDRESSID, PAYMENTINFOID FROM INSTANTBUY WHERE INSTANTBUYKEY = @p1", unknownKey, key);
             var order = Order();
 
-            var refused = Send(HttpMethod.Post, "api/instant", new { instantKey = unknownKey, securityCode = "321", valueInCents = 700, clientOrderId = order });
-            var details = Send(HttpMethod.Get, "api/paymentDetails/clientNsu/" + order).body;
+            var refused = Api.Send(HttpMethod.Post, "api/instant", Client, new { instantKey = unknownKey, securityCode = "321", valueInCents = 700, clientOrderId = order });
+            var details = Api.Send(HttpMethod.Get, "api/paymentDetails/clientNsu/" + order, Client).body;
 
             Assert.Equal(HttpStatusCode.BadRequest, refused.status);
             Assert.NotNull(refused.body["modelState"]["creditCard"]);
@@ -212,7 +204,7 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
         [InlineData("DELETE", "api/instant/no-such-key/payments/no-such-transaction")]
         public void Unknown_transaction_answers_404(string method, string path)
         {
-            Assert.Equal(HttpStatusCode.NotFound, Send(new HttpMethod(method), path).status);
+            Assert.Equal(HttpStatusCode.NotFound, Api.Send(new HttpMethod(method), path, Client).status);
         }
     }
 }

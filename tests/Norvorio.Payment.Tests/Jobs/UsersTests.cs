@@ -1,10 +1,6 @@
 using System;
-using System.Configuration;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using MySqlConnector;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.Jobs.Users
@@ -12,31 +8,7 @@ namespace Norvorio.Payment.Tests.Jobs.Users
     /// <summary>Users and addresses jobs (issue 8) against the started service, client stone-client.</summary>
     public class UsersTests
     {
-        static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(ConfigurationManager.AppSettings["serviceUrl"]), Timeout = TimeSpan.FromSeconds(60) };
-
-        internal static (HttpStatusCode status, JToken body) Send(HttpMethod method, string path, object body = null, string client = "stone-client")
-        {
-            var request = new HttpRequestMessage(method, path);
-            if (client != null)
-                request.Headers.Add("Norvorio-Payment-Client", client);
-            if (body != null)
-                request.Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-            var response = Http.SendAsync(request).Result;
-            var text = response.Content.ReadAsStringAsync().Result;
-            return (response.StatusCode, text.StartsWith("{") || text.StartsWith("[") ? JToken.Parse(text) : (JToken)text);
-        }
-
-        internal static object Scalar(string sql, params object[] values)
-        {
-            using (var connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString))
-            using (var command = new MySqlCommand(sql, connection))
-            {
-                for (int i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                connection.Open();
-                return command.ExecuteScalar();
-            }
-        }
+        const string Client = "stone-client";
 
         static object UserBody(string name = "Maria Silva") =>
             new { fullName = name, email = "maria@example.com", birthDate = "1990-05-10", fiscalDocument = "52998224725", gender = "F", ddd = 11, phoneNumber = 912345678 };
@@ -46,14 +18,14 @@ namespace Norvorio.Payment.Tests.Jobs.Users
 
         internal static string NewUser()
         {
-            var (status, body) = Send(HttpMethod.Post, "api/users", UserBody());
+            var (status, body) = Api.Send(HttpMethod.Post, "api/users", Client, UserBody());
             Assert.Equal(HttpStatusCode.Created, status);
             return (string)body["externalId"];
         }
 
         internal static string NewAddress(string userId, string addressType = "C")
         {
-            var (status, body) = Send(HttpMethod.Post, $"api/users/{userId}/addresses", AddressBody(addressType: addressType));
+            var (status, body) = Api.Send(HttpMethod.Post, $"api/users/{userId}/addresses", Client, AddressBody(addressType: addressType));
             Assert.Equal(HttpStatusCode.Created, status);
             Assert.Equal(addressType, (string)body["addressType"]);
             return (string)body["externalId"];
@@ -64,7 +36,7 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         {
             var id = NewUser();
 
-            Assert.Equal("A1", Convert.ToString(Scalar("SELECT CONCAT(STATUS, SALECLIENTID) FROM USERS WHERE USERUID = @p0", id)));
+            Assert.Equal("A1", Convert.ToString(Api.Scalar("SELECT CONCAT(STATUS, SALECLIENTID) FROM USERS WHERE USERUID = @p0", id)));
         }
 
         [Fact]
@@ -72,9 +44,9 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         {
             var id = NewUser();
 
-            var list = Send(HttpMethod.Get, "api/users", client: null);
-            var byId = Send(HttpMethod.Get, "api/users/" + id, client: null);
-            var byDocument = Send(HttpMethod.Get, "api/users/documents/52998224725");
+            var list = Api.Send(HttpMethod.Get, "api/users", null);
+            var byId = Api.Send(HttpMethod.Get, "api/users/" + id, null);
+            var byDocument = Api.Send(HttpMethod.Get, "api/users/documents/52998224725", Client);
 
             Assert.Contains(list.body, u => (string)u["externalId"] == id);
             Assert.Equal("Maria Silva", (string)byId.body["fullName"]);
@@ -86,10 +58,10 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         {
             var id = NewUser();
 
-            var (status, _) = Send(HttpMethod.Put, "api/users/" + id, UserBody("Maria Souza"));
+            var (status, _) = Api.Send(HttpMethod.Put, "api/users/" + id, Client, UserBody("Maria Souza"));
 
             Assert.Equal(HttpStatusCode.Accepted, status);
-            Assert.Equal("Maria Souza", (string)Send(HttpMethod.Get, "api/users/" + id).body["fullName"]);
+            Assert.Equal("Maria Souza", (string)Api.Send(HttpMethod.Get, "api/users/" + id, Client).body["fullName"]);
         }
 
         [Fact]
@@ -97,10 +69,10 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         {
             var id = NewUser();
 
-            Assert.Equal(HttpStatusCode.Accepted, Send(HttpMethod.Delete, "api/users/" + id).status);
+            Assert.Equal(HttpStatusCode.Accepted, Api.Send(HttpMethod.Delete, "api/users/" + id, Client).status);
 
-            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "api/users/" + id).status);
-            Assert.Equal("I", Scalar("SELECT STATUS FROM USERS WHERE USERUID = @p0", id));
+            Assert.Equal(HttpStatusCode.NotFound, Api.Send(HttpMethod.Get, "api/users/" + id, Client).status);
+            Assert.Equal("I", Api.Scalar("SELECT STATUS FROM USERS WHERE USERUID = @p0", id));
         }
 
         [Fact]
@@ -109,9 +81,9 @@ namespace Norvorio.Payment.Tests.Jobs.Users
             var userId = NewUser();
             var id = NewAddress(userId);
 
-            var list = Send(HttpMethod.Get, $"api/users/{userId}/addresses").body;
-            var byId = Send(HttpMethod.Get, $"api/users/{userId}/addresses/{id}").body;
-            var byZipCode = Send(HttpMethod.Get, $"api/users/{userId}/addresses/zipCode/01001000").body;
+            var list = Api.Send(HttpMethod.Get, $"api/users/{userId}/addresses", Client).body;
+            var byId = Api.Send(HttpMethod.Get, $"api/users/{userId}/addresses/{id}", Client).body;
+            var byZipCode = Api.Send(HttpMethod.Get, $"api/users/{userId}/addresses/zipCode/01001000", Client).body;
 
             Assert.Equal("C", (string)Assert.Single(list)["addressType"]);
             Assert.Equal("C", (string)byId["addressType"]);
@@ -125,10 +97,10 @@ namespace Norvorio.Payment.Tests.Jobs.Users
             var userId = NewUser();
             var id = NewAddress(userId);
 
-            var (status, _) = Send(HttpMethod.Put, $"api/users/{userId}/addresses/{id}", AddressBody("Rua B", "20000000", "r"));
+            var (status, _) = Api.Send(HttpMethod.Put, $"api/users/{userId}/addresses/{id}", Client, AddressBody("Rua B", "20000000", "r"));
 
             Assert.Equal(HttpStatusCode.Accepted, status);
-            var address = Send(HttpMethod.Get, $"api/users/{userId}/addresses/{id}").body;
+            var address = Api.Send(HttpMethod.Get, $"api/users/{userId}/addresses/{id}", Client).body;
             Assert.Equal("Rua B", (string)address["street"]);
             Assert.Equal("R", (string)address["addressType"]);
         }
@@ -139,10 +111,10 @@ namespace Norvorio.Payment.Tests.Jobs.Users
             var userId = NewUser();
             var id = NewAddress(userId, "R");
 
-            Assert.Equal(HttpStatusCode.Accepted, Send(HttpMethod.Delete, $"api/users/{userId}/addresses/{id}").status);
+            Assert.Equal(HttpStatusCode.Accepted, Api.Send(HttpMethod.Delete, $"api/users/{userId}/addresses/{id}", Client).status);
 
-            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, $"api/users/{userId}/addresses/{id}").status);
-            Assert.Equal("I", Scalar("SELECT STATUS FROM ADDRESSES WHERE ADDRESSUID = @p0", id));
+            Assert.Equal(HttpStatusCode.NotFound, Api.Send(HttpMethod.Get, $"api/users/{userId}/addresses/{id}", Client).status);
+            Assert.Equal("I", Api.Scalar("SELECT STATUS FROM ADDRESSES WHERE ADDRESSUID = @p0", id));
         }
 
         [Theory]
@@ -155,7 +127,7 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         [InlineData("DELETE", "api/users/{u}/addresses/no-such-address")]
         public void Unknown_id_answers_404(string method, string path)
         {
-            var (status, _) = Send(new HttpMethod(method), path.Replace("{u}", "no-such-user"), method == "PUT" ? UserBody() : null);
+            var (status, _) = Api.Send(new HttpMethod(method), path.Replace("{u}", "no-such-user"), Client, method == "PUT" ? UserBody() : null);
 
             Assert.Equal(HttpStatusCode.NotFound, status);
         }
@@ -166,7 +138,7 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         [InlineData("PUT", "api/users/no-such-user")]
         public void Client_header_is_required(string method, string path)
         {
-            var (status, _) = Send(new HttpMethod(method), path, method == "GET" ? null : UserBody(), client: null);
+            var (status, _) = Api.Send(new HttpMethod(method), path, null, method == "GET" ? null : UserBody());
 
             Assert.Equal(HttpStatusCode.Unauthorized, status);
         }
@@ -179,7 +151,7 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         {
             var path = $"api/users/{user ?? NewUser()}/addresses" + (address == null ? "" : "/" + address);
 
-            var (status, body) = Send(new HttpMethod(method), path, AddressBody(state: state));
+            var (status, body) = Api.Send(new HttpMethod(method), path, Client, AddressBody(state: state));
 
             Assert.Equal(expected, status);
             if (message != null)

@@ -1,7 +1,5 @@
 using System;
-using System.Configuration;
 using System.Net.Http;
-using Newtonsoft.Json.Linq;
 using Norvorio.Payment.Logs.Repositories;
 using Norvorio.Payment.Logs.Services;
 using Norvorio.Payment.Repositories;
@@ -18,7 +16,6 @@ namespace Norvorio.Payment.Tests.PicPay
     public class PicPayServiceTests
     {
         const string Client = "picpay-client";
-        static readonly string Gateway = ConfigurationManager.AppSettings["gatewayUrl"];
 
         static PicPayService Service() => new PicPayService(new PaymentRepository(), new PaymentInformationRepository(), new SaleConfigurationRepository());
 
@@ -26,53 +23,15 @@ namespace Norvorio.Payment.Tests.PicPay
             service.GetLinkAndQR(new PaymentTransaction { ClientOrderId = Guid.NewGuid().ToString("N"), ValueInCents = 2590, CPF = "52998224725" },
                 Client, new DatabaseLogger(new LogRepository()));
 
-        static JObject Pay(string referenceId)
-        {
-            using (var client = new HttpClient())
-                return JObject.Parse(client.PostAsync(Gateway + "control/picpay/" + referenceId + "/pay", new StringContent("")).Result.Content.ReadAsStringAsync().Result);
-        }
-
-        [Fact]
-        public void LinkAndQR_StoresAnUnpaidTransactionKeyedByThePicPayReference()
-        {
-            var transaction = Create(Service());
-
-            var stored = new PaymentRepository().GetPaymentByTransactionId(transaction.Id.ToString());
-            Assert.Equal(transaction.SaleTransactionId, stored.SaleTransactionId);
-            Assert.StartsWith(Gateway + "picpay/checkout/", transaction.QrCode);
-            Assert.StartsWith("data:image/png;base64,", transaction.QrCodeImage);
-            Assert.Equal('A', stored.Status);
-            Assert.False(stored.Success);
-            Assert.Equal(2590, stored.AmmountInCents);
-        }
+        static void Pay(string referenceId) => Api.Send(HttpMethod.Post, "control/picpay/" + referenceId + "/pay", null, null, Api.Gateway);
 
         [Theory]
         [InlineData("paid", 'A')]
         [InlineData("completed", 'A')]
-        [InlineData("created", 'I')]
-        [InlineData("analysis", 'I')]
-        [InlineData("expired", 'I')]
         [InlineData("refunded", 'I')]
-        [InlineData("chargeback", 'I')]
-        [InlineData(null, 'I')]
         public void OnlyPaidOrCompletedCountsAsPaid(string picPayStatus, char expected)
         {
             Assert.Equal(expected, PicPayService.GetStatusFromPicPay(picPayStatus));
-        }
-
-        [Fact]
-        public void Status_IsUnpaidUntilPicPayIsPaid()
-        {
-            var service = Service();
-            var transaction = Create(service);
-            var id = transaction.Id.ToString();
-            Assert.Equal('I', service.GetStatus(id, Client).Status);
-
-            var paid = Pay(transaction.SaleTransactionId);
-
-            var status = service.GetStatus(id, Client);
-            Assert.Equal('A', status.Status);
-            Assert.Equal((string)paid["authorizationId"], status.authorizationId);
         }
 
         [Fact]

@@ -1,9 +1,6 @@
 using System;
-using System.Configuration;
 using System.Net;
 using System.Net.Http;
-using System.Text;
-using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -12,28 +9,15 @@ namespace Norvorio.Payment.Tests.Web
     /// <summary>Calls the started service (App.config serviceUrl: nginx in front of fastcgi-mono-server4).</summary>
     public class ServiceTests
     {
-        static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(ConfigurationManager.AppSettings["serviceUrl"]), Timeout = TimeSpan.FromSeconds(60) };
-
         // A client key whose BIRTH_DATE rule is switched off in CLIENTVALIDATIONS (set here); stone-client has no row, so the rule applies.
         const string NoBirthDateClient = "web-tests-no-birth-date";
-
-        static (HttpStatusCode status, string body) Send(HttpMethod method, string path, string client, object body = null)
-        {
-            var request = new HttpRequestMessage(method, path);
-            request.Headers.Add("Norvorio-Payment-Client", client);
-            if (body != null)
-                request.Content = new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-            var response = Http.SendAsync(request).Result;
-            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
-        }
 
         [Fact]
         public void Swagger_document_lists_the_api_with_verbs_and_parameters()
         {
-            var (status, body) = Send(HttpMethod.Get, "swagger/docs/v1", "stone-client");
+            var (status, doc) = Api.Send(HttpMethod.Get, "swagger/docs/v1", "stone-client");
 
             Assert.Equal(HttpStatusCode.OK, status);
-            var doc = JObject.Parse(body);
             Assert.Equal("2.0", (string)doc["swagger"]);
             Assert.NotNull(doc["paths"]["/api/users"]["get"]);
             var put = doc["paths"]["/api/users/{id}"]["put"];
@@ -47,14 +31,14 @@ namespace Norvorio.Payment.Tests.Web
         {
             var card = new { CardNumber = 4111111111111111, HolderName = "MARIA TESTE", ExpirationDate = "12/2030", SecurityCode = "123", CreditCardBrand = "Visa" };
 
-            var cielo = Send(HttpMethod.Post, "api/cielo/instant/checkcreditcard", "cielo-client", card);
-            var getnet = Send(HttpMethod.Post, "api/cielo/instant/checkcreditcard", "getnet-client", card);
+            var cielo = Api.Send(HttpMethod.Post, "api/cielo/instant/checkcreditcard", "cielo-client", card);
+            var getnet = Api.Send(HttpMethod.Post, "api/cielo/instant/checkcreditcard", "getnet-client", card);
 
             // cielo-client: CieloService asks the Cielo zero-auth for the card; getnet-client: GetnetService does not validate cards.
             Assert.Equal(HttpStatusCode.Created, cielo.status);
-            Assert.Equal("00", (string)JObject.Parse(cielo.body)["returnCode"]);
+            Assert.Equal("00", (string)cielo.body["returnCode"]);
             Assert.Equal(HttpStatusCode.BadRequest, getnet.status);
-            Assert.DoesNotContain("returnCode", getnet.body);
+            Assert.DoesNotContain("returnCode", getnet.body.ToString());
         }
 
         static JObject User(string field, object value)
@@ -82,7 +66,8 @@ namespace Norvorio.Payment.Tests.Web
             if (field == "birthDate")
                 value = DateTime.Today.AddYears((int)value).ToString("yyyy-MM-dd");
 
-            var (status, body) = Send(HttpMethod.Post, "api/users", client, User(field, value));
+            var (status, answer) = Api.Send(HttpMethod.Post, "api/users", client, User(field, value));
+            var body = answer.ToString();
 
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Contains("userModel.FullName", body);
@@ -97,7 +82,8 @@ namespace Norvorio.Payment.Tests.Web
             // Street is left out, so nothing is stored.
             var address = new { district = "Centro", city = "São Paulo", state = "SP", country = "Brasil", zipCode = "01001000", addressType };
 
-            var (status, body) = Send(HttpMethod.Post, "api/users/no-such-user/addresses", "stone-client", address);
+            var (status, answer) = Api.Send(HttpMethod.Post, "api/users/no-such-user/addresses", "stone-client", address);
+            var body = answer.ToString();
 
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Contains("addressModel.Street", body);
@@ -106,14 +92,7 @@ namespace Norvorio.Payment.Tests.Web
 
         static void SwitchOffBirthDateRule()
         {
-            using (var connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString))
-            using (var command = new MySqlCommand("INSERT INTO CLIENTVALIDATIONS (SALECLIENTKEY, VALIDATIONNAME, IGNOREEVAL) VALUES (@key, 'BIRTH_DATE', 1) " +
-                "ON DUPLICATE KEY UPDATE IGNOREEVAL = 1", connection))
-            {
-                command.Parameters.AddWithValue("@key", NoBirthDateClient);
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            Api.Row("INSERT INTO CLIENTVALIDATIONS (SALECLIENTKEY, VALIDATIONNAME, IGNOREEVAL) VALUES (@p0, 'BIRTH_DATE', 1) ON DUPLICATE KEY UPDATE IGNOREEVAL = 1", NoBirthDateClient);
         }
     }
 }
