@@ -37,8 +37,8 @@ namespace Norvorio.Payment.Services
         }
 
         /// <summary>
-        /// Creates a Safetypay order, which stays pending until the buyer pays at the URL stored in
-        /// the transaction's InitPoint.
+        /// Creates a Safetypay order, which stays pending until the buyer pays at the URL the
+        /// transaction carries in InitPoint (no procedure stores it).
         /// </summary>
         public void IncludeSafetypay(string clientSaleId, User user, Address address, SafetypayTransaction paymentTransaction, ILogService logService = null)
         {
