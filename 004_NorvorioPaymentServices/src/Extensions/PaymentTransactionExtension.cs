@@ -340,6 +340,8 @@ namespace Norvorio.Payment.Services.Extensions
                     return (int)TransactionStatus.Canceled;
                 case "refunded":
                     return (int)TransactionStatus.Refunded;
+                case "chargedback":
+                    return (int)TransactionStatus.Chargeback;
                 case "pending":
                     return (int)TransactionStatus.Pending;
                 default:

@@ -147,8 +147,10 @@ namespace Norvorio.Payment.Tests.Jobs.Stone
         [Fact]
         public void Chargebacks_of_a_period()
         {
-            var transactionId = (string)Full(Order())["saleTransactionId"];
-            Api.Scalar("UPDATE CPS_TRANSACTIONS SET TRANSACTIONSTATUSID = 12 WHERE SALETRANSACTIONID = @p0", transactionId);
+            var sale = Full(Order());
+            var transactionId = (string)sale["saleTransactionId"];
+            Notify("stone-client:stone-secret", new { orderKey = sale["orderKey"], amountInCents = 2500,
+                creditCardTransaction = new { creditCardTransactionStatus = "Chargedback" } });
             var today = DateTime.Today.ToString("dd-MM-yyyy");
 
             var (status, body) = Api.Send(HttpMethod.Get, $"api/instant/chargeback/start/{today}/end/{today}", Client);

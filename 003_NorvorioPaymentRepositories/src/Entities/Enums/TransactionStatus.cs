@@ -1,8 +1,9 @@
 namespace Norvorio.Payment.Repositories.Entities
 {
     /// <summary>
-    /// Stored TRANSACTIONSTATUSID. The code fixes 1 authorized, 6 captured, 8 cancelled and 12
-    /// chargeback; the others follow Cielo's Status numbers where free (Cielo's Pending is 12), as
+    /// Stored TRANSACTIONSTATUSID. The code fixes 1 authorized, 6 captured and 8 cancelled; 12 is
+    /// chargeback, which the listings ask for and a chargedback notification stores. The others
+    /// follow Cielo's Status numbers where free (Cielo's Pending is 12), as
     /// CieloService also compares Authorized (1) and PendingAuthorization (2, Cielo's
     /// PaymentConfirmed) with Cielo's own Status.
     /// </summary>
@@ -18,6 +19,7 @@ namespace Norvorio.Payment.Repositories.Entities
         Canceled = 8,
         Voided = 8,
         Refunded = 11,
+        Chargeback = 12,
         Aborted = 13,
         Scheduled = 20
     }
