@@ -88,7 +88,7 @@ namespace Norvorio.Payment.Services
                 op2.Body = JsonConvert.SerializeObject(Response);
                 rl.updLog(op2, (int)LogType.s, ApcLogId, 0);
 
-                var transaction = Convert.ToInt32(Response.ReturnCode).AdaptTransactionFromCancelSaleResponse(Response.ReturnMessage, payment);
+                var transaction = _credit.GetTransactionStatusCielo(Convert.ToInt32(Response.Status)).AdaptTransactionFromCancelSaleResponse(Response.ReturnMessage, payment);
                 _paymentRepository.UpdateTransaction(transaction);
             }
             catch (WebException webEx)

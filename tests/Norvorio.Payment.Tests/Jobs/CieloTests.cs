@@ -55,6 +55,20 @@ namespace Norvorio.Payment.Tests.Jobs.Cielo
         }
 
         [Fact]
+        public void Saved_card_sale_cancelled_by_its_instant_buy_key_is_stored_cancelled_once()
+        {
+            var key = (string)Sale(Api.NewOrder("CIELO"))["instantBuyKey"];
+            var order = Api.NewOrder("CIELO");
+            var id = (string)Api.Send(HttpMethod.Post, "api/cielo/instant", Client, new { instantKey = key, clientOrderId = order, valueInCents = 2500, securityCode = "123" }).body["saleTransactionId"];
+            var path = $"api/instant/{key}/payments/{id}";
+
+            Assert.Equal(HttpStatusCode.Accepted, Api.Send(HttpMethod.Delete, path, Client).status);
+            Assert.Equal(8, (int)Api.Stored(order)["TRANSACTIONSTATUSID"]);
+            Assert.Equal(HttpStatusCode.Accepted, Api.Send(HttpMethod.Delete, path, Client).status);
+            Assert.Equal(8, (int)Api.Stored(order)["TRANSACTIONSTATUSID"]);
+        }
+
+        [Fact]
         public void Payment_is_looked_up_by_its_transaction_id()
         {
             var order = Api.NewOrder("CIELO");
