@@ -118,7 +118,7 @@ namespace Norvorio.Payment.Services
 
         public IEnumerable<Transaction> GetPayments(string salesClientId, string userExternalId, string cardIdinstantbuy = null)
         {
-            return _paymentRepository.GetPayments(userExternalId, cardIdinstantbuy: cardIdinstantbuy);
+            return _paymentRepository.GetPayments(userExternalId, cardIdinstantbuy: cardIdinstantbuy, saleClientKey: salesClientId);
         }
 
         public Transaction GetTransactionByOrderKey(string pOrderKey)

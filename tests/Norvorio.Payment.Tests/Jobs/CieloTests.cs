@@ -82,6 +82,22 @@ namespace Norvorio.Payment.Tests.Jobs.Cielo
         }
 
         [Fact]
+        public void Payments_of_a_user_are_only_the_sale_clients_own()
+        {
+            var order = Api.NewOrder("CIELO");
+            Sale(order);
+            var user = (string)Api.Row("SELECT USERUID FROM V_TRANSACTIONS WHERE CLIENTORDERID = @p0", order)["USERUID"];
+            var other = Api.NewOrder("STONE");
+            Assert.Equal(HttpStatusCode.Created, Api.Send(HttpMethod.Post, $"api/users/{user}/payments", "stone-client", new { clientOrderId = other, valueInCents = 1500, cardNumber = "4111111111111111", validThru = "2030-12-01", securityCode = "123", holderName = "MARIA TESTE", creditCardBrand = "Visa" }).status);
+
+            var (status, body) = Api.Send(HttpMethod.Get, $"api/users/{user}/payments", Client);
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains(order, body.Select(p => (string)p["clientOrderId"]));
+            Assert.DoesNotContain(other, body.Select(p => (string)p["clientOrderId"]));
+        }
+
+        [Fact]
         public void Cancel_voids_the_sale_at_the_gateway_and_stores_it_cancelled()
         {
             var order = Api.NewOrder("CIELO");

@@ -54,7 +54,7 @@ namespace Norvorio.Payment.Services.Cielo.Credit
                 }
                 return JsonConvert.DeserializeObject<CieloReturn>(jsonReturn);
             }
-            catch (System.Net.WebException ex)
+            catch (System.Net.WebException ex) when (ex.Response != null)
             {
                 using (var stream = ex.Response.GetResponseStream())
                 using (var reader = new StreamReader(stream))
