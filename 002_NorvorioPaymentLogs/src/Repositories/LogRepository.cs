@@ -53,8 +53,8 @@ namespace Norvorio.Payment.Logs.Repositories
         }
 
         /// <summary>
-        /// Calls PRC_LOGS_GET. A null date or context id is sent as DBNull. On any failure the
-        /// result is either the empty list or whatever rows were read before the status check.
+        /// Calls PRC_LOGS_GET. A null date or context id is sent as DBNull. Any failure is thrown
+        /// to the caller.
         /// </summary>
         public IEnumerable<Log> Get(DateTime? startDate, DateTime? endDate, string contextId = null)
         {
@@ -69,8 +69,8 @@ namespace Norvorio.Payment.Logs.Repositories
                     command.AddInputParameter("P_CONTEXTID", OracleDbType.Varchar2, contextId ?? (object)DBNull.Value, 128);
 
                     command.AddOutputParameter("P_CURSOR", OracleDbType.RefCursor);
-                    // Rows are read before the status is checked, so a nonzero P_RESULT still
-                    // leaves these rows in result.
+                    // Rows are read before the status is checked; on a nonzero P_RESULT they are
+                    // discarded by the throw.
                     result = command.GetData<Log>();
 
                     int resultStatus = command.GetParameterValue<int>("P_RESULT");
@@ -83,9 +83,11 @@ namespace Norvorio.Payment.Logs.Repositories
             }
             catch (DataAccessException)
             {
+                throw;
             }
             catch (Exception)
             {
+                throw;
             }
             return result;
         }

@@ -82,6 +82,7 @@ namespace Norvorio.Payment.Logs.Services
                     // at a time.
                     this.RegisterLog(log);
                 }
+                this._logBatch.Clear();
             }
         }
 
