@@ -158,9 +158,7 @@ namespace Norvorio.Payment.Repositories
                 command.AddInputParameter("P_USERID", OracleDbType.Int64, user.Id, 38);
                 command.AddInputParameter("P_ADDRESSID", OracleDbType.Int64, address.Id, 38);
                 command.AddInputParameter("P_PAYMENTINFOID", OracleDbType.Int64, paymentInformation.Id, 38);
-                // The key is read back with size 38, while the key written in
-                // AddOrUpdateInstantBuyKey is given size 128.
-                command.AddOutputParameter("P_INSTANTBUYKEY", OracleDbType.Varchar2, 38);
+                command.AddOutputParameter("P_INSTANTBUYKEY", OracleDbType.Varchar2, 128);
 
                 command.ExecuteNonQuery();
 
