@@ -11,6 +11,7 @@ namespace Norvorio.Payment.DataAccess
     public class BaseCommand : IDisposable
     {
         private readonly OracleConnection _oracleConnection;
+        private readonly bool _sharedConnection;
         public OracleTransaction Transaction { get; private set; }
 
         internal OracleCommand Command;
@@ -34,6 +35,7 @@ namespace Norvorio.Payment.DataAccess
         {
             Transaction = pTransaction;
             _oracleConnection = pTransaction.Connection;
+            _sharedConnection = true;
             Command = new OracleCommand(pCommand, _oracleConnection)
             {
                 Transaction = Transaction,
@@ -80,11 +82,13 @@ namespace Norvorio.Payment.DataAccess
 
         /// <summary>
         /// An uncommitted transaction is rolled back on dispose. Transaction.Connection is checked
-        /// first because it becomes null once the transaction has completed.
+        /// first because it becomes null once the transaction has completed. A command built from
+        /// a caller's transaction leaves that transaction and its connection to the caller.
         /// </summary>
         public void Dispose()
         {
             Command?.Dispose();
+            if (_sharedConnection) return;
             if (Transaction != null)
             {
                 if (Transaction.Connection != null) Transaction.Rollback();
@@ -109,12 +113,14 @@ namespace Norvorio.Payment.DataAccess
                     Console.WriteLine("Oracle Exception Message");
                     Console.WriteLine("Exception Message: " + oracleException.Message);
                     Console.WriteLine("Exception Source: " + oracleException.Source);
+                    throw;
                 }
                 catch (Exception e)
                 {
-                    if (e.InnerException.Message == string.Empty)
+                    if (e.InnerException?.Message == string.Empty)
                     {
                     }
+                    throw;
                 }
             }
             // Without a transaction, closing the reader also closes the connection. Inside one,
@@ -143,7 +149,7 @@ namespace Norvorio.Payment.DataAccess
             }
             catch (Exception)
             {
-                return Command.ExecuteNonQuery();
+                throw;
             }
             finally
             {

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Reflection;
+using MySqlConnector;
 using Norvorio.Payment.DataAccess;
 using Norvorio.Payment.Repositories;
 using Norvorio.Payment.Repositories.Entities;
+using Oracle.ManagedDataAccess.Client;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.DataAccess
@@ -14,7 +16,7 @@ namespace Norvorio.Payment.Tests.DataAccess
     public class TestProcedures : IDisposable
     {
         internal static readonly string Payments = ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString;
-        static readonly string[] Names = { "TST_DATAACCESS_OK", "TST_DATAACCESS_FAIL", "TST_DATAACCESS_OUT" };
+        static readonly string[] Names = { "TST_DATAACCESS_OK", "TST_DATAACCESS_FAIL", "TST_DATAACCESS_OUT", "TST_DATAACCESS_INSERT_FAIL" };
 
         public TestProcedures()
         {
@@ -24,11 +26,15 @@ namespace Norvorio.Payment.Tests.DataAccess
                 "BEGIN SET P_RESULT = 20001, P_RESULT_MSG = 'refused'; SELECT 1 AS ID, 'one' AS DESCR; END");
             Api.Row("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_OUT(OUT P_DEC DECIMAL(38,0), OUT P_TEXT VARCHAR(10), OUT P_NULL BIGINT) " +
                 "BEGIN SET P_DEC = 42, P_TEXT = '17', P_NULL = NULL; END");
+            Api.Row("CREATE TABLE IF NOT EXISTS TST_DATAACCESS_ROWS (ID VARCHAR(40))");
+            Api.Row("CREATE OR REPLACE PROCEDURE TST_DATAACCESS_INSERT_FAIL(IN P_ID VARCHAR(40)) " +
+                "BEGIN INSERT INTO TST_DATAACCESS_ROWS VALUES (P_ID); SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'refused'; END");
         }
 
         public void Dispose()
         {
             foreach (string name in Names) Api.Row("DROP PROCEDURE IF EXISTS " + name);
+            Api.Row("DROP TABLE IF EXISTS TST_DATAACCESS_ROWS");
         }
     }
 
@@ -81,6 +87,45 @@ namespace Norvorio.Payment.Tests.DataAccess
                 Assert.Equal(0L, cmd.GetParameterValue<long>("P_NULL"));
                 Assert.Null(cmd.GetParameterValue<string>("P_NULL"));
             }
+        }
+
+        [Fact]
+        public void Connection_failures_surface_their_own_error()
+        {
+            string wrongPassword = new MySqlConnectionStringBuilder(TestProcedures.Payments) { Password = "wrong" }.ConnectionString;
+            using (var cmd = new BaseCommand(wrongPassword, "SELECT 1", CommandType.Text))
+                Assert.Throws<OracleException>(() => cmd.ExecuteReader());
+            using (var cmd = new BaseCommand("Server=127.0.0.1;Foo=1", "SELECT 1", CommandType.Text))
+                Assert.Throws<ArgumentException>(() => cmd.ExecuteReader());
+        }
+
+        [Fact]
+        public void A_failing_procedure_runs_once_and_its_error_surfaces()
+        {
+            string id = Guid.NewGuid().ToString();
+            using (var cmd = new BaseCommand(TestProcedures.Payments, "TST_DATAACCESS_INSERT_FAIL", CommandType.StoredProcedure))
+            {
+                cmd.AddInputParameter("P_ID", OracleDbType.Varchar2, id);
+                Assert.Equal("refused", Assert.Throws<OracleException>(() => cmd.ExecuteNonQuery()).Message);
+            }
+            Assert.Equal(1L, Convert.ToInt64(Api.Scalar("SELECT COUNT(*) FROM TST_DATAACCESS_ROWS WHERE ID = @p0", id)));
+        }
+
+        [Fact]
+        public void Disposing_a_command_that_joined_a_transaction_leaves_it_to_its_owner()
+        {
+            string id = Guid.NewGuid().ToString();
+            using (var owner = new BaseCommand(TestProcedures.Payments, "SELECT 1", CommandType.Text))
+            {
+                owner.BeginTransaction();
+                using (var joined = new BaseCommand(owner.Transaction, "INSERT INTO TST_DATAACCESS_ROWS VALUES (:P_ID)", CommandType.Text))
+                {
+                    joined.AddInputParameter("P_ID", OracleDbType.Varchar2, id);
+                    joined.ExecuteNonQuery();
+                }
+                owner.Commit();
+            }
+            Assert.Equal(id, Api.Scalar("SELECT ID FROM TST_DATAACCESS_ROWS WHERE ID = @p0", id));
         }
     }
 }
