@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Oracle.ManagedDataAccess.Client;
+using Oracle.ManagedDataAccess.Types;
 
 namespace Norvorio.Payment.DataAccess
 {
@@ -94,8 +95,9 @@ namespace Norvorio.Payment.DataAccess
         public static T GetParameterValue<T>(this BaseCommand pBaseCommand, string pParameterName)
         {
             // Converts through the string form, so an Oracle numeric type such as OracleDecimal
-            // can be turned into any IConvertible type. DBNull gives default(T).
-            return pBaseCommand.Command.Parameters[pParameterName].Value == DBNull.Value ? default(T) : (T)Convert.ChangeType(pBaseCommand.Command.Parameters[pParameterName].Value.ToString(), typeof(T));
+            // can be turned into any IConvertible type. DBNull and a provider null such as
+            // OracleDecimal.Null give default(T).
+            return pBaseCommand.Command.Parameters[pParameterName].Value == DBNull.Value || (pBaseCommand.Command.Parameters[pParameterName].Value as INullable)?.IsNull == true ? default(T) : (T)Convert.ChangeType(pBaseCommand.Command.Parameters[pParameterName].Value.ToString(), typeof(T));
         }
 
         private static void CreateParameter(OracleCommand pCommand, OracleParameter pParameter, string pParameterName, OracleDbType pOracleType, int? pSize = null)

@@ -138,3 +138,25 @@ namespace Oracle.ManagedDataAccess.Client
         }
     }
 }
+
+namespace Oracle.ManagedDataAccess.Types
+{
+    public interface INullable
+    {
+        bool IsNull { get; }
+    }
+
+    /// <summary>ODP.NET's number type: the real provider hands a NULL numeric output parameter back as OracleDecimal.Null, whose text is "null".</summary>
+    public struct OracleDecimal : INullable
+    {
+        public static readonly OracleDecimal Null = new OracleDecimal();
+
+        private readonly decimal? _value;
+
+        public OracleDecimal(decimal value) { _value = value; }
+
+        public bool IsNull => !_value.HasValue;
+
+        public override string ToString() { return IsNull ? "null" : _value.Value.ToString(); }
+    }
+}

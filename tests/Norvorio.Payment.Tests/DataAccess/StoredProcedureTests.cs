@@ -8,6 +8,7 @@ using Norvorio.Payment.DataAccess;
 using Norvorio.Payment.Repositories;
 using Norvorio.Payment.Repositories.Entities;
 using Oracle.ManagedDataAccess.Client;
+using Oracle.ManagedDataAccess.Types;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.DataAccess
@@ -86,6 +87,16 @@ namespace Norvorio.Payment.Tests.DataAccess
                 Assert.Equal(17, cmd.GetParameterValue<int>("P_TEXT"));
                 Assert.Equal(0L, cmd.GetParameterValue<long>("P_NULL"));
                 Assert.Null(cmd.GetParameterValue<string>("P_NULL"));
+            }
+        }
+
+        [Fact]
+        public void GetParameterValue_gives_default_for_the_providers_null_number()
+        {
+            using (var cmd = new BaseCommand(TestProcedures.Payments, "TST_DATAACCESS_OUT", CommandType.StoredProcedure))
+            {
+                cmd.AddInputOutputParameter("P_COUNT", OracleDbType.Int64, OracleDecimal.Null);
+                Assert.Equal(0m, cmd.GetParameterValue<decimal>("P_COUNT"));
             }
         }
 
