@@ -20,11 +20,10 @@ namespace Norvorio.Payment.DataAccess
         /// </summary>
         private static ConcurrentDictionary<Type, Delegate> _constructorsCache;
         /// <summary>
-        /// Keyed by model type only, not by attribute type. Each T must always be analyzed with the
-        /// same Z. Asking for another Z on a T that is already cached returns the first list, and
-        /// the cast in Analyze then throws InvalidCastException.
+        /// Keyed by model type and attribute type, so one T can be analyzed with several Z, each
+        /// with its own list.
         /// </summary>
-        private static ConcurrentDictionary<Type, Object> _propertiesCache;
+        private static ConcurrentDictionary<Tuple<Type, Type>, Object> _propertiesCache;
         private static Object _addObjectLock;
 
         #endregion
@@ -34,7 +33,7 @@ namespace Norvorio.Payment.DataAccess
         static PreCompiledCache()
         {
             _constructorsCache = new ConcurrentDictionary<Type, Delegate>();
-            _propertiesCache = new ConcurrentDictionary<Type, Object>();
+            _propertiesCache = new ConcurrentDictionary<Tuple<Type, Type>, Object>();
             _addObjectLock = new object();
         }
 
@@ -57,10 +56,9 @@ namespace Norvorio.Payment.DataAccess
         public static void Analyze<T, Z>(out List<Tuple<Z, PropertyControl>> pPropertiesManipulator) where T : class, new() where Z : Attribute
         {
             Type _type = (typeof(T));
-            // If building the readers throws, for example on an unsupported property type or a
-            // property without a setter, nothing is stored. Every later call for that T rebuilds
-            // and throws again.
-            pPropertiesManipulator = (List<Tuple<Z, PropertyControl>>)_propertiesCache.GetOrAdd(_type, CreateModelReaders<T, Z>);// Pozisyonun degismemesine dikkat edelim
+            // If building the readers throws, for example on an unsupported property type, nothing
+            // is stored. Every later call for that T rebuilds and throws again.
+            pPropertiesManipulator = (List<Tuple<Z, PropertyControl>>)_propertiesCache.GetOrAdd(Tuple.Create(_type, typeof(Z)), CreateModelReaders<T, Z>);// Pozisyonun degismemesine dikkat edelim
         }
 
         //Reserved for monitoring.
@@ -74,8 +72,7 @@ namespace Norvorio.Payment.DataAccess
 
             var _isFuncExist = (pAnalyzeObject != null);
             StringBuilder _sb = new StringBuilder();
-            // Builds or reuses the same cached list as Analyze, so the Z rule of the properties
-            // cache applies here too.
+            // Builds or reuses the same cached list as Analyze, kept per T and Z.
             Analyze<T, Z>(out propertManipulators);
 
             var count = propertManipulators.Count;
@@ -83,10 +80,10 @@ namespace Norvorio.Payment.DataAccess
             {
                 propControl = propertManipulators[i].Item2;
                 // The name and separator are written before the value is known. When a nullable
-                // has no value, or a string is null or empty, no line break follows. The next
-                // property then continues on the same line, e.g. "A: B: 5".
+                // has no value, or a string is null or empty, only the line break follows.
                 _sb.Append(propControl.PropertyName);
                 _sb.Append(": ");
+                var _valueStart = _sb.Length;
                 // Enum properties arrive under their underlying code, e.g. Int32, and print as the
                 // number, not the member name.
                 switch (propControl.TypeCode)
@@ -302,6 +299,7 @@ namespace Norvorio.Payment.DataAccess
                     // PropertyControl.
                     default: throw new NotImplementedException("This type was not implemented.");
                 }
+                if (_sb.Length == _valueStart) _sb.AppendLine();
             }
             return _sb.ToString();
         }
@@ -320,10 +318,10 @@ namespace Norvorio.Payment.DataAccess
         }
 
         /// <summary>
-        /// The Type parameter is unused, as in CreateModelConstructor. The list is returned as
+        /// The key parameter is unused, as in CreateModelConstructor. The list is returned as
         /// object because the cache stores lists for many different Z.
         /// </summary>
-        private static object CreateModelReaders<T, Z>(Type pType) where T : class, new() where Z : Attribute
+        private static object CreateModelReaders<T, Z>(Tuple<Type, Type> pKey) where T : class, new() where Z : Attribute
         {
             return PreCompiledControl.CreateModelReaders<T, Z>();
         } 
@@ -348,9 +346,9 @@ namespace Norvorio.Payment.DataAccess
         {
             // Scans public and non-public instance properties and keeps only those carrying Z,
             // including inherited attributes. GetProperties guarantees no particular order, so
-            // ConvertToString output order follows whatever reflection returns. Both a getter and
-            // a setter are compiled for every kept property. A property without a setter makes
-            // Expression.Assign throw, and that aborts the whole build for T.
+            // ConvertToString output order follows whatever reflection returns. A getter is compiled
+            // for every kept property, and a setter for those that have one; a property without a
+            // setter gets none.
             Type _type = typeof(T);
             Z _descriptionAttribute; PropertyControl _propertyControl; UInt32 _counter; PropertyInfo _propertyInfo; bool _isNullableProperty; Type _underlyingTypeTemp;
             List<Tuple<Z, PropertyControl>> _extensionList = new List<Tuple<Z, PropertyControl>>();
@@ -592,10 +590,11 @@ namespace Norvorio.Payment.DataAccess
         /// <summary>
         /// Builds (target, value) =&gt; target.Prop = value. When Z differs from the property type,
         /// e.g. Object or an enum's underlying int, a Convert is inserted, and it may throw at call
-        /// time if the value cannot be converted.
+        /// time if the value cannot be converted. A property without a setter gets null.
         /// </summary>
         private static Action<T, Z> CreateSetDelegate<T, Z>(PropertyInfo pPropertyInfo)
         {
+            if (!pPropertyInfo.CanWrite) return null;
             var target = Expression.Parameter(typeof(T), "target");
             var value_type = typeof(Z);
             var value = Expression.Parameter(value_type, "value");

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using Norvorio.Payment.DataAccess;
 using Norvorio.Payment.Repositories.Entities;
+using Oracle.ManagedDataAccess.Client;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.DataAccess
@@ -44,6 +45,24 @@ namespace Norvorio.Payment.Tests.DataAccess
             Assert.Null(t.SaleTransactionId);
             Assert.Equal(3, t.OperationId);
             Assert.Equal(0L, t.Id);
+        }
+
+        public class MappedAndQueried
+        {
+            [AutoMapField(FieldName = "ID")]
+            [AutoQueryField(FieldName = "ID", Query = QueryType.Insert, FieldType = OracleDbType.Int64, Direction = ParameterDirection.Input)]
+            public long Id { get; set; }
+        }
+
+        [Fact]
+        public void A_model_read_from_rows_also_fills_parameters()
+        {
+            using (var cmd = new BaseCommand(Payments, "SELECT 7 AS ID", CommandType.Text))
+            {
+                Assert.Equal(7L, cmd.GetData<MappedAndQueried>().Single().Id);
+                cmd.CreateAutomaticParameters(new MappedAndQueried { Id = 8 }, QueryType.Insert);
+                Assert.Equal(8L, cmd.GetParameterValue<long>("P_ID"));
+            }
         }
     }
 }
