@@ -530,9 +530,7 @@ namespace Norvorio.Payment.Services
 
         public IEnumerable<Transaction> GetPayments(string salesClientId, string userExternalId, string cardIdinstantbuy = null)
         {
-            // Only userExternalId filters the result; salesClientId and cardIdinstantbuy are not
-            // passed to the repository.
-            return _paymentRepository.GetPayments(userExternalId, null, null, null, null);
+            return _paymentRepository.GetPayments(userExternalId, null, null, cardIdinstantbuy, salesClientId);
         }
 
         public Transaction Include(PaymentTransaction paymentTransaction, string terminalId, string clientSaleId, ILogService logService = null)

@@ -80,6 +80,20 @@ namespace Norvorio.Payment.Tests.Jobs.MundiPagg
         }
 
         [Fact]
+        public void Listing_by_key_leaves_out_the_users_payments_of_other_sales_clients()
+        {
+            var key = (string)Sale(Api.NewOrder("MUNDI"))["instantBuyKey"];
+            var userId = (string)Api.Scalar("SELECT U.USERUID FROM INSTANTBUY I JOIN USERS U ON U.USERID = I.USERID WHERE I.INSTANTBUYKEY = @p0", key);
+            var other = Api.NewOrder("STONE");
+            Assert.Equal(HttpStatusCode.Created, Api.Send(HttpMethod.Post, $"api/users/{userId}/payments", "stone-client", new { clientOrderId = other, valueInCents = 1500, cardNumber = "4111111111111111", validThru = "2030-12-01", securityCode = "123", holderName = "MARIA TESTE", creditCardBrand = "Visa" }).status);
+
+            var (status, body) = Api.Send(HttpMethod.Get, Path + key, Client);
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.DoesNotContain(body, p => (string)p["clientOrderId"] == other);
+        }
+
+        [Fact]
         public void Chargebacks_of_the_period_are_listed()
         {
             var id = (string)Sale(Api.NewOrder("MUNDI"))["saleTransactionId"];
