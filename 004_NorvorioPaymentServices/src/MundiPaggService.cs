@@ -275,9 +275,9 @@ namespace Norvorio.Payment.Services
 
             // Convert.ToInt16 throws when OrderStatus is not numeric or does not fit in a short.
             transaction.TransactionStatusId = (int)Convert.ToInt16(notification.OrderStatus);
-            // Every status notification marks the transaction successful, whatever status it
-            // carries.
-            transaction.Success = true;
+            // A denied, cancelled or aborted status marks the transaction failed; any other marks
+            // it successful.
+            transaction.Success = transaction.TransactionStatusId != (int)TransactionStatus.Denied && transaction.TransactionStatusId != (int)TransactionStatus.Canceled && transaction.TransactionStatusId != (int)TransactionStatus.Aborted;
             transaction.CapturedDate = notification.CreditCardTransaction.StatusChangedDate;
 
             if (logService != null)
