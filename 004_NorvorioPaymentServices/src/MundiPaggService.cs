@@ -398,6 +398,7 @@ namespace Norvorio.Payment.Services
                 {
                     logService.AddToBatch(Log.CreateInformationLog("Erro no cancelamento da order: " + paymentTran.OrderKey + " Erro: " + ex.Message, JsonConvert.SerializeObject(orderResponse), Layers.PL));
                 }
+                throw;
             }
 
             return null;
