@@ -329,6 +329,15 @@ namespace Norvorio.Payment.Services
                 if (logService != null)
                     logService.AddToBatch(Log.CreateWarningLog("Cancelando a solicitação de crédito devivo a uma falha na transação.", JsonConvert.SerializeObject(rollbackResult)));
 
+                // A registered transaction takes the void's result, as a cancellation does.
+                var vStoredTransaction = _paymentRepository.GetPayments(null, vSaleTransactionId).SingleOrDefault();
+                if (vStoredTransaction != null && rollbackResult.HttpStatusCode == HttpStatusCode.OK)
+                {
+                    foreach (var creditCardTransaction in rollbackResult.Response.CreditCardTransactionResultCollection)
+                        creditCardTransaction.AdaptSalesCancel(vStoredTransaction);
+                    _paymentRepository.UpdateTransaction(vStoredTransaction);
+                }
+
                 throw;
             }    
         }
@@ -425,6 +434,15 @@ namespace Norvorio.Payment.Services
                 if (logService != null)
                     logService.AddToBatch(Log.CreateWarningLog("Cancelando a solicitação de crédito devivo a uma falha na transação.", JsonConvert.SerializeObject(rollbackResult)));
 
+                // A registered transaction takes the void's result, as a cancellation does.
+                var vStoredTransaction = _paymentRepository.GetPayments(null, vSaleTransactionId).SingleOrDefault();
+                if (vStoredTransaction != null && rollbackResult.HttpStatusCode == HttpStatusCode.OK)
+                {
+                    foreach (var creditCardTransaction in rollbackResult.Response.CreditCardTransactionResultCollection)
+                        creditCardTransaction.AdaptSalesCancel(vStoredTransaction);
+                    _paymentRepository.UpdateTransaction(vStoredTransaction);
+                }
+
                 throw;
             }
         }
@@ -516,6 +534,10 @@ namespace Norvorio.Payment.Services
 
             vRequestLog.updLog(vLogResponse, (short)LogLevel.INFO, vLogRequestId, 0);
             #endregion
+
+            // A void the gateway refuses leaves the stored transaction as it is.
+            if (vResult.HttpStatusCode != HttpStatusCode.OK)
+                throw new StoneTransactionException(vResult.HttpStatusCode, vResult.Response?.ErrorReport?.Category, string.Join(" | ", vResult.Response?.ErrorReport?.ErrorItemCollection?.Select(item => item.Description) ?? new string[0]));
 
             // Every card-transaction result is applied to the same stored entity, and the entity
             // is saved after each one. With several results, the last one decides the final state.
