@@ -2,8 +2,15 @@ using System;
 using System.Configuration;
 using System.Net;
 using System.Net.Http;
+using Moq;
 using Newtonsoft.Json.Linq;
+using Norvorio.Payment.Logs.Entities;
+using Norvorio.Payment.Logs.Services;
 using Norvorio.Payment.Repositories;
+using Norvorio.Payment.Repositories.Entities;
+using Norvorio.Payment.Repositories.Interfaces;
+using Norvorio.Payment.Services.Entities;
+using Norvorio.Payment.Services.MercadoPago;
 using Xunit;
 
 namespace Norvorio.Payment.Tests.Jobs.MercadoPago
@@ -136,6 +143,22 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
             Assert.Equal(HttpStatusCode.Created, Send("pix", Order(clientOrderId)).status);
 
             Assert.Equal(HttpStatusCode.BadRequest, Send(path, Order(clientOrderId)).status);
+        }
+
+        [Fact]
+        public void Pix_include_runs_without_a_log_service_and_logs_no_access_token()
+        {
+            var configurations = new Mock<ISaleConfigurationRepository>();
+            configurations.Setup(c => c.GetConfiguration("mercadopago-client")).Returns(new SalesConfiguration { SaleClientId = 5, AccessToken = "TEST-mercadopago-access-token" });
+            var service = new MercadoPagoService(new Mock<IPaymentRepository>().Object, new Mock<IPaymentInformationRepository>().Object, new Mock<IUserRepository>().Object,
+                new Mock<IAddressRepository>().Object, configurations.Object, new Mock<ISaleClientRepository>().Object);
+            var pix = new PaymentTransaction { ClientOrderId = Guid.NewGuid().ToString("N"), ValueInCents = 1050, Name = "Ana Souza", Email = "ana@example.com", DocType = "CPF", CPF = "52998224725" };
+            var logService = new Mock<ILogService>();
+
+            Assert.StartsWith("000201", service.Include(pix, null, "mercadopago-client").QrCode);
+            service.Include(pix, null, "mercadopago-client", logService.Object);
+
+            logService.Verify(l => l.AddToBatch(It.Is<Log>(g => (g.InformativeMessage + g.Details).Contains("TEST-mercadopago-access-token"))), Times.Never());
         }
     }
 }

@@ -111,7 +111,7 @@ namespace Norvorio.Payment.Services.MercadoPago
                 // afterwards uses vConfiguration.SaleClientId, the resolved id, not salesClientId.
                 var vConfiguration = _configurationRepository.GetConfiguration(salesClientId);
                 var vSaleClient = _saleClientRepository.Get(vConfiguration.SaleClientId);
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.1 - Iniciando a transação", "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.1 - Iniciando a transação", "", Layers.Services));
 
                 // The duplicate check keys on ClientOrderId plus the resolved sale client. The
                 // same order id from two different clients is therefore allowed.
@@ -187,12 +187,12 @@ namespace Norvorio.Payment.Services.MercadoPago
                 long idApp_Log = lLogManager.saveLog(lLogObject, 2, 0, paymentTransaction.ApcId);
 
                 var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(vConfiguration, logService: logService);
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.2 - Montado o obj de requisição para o Mercado Pago: " + Newtonsoft.Json.JsonConvert.SerializeObject(lOrder), "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.2 - Montado o obj de requisição para o Mercado Pago: " + Newtonsoft.Json.JsonConvert.SerializeObject(lOrder), "", Layers.Services));
                 // The provider's id and QR data from this response are copied into the transaction
                 // below, so a response without point_of_interaction.transaction_data cannot be
                 // stored.
                 var lPixOrderResponse = response.RequestOrder(lOrder);
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.3 - Response do Mercado Pago: " + Newtonsoft.Json.JsonConvert.SerializeObject(lPixOrderResponse), "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.3 - Response do Mercado Pago: " + Newtonsoft.Json.JsonConvert.SerializeObject(lPixOrderResponse), "", Layers.Services));
 
                 if (logService != null)
                 {
@@ -200,80 +200,80 @@ namespace Norvorio.Payment.Services.MercadoPago
                         "Request:" + Newtonsoft.Json.JsonConvert.SerializeObject(lOrder) + "\n Response:" + (lPixOrderResponse == null ? "nulo" : Newtonsoft.Json.JsonConvert.SerializeObject(lPixOrderResponse))
                         , Layers.Services));
                 }
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.4 - Criando a Transaction: ", "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.4 - Criando a Transaction: ", "", Layers.Services));
                 if (lTransaction == null)
                 {
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.1 - Transaction estava Nula ", "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.1 - Transaction estava Nula ", "", Layers.Services));
                     lTransaction = GenerateTransactionFromPixResponse(externalReference, vConfiguration);
                     // The transaction is recorded as Authorized with Success false. The paid state
                     // arrives later through the notification sent to notification_url.
                     lTransaction.Status = (char)TransactionPaymentStatus.Authorized;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.2 - lTransaction.Status: " + lTransaction.Status, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.2 - lTransaction.Status: " + lTransaction.Status, "", Layers.Services));
                     lTransaction.ClientOrderId = paymentTransaction.ClientOrderId;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.3 - lTransaction.ClientOrderId: " + lTransaction.ClientOrderId, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.3 - lTransaction.ClientOrderId: " + lTransaction.ClientOrderId, "", Layers.Services));
                     lTransaction.SaleClientId = vConfiguration.SaleClientId;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.4 - lTransaction.SaleClientId: " + lTransaction.SaleClientId, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.4 - lTransaction.SaleClientId: " + lTransaction.SaleClientId, "", Layers.Services));
                     lTransaction.AmmountInCents = paymentTransaction.ValueInCents;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.5 - lTransaction.AmmountInCents: " + lTransaction.AmmountInCents, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.5 - lTransaction.AmmountInCents: " + lTransaction.AmmountInCents, "", Layers.Services));
                     lTransaction.PaymentModeCode = (int)TransactionPaymentMode.PIX;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.6 - lTransaction.PaymentModeCode: " + lTransaction.PaymentModeCode, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.6 - lTransaction.PaymentModeCode: " + lTransaction.PaymentModeCode, "", Layers.Services));
                     // RequestKey holds the provider's payment id. In Register it holds the local
                     // reference instead, because a checkout preference has no payment yet.
                     lTransaction.RequestKey = lPixOrderResponse.id.ToString();
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.7 - lTransaction.PaymentMRequestKeyodeCode: " + lTransaction.RequestKey, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.7 - lTransaction.PaymentMRequestKeyodeCode: " + lTransaction.RequestKey, "", Layers.Services));
                     lTransaction.QrCode = lPixOrderResponse.point_of_interaction.transaction_data.qr_code;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.8 - lTransaction.QrCode: " + lTransaction.QrCode, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.8 - lTransaction.QrCode: " + lTransaction.QrCode, "", Layers.Services));
                     lTransaction.QrCodeImage = lPixOrderResponse.point_of_interaction.transaction_data.qr_code_base64;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.9 - lTransaction.QrCode: " + lTransaction.QrCodeImage, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.9 - lTransaction.QrCode: " + lTransaction.QrCodeImage, "", Layers.Services));
                     lTransaction.Success = false;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.4.10 - lTransaction.Success: " + lTransaction.Success, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.10 - lTransaction.Success: " + lTransaction.Success, "", Layers.Services));
                 }
                 else
                 {
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.1 - Transaction não estava Nula ", "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.1 - Transaction não estava Nula ", "", Layers.Services));
                     lTransaction.Status = (char)TransactionPaymentStatus.Authorized;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.2 - lTransaction.Status: " + lTransaction.Status, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.2 - lTransaction.Status: " + lTransaction.Status, "", Layers.Services));
                     lTransaction.ClientOrderId = paymentTransaction.ClientOrderId;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.3 - lTransaction.ClientOrderId: " + lTransaction.ClientOrderId, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.3 - lTransaction.ClientOrderId: " + lTransaction.ClientOrderId, "", Layers.Services));
                     lTransaction.SaleClientId = vConfiguration.SaleClientId;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.4 - lTransaction.SaleClientId: " + lTransaction.SaleClientId, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.4 - lTransaction.SaleClientId: " + lTransaction.SaleClientId, "", Layers.Services));
                     lTransaction.AmmountInCents = paymentTransaction.ValueInCents;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.5 - lTransaction.AmmountInCents: " + lTransaction.AmmountInCents, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.5 - lTransaction.AmmountInCents: " + lTransaction.AmmountInCents, "", Layers.Services));
                     lTransaction.PaymentModeCode = (int)TransactionPaymentMode.PIX;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.6 - lTransaction.PaymentModeCode: " + lTransaction.PaymentModeCode, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.6 - lTransaction.PaymentModeCode: " + lTransaction.PaymentModeCode, "", Layers.Services));
                     lTransaction.RequestKey = lPixOrderResponse.id.ToString();
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.7 - lTransaction.PaymentMRequestKeyodeCode: " + lTransaction.RequestKey, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.7 - lTransaction.PaymentMRequestKeyodeCode: " + lTransaction.RequestKey, "", Layers.Services));
                     lTransaction.QrCode = lPixOrderResponse.point_of_interaction.transaction_data.qr_code;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.8 - lTransaction.QrCode: " + lTransaction.QrCode, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.8 - lTransaction.QrCode: " + lTransaction.QrCode, "", Layers.Services));
                     lTransaction.QrCodeImage = lPixOrderResponse.point_of_interaction.transaction_data.qr_code_base64;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.9 - lTransaction.QrCode: " + lTransaction.QrCodeImage, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.9 - lTransaction.QrCode: " + lTransaction.QrCodeImage, "", Layers.Services));
                     lTransaction.Success = false;
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.5.10 - lTransaction.Success: " + lTransaction.Success, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.5.10 - lTransaction.Success: " + lTransaction.Success, "", Layers.Services));
                 }
 
                 // The QR content and image are stored on the payment information as well as on the
                 // transaction.
                 lPaymentInformation.QrCodeContent = lTransaction.QrCode;
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.6 - lPaymentInformation.QrCodeContent: " + lPaymentInformation.QrCodeContent, "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.6 - lPaymentInformation.QrCodeContent: " + lPaymentInformation.QrCodeContent, "", Layers.Services));
                 lPaymentInformation.QrCodeImage = lTransaction.QrCodeImage;
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.7 - lPaymentInformation.QrCodeImage: " + lPaymentInformation.QrCodeImage, "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.7 - lPaymentInformation.QrCodeImage: " + lPaymentInformation.QrCodeImage, "", Layers.Services));
                 // Include is expected to assign Id on the passed object. The link below is made
                 // only when a positive Id came back.
                 _paymentInformationRepository.Include(null, lPaymentInformation);
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.8 - Salvou as Informações na PaymentsInformations: " + Newtonsoft.Json.JsonConvert.SerializeObject(lPaymentInformation), "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.8 - Salvou as Informações na PaymentsInformations: " + Newtonsoft.Json.JsonConvert.SerializeObject(lPaymentInformation), "", Layers.Services));
 
                 if (lPaymentInformation != null && lPaymentInformation.Id > 0)
                 {
-                    logService.AddToBatch(Log.CreateDebugLog("passo 5.9 - Entrou no If do PaymentInformation que adiciona o ID Gerado à transaction. PaymentInfoId gerado: " + lPaymentInformation.Id, "", Layers.Services));
+                    logService?.AddToBatch(Log.CreateDebugLog("passo 5.9 - Entrou no If do PaymentInformation que adiciona o ID Gerado à transaction. PaymentInfoId gerado: " + lPaymentInformation.Id, "", Layers.Services));
                     lTransaction.PaymentInfoId = lPaymentInformation.Id;
                 }
 
 
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.10 - Vai inserir na tabela transaction ", "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.10 - Vai inserir na tabela transaction ", "", Layers.Services));
                 // The transaction is written after the payment information so that PaymentInfoId
                 // is already set. The response log is updated only after both writes succeed.
                 _paymentRepository.RegisterTransaction(lTransaction);
-                logService.AddToBatch(Log.CreateDebugLog("passo 5.11 - Inseriu na Transaction ", "", Layers.Services));
+                logService?.AddToBatch(Log.CreateDebugLog("passo 5.11 - Inseriu na Transaction ", "", Layers.Services));
                 ObjectModel lLogObjectRetorno = new ObjectModel();
                 lLogObjectRetorno.Header = System.Configuration.ConfigurationManager.AppSettings["mpApiUrl"] + "/v1/payments";
                 lLogObjectRetorno.Body = Newtonsoft.Json.JsonConvert.SerializeObject(lPixOrderResponse);
@@ -297,7 +297,10 @@ namespace Norvorio.Payment.Services.MercadoPago
 
                 throw;
             }
-            logService.AddToBatch(Log.CreateDebugLog("passo 5.12 - Vai retornar a Transaction" + Newtonsoft.Json.JsonConvert.SerializeObject(lTransaction), "", Layers.Services));
+            // MerchantKey holds the client's access token, so the logged transaction leaves it out.
+            var lLogTransaction = Newtonsoft.Json.Linq.JObject.FromObject(lTransaction);
+            lLogTransaction.Remove("MerchantKey");
+            logService?.AddToBatch(Log.CreateDebugLog("passo 5.12 - Vai retornar a Transaction" + lLogTransaction.ToString(Newtonsoft.Json.Formatting.None), "", Layers.Services));
             return lTransaction;
             
         }
@@ -503,8 +506,10 @@ namespace Norvorio.Payment.Services.MercadoPago
 
                 if (logService != null)
                 {
+                    var lLogTransaction = Newtonsoft.Json.Linq.JObject.FromObject(transaction);
+                    lLogTransaction.Remove("MerchantKey");
                     logService.AddToBatch(Log.CreateDebugLog("Informações da transação incluidas",
-                        Newtonsoft.Json.JsonConvert.SerializeObject(transaction), Layers.Services));
+                        lLogTransaction.ToString(Newtonsoft.Json.Formatting.None), Layers.Services));
                 }
             }
             catch (Exception exception)
