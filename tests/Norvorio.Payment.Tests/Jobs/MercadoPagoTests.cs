@@ -146,6 +146,14 @@ namespace Norvorio.Payment.Tests.Jobs.MercadoPago
         }
 
         [Fact]
+        public void Gateway_confirmation_of_an_unpaid_checkout_answers_no_status()
+        {
+            var id = (string)Send("mpcheckout", new { ClientOrderId = Guid.NewGuid().ToString("N"), ValueInCents = 2500 }).body["transactionId"];
+
+            Assert.Equal((HttpStatusCode.OK, "null"), Confirmation(id));
+        }
+
+        [Fact]
         public void Pix_include_runs_without_a_log_service_and_logs_no_access_token()
         {
             var configurations = new Mock<ISaleConfigurationRepository>();

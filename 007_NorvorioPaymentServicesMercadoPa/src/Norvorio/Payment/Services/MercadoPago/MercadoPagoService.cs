@@ -67,7 +67,7 @@ namespace Norvorio.Payment.Services.MercadoPago
         /// <summary>
         /// The value "Confirmation" in saleClientId is a marker and is not a client id. It makes
         /// the call use the parameterless ApiClient instead of the per-client configuration. Only
-        /// the status of the first result from the provider is returned.
+        /// the status of the first result from the provider is returned, or null when it has none.
         /// </summary>
         public string GetPaymentConfirmationFromMP(string transactionId, string saleClientId)
         {
@@ -83,12 +83,12 @@ namespace Norvorio.Payment.Services.MercadoPago
                                         + " | SaleTransactionId: " + saleTransactionId, "", Layers.Services));
                 }
                 var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient();
-                return response.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault().status;
+                return response.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault()?.status;
             }
             else
             {
                 var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(_configurationRepository.GetConfiguration(saleClientId), logService: logService);
-                return response.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault().status;
+                return response.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault()?.status;
             }
         }
 
