@@ -255,8 +255,8 @@ namespace Norvorio.Payment.Services.MercadoPago.MercadoPago
         }
 
         /// <summary>
-        /// Returns false only when clientUrl is unset; once it is set, HTTP errors and exceptions
-        /// are logged and true is still returned.
+        /// Returns true only when clientUrl is set and answers with a success status; HTTP errors
+        /// and exceptions are logged and return false.
         /// </summary>
         public bool SendMessage(NotifyMessage pMessage)
         {
@@ -289,6 +289,7 @@ namespace Norvorio.Payment.Services.MercadoPago.MercadoPago
                         LogWrite("Passo 3.9 - Response JSON: " + lJson);
                         LogWrite("Retorno do Post:" + JsonConvert.SerializeObject(lJson));
                     }
+                    return lResponse.IsSuccessStatusCode;
                 }
             }
             catch (Exception ex)
@@ -296,7 +297,7 @@ namespace Norvorio.Payment.Services.MercadoPago.MercadoPago
                 LogWrite("Erro ao enviar a mensagem de notificação:"+ex);
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>
