@@ -4,13 +4,13 @@ using System.Collections.Generic;
 namespace Norvorio.Payment.Services.MercadoPago.MercadoPago.Messages
 {
     /// <summary>
-    /// collector_id is an int, so a JSON value above 2,147,483,647 makes deserialization throw.
+    /// collector_id is a long, so account ids above 2,147,483,647 deserialize.
     /// </summary>
     public class PixOrderResponse
     {
         public string id { get; set; }
         public List<PixOrderItem> items { get; set; }
-        public int collector_id { get; set; }
+        public long collector_id { get; set; }
         public double total_amount { get; set; }
         public double amount { get; set; }
         public string external_reference { get; set; }
