@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Web;
 using System.Web.Http.Dependencies;
 using Unity;
 
@@ -20,7 +21,8 @@ namespace Norvorio.Payment.WebServices
 
         public IDependencyScope BeginScope()
         {
-            return new UnityResolver(_container.CreateChildContainer());
+            // The container WebApiConfig.UpdatePaymentService built for the current request's client, else this one.
+            return new UnityResolver(((HttpContext.Current?.Items[typeof(UnityResolver)] as IUnityContainer) ?? _container).CreateChildContainer());
         }
 
         public void Dispose()

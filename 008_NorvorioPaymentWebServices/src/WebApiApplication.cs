@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using System.Web.Http;
 
 namespace Norvorio.Payment.WebServices
@@ -18,6 +19,12 @@ namespace Norvorio.Payment.WebServices
         protected void Application_BeginRequest(Object source, EventArgs e)
         {
             GlobalConfiguration.Configure(WebApiConfig.UpdatePaymentService);
+        }
+
+        protected void Application_EndRequest(Object source, EventArgs e)
+        {
+            // Releases the container UpdatePaymentService built for this request.
+            (HttpContext.Current.Items[typeof(UnityResolver)] as IDisposable)?.Dispose();
         }
     }
 }

@@ -191,14 +191,9 @@ namespace Norvorio.Payment.WebServices
             container.RegisterType<ISaleConfigurationRepository, SaleConfigurationRepository>(new HierarchicalLifetimeManager());
             container.RegisterType<ISaleClientRepository, SaleClientRepository>(new HierarchicalLifetimeManager());
 
-            config.DependencyResolver = new UnityResolver(container);
-
-            var customFilterProvider = (config.Services.GetFilterProviders().ToList()).FirstOrDefault(i => i is UnityFilterProvider);
-            if (customFilterProvider != null)
-            {
-                config.Services.Remove(typeof(IFilterProvider), customFilterProvider);
-            }
-            config.Services.Add(typeof(IFilterProvider), new UnityFilterProvider(container));
+            // Kept with this request alone (UnityResolver.BeginScope takes it up), not in the shared configuration,
+            // so concurrent requests of other clients keep their own payment service.
+            HttpContext.Current.Items[typeof(UnityResolver)] = container;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
@@ -39,6 +40,17 @@ namespace Norvorio.Payment.Tests.Web
             Assert.Equal("00", (string)cielo.body["returnCode"]);
             Assert.Equal(HttpStatusCode.BadRequest, getnet.status);
             Assert.DoesNotContain("returnCode", getnet.body.ToString());
+        }
+
+        [Fact]
+        public void Concurrent_requests_are_each_served_by_the_gateway_of_their_client()
+        {
+            var card = new { CardNumber = 4111111111111111, HolderName = "MARIA TESTE", ExpirationDate = "12/2030", SecurityCode = "123", CreditCardBrand = "Visa" };
+
+            var answers = Enumerable.Range(0, 40).Select(i => i % 2 == 0 ? "cielo-client" : "getnet-client").AsParallel().WithDegreeOfParallelism(10)
+                .Select(client => (client, Api.Send(HttpMethod.Post, "api/cielo/instant/checkcreditcard", client, card).status)).ToList();
+
+            Assert.All(answers, a => Assert.Equal(a.client == "cielo-client" ? HttpStatusCode.Created : HttpStatusCode.BadRequest, a.status));
         }
 
         static JObject User(string field, object value)
