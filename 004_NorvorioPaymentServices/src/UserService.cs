@@ -112,11 +112,18 @@ namespace Norvorio.Payment.Services
         /// <summary>
         /// Inativa um usuário
         /// </summary>
-        public void Inactivate(string userId)
+        /// <exception cref="SaleConfigurationNotFound"></exception>
+        /// <exception cref="NoDataFoundException"></exception>
+        public void Inactivate(string saleClientKey, string userId)
         {
-            // Unlike Update, this lookup has no merchant scope: with the same external id under
-            // several merchants, the first match returned is the one deactivated.
-            var userDatabase = GetUser(userId);
+            var configuration = _configurationRepository.GetConfiguration(saleClientKey);
+            if (configuration == null)
+            {
+                throw new SaleConfigurationNotFound();
+            }
+            // Like Update, the lookup is scoped to the merchant's SaleClientId, so another
+            // merchant's customer yields NoDataFoundException and stays active.
+            var userDatabase = _repository.GetUsers(externalUserId: userId, saleClientKey: Convert.ToInt32(configuration.SaleClientId)).FirstOrDefault();
             if (userDatabase == null)
             {
                 throw new NoDataFoundException("Usuário com id externo " + userId + " não foi encontrado");

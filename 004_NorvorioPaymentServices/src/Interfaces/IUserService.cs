@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Norvorio.Payment.Services.Interfaces
 {
     /// <summary>
-    /// User operations. Include and Update are scoped by sale client, while the lookups take user
+    /// User operations. Include, Update and Inactivate are scoped by sale client, while the lookups take user
     /// or instant buy keys.
     /// </summary>
     public interface IUserService
@@ -22,7 +22,7 @@ namespace Norvorio.Payment.Services.Interfaces
 
         void Update(string saleClientKey, User user);
 
-        void Inactivate(string userId);
+        void Inactivate(string saleClientKey, string userId);
 
         User GetUserByInstantBuyKey(string instantKey);
     }

@@ -336,7 +336,17 @@ namespace Norvorio.Payment.WebServices.Controllers
             {
                 _logService.AddToBatch(ControllerContext.CreateLogFromContext(Layers.Rest, Categories.Request,
                     "Iniciando inativação de usuário"));
-                _userService.Inactivate(id);
+
+                IEnumerable<string> clientValues;
+                var saleKey = this.Request.Headers.TryGetValues("Norvorio-Payment-Client", out clientValues) ? clientValues.FirstOrDefault() : null;
+                if (saleKey == null)
+                {
+                    _logService.AddToBatch(ControllerContext.CreateFailureLogFromContext(Layers.Rest,
+                        "Chave de venda não encontrada para a inativação de usuário", new SaleConfigurationNotFound()));
+                    return Unauthorized(new AuthenticationHeaderValue[] { });
+                }
+
+                _userService.Inactivate(saleKey, id);
 
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.Rest, Categories.Request,
                     "Iniciando inativação de usuário", $"Usuário com o ID Externo {id} foi inativado."));

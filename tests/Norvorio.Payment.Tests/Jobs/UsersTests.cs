@@ -76,6 +76,16 @@ namespace Norvorio.Payment.Tests.Jobs.Users
         }
 
         [Fact]
+        public void Deactivate_user_needs_the_key_of_its_own_client()
+        {
+            var id = NewUser();
+
+            Assert.Equal(HttpStatusCode.Unauthorized, Api.Send(HttpMethod.Delete, "api/users/" + id, null).status);
+            Assert.Equal(HttpStatusCode.NotFound, Api.Send(HttpMethod.Delete, "api/users/" + id, "cielo-client").status);
+            Assert.Equal("A", Api.Scalar("SELECT STATUS FROM USERS WHERE USERUID = @p0", id));
+        }
+
+        [Fact]
         public void Add_address_and_look_it_up_with_its_type()
         {
             var userId = NewUser();
