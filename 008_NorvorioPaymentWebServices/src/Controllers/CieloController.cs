@@ -528,6 +528,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             }
             catch (Exception e)
             {
+                _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.BusinessLogic, Categories.Error, "Falha ao validar cartão", e.ToString()));
                 return BadRequest(e.Message);
             }
             finally
@@ -569,7 +570,8 @@ namespace Norvorio.Payment.WebServices.Controllers
             }
             catch (Exception e)
             {
-                return BadRequest(e.Message + " | " + e.StackTrace + " | " + e.InnerException);
+                _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.BusinessLogic, Categories.Error, "Falha ao recapturar transações", e.ToString()));
+                return BadRequest(e.Message);
             }
             finally
             {

@@ -198,5 +198,15 @@ namespace Norvorio.Payment.Tests.Jobs.Cielo
             Assert.Contains(paymentInfoId, body["paymentInfoIds"].Select(i => (long)i));
             Assert.Equal(0, (int)Api.Row("SELECT PENDING FROM NOTCAPTUREDTRAN WHERE REQUESTID = @p0", paymentId)["PENDING"]);
         }
+
+        [Fact]
+        public void Retry_capture_failure_answers_its_message_without_the_stack_trace()
+        {
+            // stone-client's service keeps no capture queue and throws.
+            var (status, body) = Api.Send(HttpMethod.Post, "api/cielo/instant/retrytransactioncapture", "stone-client");
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("Specified method is not supported.", (string)body["message"]);
+        }
     }
 }
