@@ -349,9 +349,9 @@ namespace Norvorio.Payment.WebServices.Controllers
         [Route("full")]
         public IHttpActionResult Full([FromBody] FullPaymentModel fullPaymentModel)
         {
-            var authorizerKey = Request.Headers.GetValues(Constants.SaleConfigurationKeyHeaderName).FirstOrDefault();
+            var authorizerKey = Request.Headers.TryGetValues(Constants.SaleConfigurationKeyHeaderName, out var authorizerKeys) ? authorizerKeys.FirstOrDefault() : null;
 
-            var consumerId = _configurationRepository.GetConfiguration(authorizerKey).ConsumerId;
+            var consumerId = _configurationRepository.GetConfiguration(authorizerKey)?.ConsumerId ?? 0;
 
             var _ObjectModel = new ObjectModel();
             var RestLog = new Norvorio.Payment.Logs.Services.RestLogs();
@@ -514,7 +514,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 ObjectModel_post.Header = $"api/users/{user.ExternalId}/payments/{paymentTransaction.TransactionId}";
                 ObjectModel_post.Body = result.ClientOrderId + " / " + model.SaleTransactionId + " / " + model.TransactionStatusId + " / " + model.RegistrationDate +
                     " / " + model.OrderKey + " / " + model.CtfNsu + " / " + model.CardIdInstantBuy + " / " + changed  + " / " + changed + " / " + model.PaymentModeCode;
-                RestLog.updLog(_ObjectModel, 1, 0, _logID);
+                RestLog.updLog(ObjectModel_post, 1, 0, _logID);
 
                 LogWrite("Processado com sucesso.");
                 return Created($"api/users/{user.ExternalId}/payments/{paymentTransaction.TransactionId}",
@@ -667,7 +667,10 @@ namespace Norvorio.Payment.WebServices.Controllers
                         }
                     }
                 }
-                catch {}
+                catch (Exception e)
+                {
+                    _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Logs.Entities.Enums.Layers.Service, Logs.Entities.Enums.Categories.Error, "Falha ao gravar a nova chave de compra instantânea", e.ToString()));
+                }
 
                 return Created($"api/users/{user.ExternalId}/payments/{transactionModel.SaleTransactionId}",
                     new InstantPaymentResponse
@@ -754,9 +757,9 @@ namespace Norvorio.Payment.WebServices.Controllers
         [Route("{instantBuyKey}/payments/{transactionId}")]
         public IHttpActionResult Delete(string instantBuyKey, string transactionId)
         {
-            var authorizerKey = Request.Headers.GetValues(Constants.SaleConfigurationKeyHeaderName).FirstOrDefault();
+            var authorizerKey = Request.Headers.TryGetValues(Constants.SaleConfigurationKeyHeaderName, out var authorizerKeys) ? authorizerKeys.FirstOrDefault() : null;
 
-            var consumerId = _configurationRepository.GetConfiguration(authorizerKey).ConsumerId;
+            var consumerId = _configurationRepository.GetConfiguration(authorizerKey)?.ConsumerId ?? 0;
 
             var _ObjectModel = new ObjectModel();
             var RestLog = new Norvorio.Payment.Logs.Services.RestLogs();
@@ -809,9 +812,9 @@ namespace Norvorio.Payment.WebServices.Controllers
                 _logService.AddToBatch(ControllerContext.CreateLogFromContext(Logs.Entities.Enums.Layers.WebService, Logs.Entities.Enums.Categories.Information, $"Realizado o cancelamento para a transação de id: {transactionId}"));
                 var ObjectModel = new ObjectModel();
                 ObjectModel.Header = Request.Headers.Host.ToString();
-                ObjectModel.Body = StatusCode(HttpStatusCode.Accepted).ToString();
+                ObjectModel.Body = HttpStatusCode.Accepted.ToString();
 
-                RestLog.updLog(_ObjectModel, 1, 0, _logID);
+                RestLog.updLog(ObjectModel, 1, 0, _logID);
 
                 return StatusCode(HttpStatusCode.Accepted);
             }

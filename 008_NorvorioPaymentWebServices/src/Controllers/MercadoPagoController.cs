@@ -332,7 +332,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                     return Unauthorized();
                 }
 
-                if (string.IsNullOrWhiteSpace(TransactionId.id))
+                if (string.IsNullOrWhiteSpace(TransactionId?.id))
                 {
                     LogWrite($"Return: SaleTransactionId cannot be null");
                     return BadRequest("SaleTransactionId cannot be null");
@@ -351,17 +351,17 @@ namespace Norvorio.Payment.WebServices.Controllers
             }
             catch (DataAccessException ex)
             {
-                LogWrite($"Falha de acesso a dados ao obter transação {TransactionId.id}");
+                LogWrite($"Falha de acesso a dados ao obter transação {TransactionId?.id}");
                 _logService.AddToBatch(this.ControllerContext.CreateLogWithResponse(Layers.WebService, Categories.Error,
-                    string.Format("Falha de acesso a dados ao obter transação {0}", TransactionId.id), ex.ToString()));
+                    string.Format("Falha de acesso a dados ao obter transação {0}", TransactionId?.id), ex.ToString()));
 
                 return this.GetResultFromDataAccessFailure(ex);
             }
             catch (Exception ex)
             {
-                LogWrite($"Falha genérica ao obter transação {TransactionId.id}");
+                LogWrite($"Falha genérica ao obter transação {TransactionId?.id}");
                 _logService.AddToBatch(this.ControllerContext.CreateLogWithResponse(Layers.WebService, Categories.Error,
-                   string.Format("Falha genérica ao  ao obter transação {0}", TransactionId.id), ex.ToString()));
+                   string.Format("Falha genérica ao  ao obter transação {0}", TransactionId?.id), ex.ToString()));
 
                 return InternalServerError();
             }

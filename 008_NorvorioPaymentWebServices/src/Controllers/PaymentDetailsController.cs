@@ -28,7 +28,11 @@ namespace Norvorio.Payment.WebServices.Controllers
         [HttpGet]
         public IHttpActionResult GetByClientNsu(string clientOrderId)
         {
-            var paymentClient = this.Request.Headers.GetValues("Norvorio-Payment-Client").First();
+            var paymentClient = this.Request.Headers.TryGetValues("Norvorio-Payment-Client", out var clientValues) ? clientValues.FirstOrDefault() : null;
+            if (paymentClient == null)
+            {
+                return StatusCode(HttpStatusCode.Forbidden);
+            }
             try
             {
                 _logService.AddToBatch(this.ControllerContext.CreateLogFromContext(Layers.Web, Categories.Request,

@@ -40,7 +40,11 @@ namespace Norvorio.Payment.WebServices.Controllers
         [HttpGet]
         public IHttpActionResult Get(string userId)
         {
-            var paymentClient = this.Request.Headers.GetValues("Norvorio-Payment-Client").First();
+            var paymentClient = this.Request.Headers.TryGetValues("Norvorio-Payment-Client", out var clientValues) ? clientValues.FirstOrDefault() : null;
+            if (paymentClient == null)
+            {
+                return StatusCode(HttpStatusCode.Forbidden);
+            }
             try
             {
                 _logService.AddToBatch(this.ControllerContext.CreateLogFromContext(Layers.Web, Categories.Request, $"Obtendo transações para o usuário {userId}"));
@@ -74,7 +78,11 @@ namespace Norvorio.Payment.WebServices.Controllers
         [HttpGet]
         public IHttpActionResult GetByUserId(string userId, string id)
         {            
-            var paymentClient = this.Request.Headers.GetValues("Norvorio-Payment-Client").First();
+            var paymentClient = this.Request.Headers.TryGetValues("Norvorio-Payment-Client", out var clientValues) ? clientValues.FirstOrDefault() : null;
+            if (paymentClient == null)
+            {
+                return StatusCode(HttpStatusCode.Forbidden);
+            }
             try
             {
                 _logService.AddToBatch(this.ControllerContext.CreateLogFromContext(Layers.Web, Categories.Request, $"Obtendo transação {id} para o usuário {userId}"));
@@ -113,7 +121,11 @@ namespace Norvorio.Payment.WebServices.Controllers
         [HttpGet]
         public IHttpActionResult GetByClientNsu(string userId, string id)
         {
-            var paymentClient = this.Request.Headers.GetValues("Norvorio-Payment-Client").First();
+            var paymentClient = this.Request.Headers.TryGetValues("Norvorio-Payment-Client", out var clientValues) ? clientValues.FirstOrDefault() : null;
+            if (paymentClient == null)
+            {
+                return StatusCode(HttpStatusCode.Forbidden);
+            }
             try
             {
                 _logService.AddToBatch(this.ControllerContext.CreateLogFromContext(Layers.Web, Categories.Request, $"Obtendo transação pelo ID do pedido {id} para o usuário {userId}"));
@@ -202,9 +214,9 @@ namespace Norvorio.Payment.WebServices.Controllers
                 var modelState = new System.Web.Http.ModelBinding.ModelStateDictionary();
                 foreach (var item in st.Error.ErrorItems)
                 {
-                    var itemState = new System.Web.Http.ModelBinding.ModelState();
+                    var itemState = modelState.ContainsKey(item.ErrorField) ? modelState[item.ErrorField] : new System.Web.Http.ModelBinding.ModelState();
                     itemState.Errors.Add(item.Description);
-                    modelState.Add(item.ErrorField, itemState);
+                    modelState[item.ErrorField] = itemState;
                 }
                 return BadRequest(modelState);                
             }

@@ -210,19 +210,19 @@ namespace Norvorio.Payment.WebServices.Controllers
         [HttpPost]
         public IHttpActionResult CancelPayment([FromBody]StatusModel payment)
         {
-            var acquirerCode = Request.Headers.GetValues("Norvorio-Payment-Client").FirstOrDefault();
-            var businessId = _configurationRepository.GetConfiguration(acquirerCode).ConsumerId;
+            var acquirerCode = Request.Headers.TryGetValues("Norvorio-Payment-Client", out var acquirerCodes) ? acquirerCodes.FirstOrDefault() : null;
+            var businessId = _configurationRepository.GetConfiguration(acquirerCode)?.ConsumerId ?? 0;
 
             //iniciar log...
             var objModel = new ObjectModel();
             objModel.Header = Request.Headers.Host.ToString() + "/cancelpayment";
-            objModel.Body = "TransactionID: " + payment.TransactionId;
+            objModel.Body = "TransactionID: " + payment?.TransactionId;
 
             var restLog = new RestLogs();
             long logId = restLog.saveLog(objModel, 1, businessId, 0);
 
             PaymentRepository paymentRepository = new PaymentRepository();
-            var paymentDto = paymentRepository.GetPaymentByTransactionId(payment.TransactionId);
+            var paymentDto = paymentRepository.GetPaymentByTransactionId(payment?.TransactionId);
 
             if (paymentDto?.IsLocked == true)
                 return StatusCode(HttpStatusCode.Accepted);
