@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using Norvorio.Payment.WebServices.Attributes.Enums;
 
@@ -20,6 +21,7 @@ namespace Norvorio.Payment.WebServices.Attributes
             var documentNumber = value as string;
 
             if (!IsValidLength(documentNumber)) return false;
+            if (!documentNumber.All(c => c >= '0' && c <= '9')) return false;
             if (!IsValidDigitCalculus(documentNumber)) return false;
 
             return true;

@@ -9,7 +9,7 @@ namespace Norvorio.Payment.WebServices.Attributes
         public override bool IsValid(object value)
         {
             var phoneNumber = Convert.ToString(value);
-            var regex = new Regex("^([9]{1})?([0-9]{4})([0-9]{4})$", RegexOptions.Multiline);
+            var regex = new Regex("^([9]{1})?([0-9]{4})([0-9]{4})$");
 
             return regex.IsMatch(phoneNumber);
         }

@@ -17,8 +17,9 @@ namespace Norvorio.Payment.WebServices.Controllers
             // File name changes every hour, e.g. 14:37 on 3 March 2024 gives log_2024030314.txt,
             // so entries split into hourly files.
             string logFile = "log_" + System.DateTime.Now.ToString("yyyyMMddHH") + ".txt";
-            // The body is read to the end and the reader disposed (the stream left open) whether or not
-            // logging is enabled.
+            // The body is read from its start to the end and the reader disposed (the stream left open)
+            // whether or not logging is enabled.
+            System.Web.HttpContext.Current.Request.InputStream.Position = 0;
             using (StreamReader streamReader = new StreamReader(System.Web.HttpContext.Current.Request.InputStream, System.Text.Encoding.UTF8, true, 1024, true)) { strData = streamReader.ReadToEnd(); }
             if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["enableDebugLog"]))
             {

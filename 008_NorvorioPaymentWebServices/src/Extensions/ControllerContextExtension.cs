@@ -102,6 +102,8 @@ namespace Norvorio.Payment.WebServices.Extensions
             try
             {
                 string req = String.Empty;
+                // Model binding and LogWrite have read the body already.
+                HttpContext.Current.Request.InputStream.Position = 0;
                 using (var inputStream = new System.IO.StreamReader(HttpContext.Current.Request.InputStream, Encoding.UTF8, true, 1024, true))
                 {
                     req = inputStream.ReadToEnd();
