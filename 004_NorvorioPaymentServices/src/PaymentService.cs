@@ -329,14 +329,7 @@ namespace Norvorio.Payment.Services
                 if (logService != null)
                     logService.AddToBatch(Log.CreateWarningLog("Cancelando a solicitação de crédito devivo a uma falha na transação.", JsonConvert.SerializeObject(rollbackResult)));
 
-                // A registered transaction takes the void's result, as a cancellation does.
-                var vStoredTransaction = _paymentRepository.GetPayments(null, vSaleTransactionId).SingleOrDefault();
-                if (vStoredTransaction != null && rollbackResult.HttpStatusCode == HttpStatusCode.OK)
-                {
-                    foreach (var creditCardTransaction in rollbackResult.Response.CreditCardTransactionResultCollection)
-                        creditCardTransaction.AdaptSalesCancel(vStoredTransaction);
-                    _paymentRepository.UpdateTransaction(vStoredTransaction);
-                }
+                StoreRollback(rollbackResult, vSaleTransactionId);
 
                 throw;
             }    
@@ -434,14 +427,7 @@ namespace Norvorio.Payment.Services
                 if (logService != null)
                     logService.AddToBatch(Log.CreateWarningLog("Cancelando a solicitação de crédito devivo a uma falha na transação.", JsonConvert.SerializeObject(rollbackResult)));
 
-                // A registered transaction takes the void's result, as a cancellation does.
-                var vStoredTransaction = _paymentRepository.GetPayments(null, vSaleTransactionId).SingleOrDefault();
-                if (vStoredTransaction != null && rollbackResult.HttpStatusCode == HttpStatusCode.OK)
-                {
-                    foreach (var creditCardTransaction in rollbackResult.Response.CreditCardTransactionResultCollection)
-                        creditCardTransaction.AdaptSalesCancel(vStoredTransaction);
-                    _paymentRepository.UpdateTransaction(vStoredTransaction);
-                }
+                StoreRollback(rollbackResult, vSaleTransactionId);
 
                 throw;
             }
@@ -452,6 +438,20 @@ namespace Norvorio.Payment.Services
         /// <summary>
         /// Throws NoDataFoundException when the user or the address is missing.
         /// </summary>
+        /// <summary>
+        /// A registered transaction takes the result of the void that rolled its sale back, as a cancellation does.
+        /// </summary>
+        private void StoreRollback(HttpResponse<ManageSaleResponse> rollbackResult, string saleTransactionId)
+        {
+            var vStoredTransaction = _paymentRepository.GetPayments(null, saleTransactionId).SingleOrDefault();
+            if (vStoredTransaction != null && rollbackResult.HttpStatusCode == HttpStatusCode.OK)
+            {
+                foreach (var creditCardTransaction in rollbackResult.Response.CreditCardTransactionResultCollection)
+                    creditCardTransaction.AdaptSalesCancel(vStoredTransaction);
+                _paymentRepository.UpdateTransaction(vStoredTransaction);
+            }
+        }
+
         private CreateSaleRequest GetFromUserInformation(string userExternalId, PaymentTransaction paymentTransaction, SalesConfiguration configuration, string saleTransactionId, bool enableAntiFraud)
         {
             List<User> vUsers = _userRepository.GetUsers(userExternalId, null, null, null).ToList();
