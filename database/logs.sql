@@ -1,4 +1,4 @@
--- LOGSDB: the operation log of 002 LogRepository (documented there as COMMON.LOG). Loaded by scripts/db.sh.
+-- LOGSDB: the operation log of Norvorio.Payment.Logs LogRepository (documented there as COMMON.LOG). Loaded by scripts/db.sh.
 CREATE TABLE IF NOT EXISTS LOG (
   LOGID BIGINT AUTO_INCREMENT PRIMARY KEY, CONTEXTID VARCHAR(128), MESSAGE VARCHAR(400), DETAILS LONGTEXT,
   LAYERID INT, CATEGORYID INT, REGDATE DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP, KEY (CONTEXTID), KEY (REGDATE));

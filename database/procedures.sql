@@ -1,4 +1,4 @@
--- PAYMENTSDB procedures: one per command of the repositories of 003 and of RestLogs, in place of the Oracle
+-- PAYMENTSDB procedures: one per command of the repositories of Norvorio.Payment.Repositories and of RestLogs, in place of the Oracle
 -- packages. Parameters carry the names the repositories add (P_CURSOR left out: the rows it would return are the
 -- procedure's one result set). P_PROC_VERSION is ignored. P_RESULT 0 is success, above 0 a refusal
 -- (1 not found, 2 duplicate, 3 bad input), negative a database error with its message. Loaded by scripts/db.sh.

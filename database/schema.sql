@@ -1,4 +1,4 @@
--- PAYMENTSDB tables, in place of the Oracle schema the repositories of 003 call. Loaded by scripts/db.sh.
+-- PAYMENTSDB tables, in place of the Oracle schema the repositories of Norvorio.Payment.Repositories call. Loaded by scripts/db.sh.
 -- Column names are the AutoMapField FieldNames of the entities the procedures return.
 CREATE TABLE IF NOT EXISTS CONFIGURATIONS (
   CONFIGURATIONID INT AUTO_INCREMENT PRIMARY KEY,

@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# web.sh start|stop: the service (folder 008) under fastcgi-mono-server4 on 127.0.0.1:9000 behind nginx on 127.0.0.1:8080.
+# web.sh start|stop: the service (folder Norvorio.Payment.WebServices) under fastcgi-mono-server4 on 127.0.0.1:9000 behind nginx on 127.0.0.1:8080.
 # Run files and logs go to /tmp/norvorio-web.
 set -uo pipefail
 cd "$(dirname "$0")/.."
-WEB="$PWD/008_NorvorioPaymentWebServices"
+WEB="$PWD/Norvorio.Payment.WebServices"
 RUN=/tmp/norvorio-web
 
 stop() {
