@@ -253,10 +253,9 @@ namespace Norvorio.Payment.DataAccess
                 string fieldName = "P_" + attributeControl.FieldName;
                 PropertyControl propertyControl = map.Item2;
 
-                object valueRaw;
                 // The value is read even for Output and ReturnValue directions, where it is then
                 // not used.
-                valueRaw = SetPropertyValueByType(pObject,
+                object valueRaw = GetPropertyValueByType(pObject,
                     propertyControl,
                     attributeControl);
 
@@ -290,99 +289,99 @@ namespace Norvorio.Payment.DataAccess
         /// Reads the property value for a parameter. A null object, a null value or an empty string
         /// all become DBNull, so the database receives NULL.
         /// </summary>
-        private static object SetPropertyValueByType<T>(T pObject, PropertyControl pSetterControl, AutoQueryFieldAttribute pMap) where T : class, new()
+        private static object GetPropertyValueByType<T>(T pObject, PropertyControl pPropertyControl, AutoQueryFieldAttribute pMap) where T : class, new()
         {
             object result;
             if (pObject != null)
             {
-                switch (pSetterControl.TypeCode)
+                switch (pPropertyControl.TypeCode)
                 {
                     case TypeCode.Boolean:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, bool?>(pObject)
-                            : pSetterControl.GetDelegate<T, bool>(pObject);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, bool?>(pObject)
+                            : pPropertyControl.GetDelegate<T, bool>(pObject);
                         break;
                     case TypeCode.Byte:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, byte?>(pObject)
-                            : pSetterControl.GetDelegate<T, byte>(pObject);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, byte?>(pObject)
+                            : pPropertyControl.GetDelegate<T, byte>(pObject);
                         break;
                     case TypeCode.Char:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, char?>(pObject)
-                            : pSetterControl.GetDelegate<T, char>(pObject);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, char?>(pObject)
+                            : pPropertyControl.GetDelegate<T, char>(pObject);
                         break;
                     case TypeCode.DateTime:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, DateTime?>(pObject)
-                            : pSetterControl.GetDelegate<T, DateTime>(pObject);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, DateTime?>(pObject)
+                            : pPropertyControl.GetDelegate<T, DateTime>(pObject);
                         break;
                     case TypeCode.Decimal:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, decimal?>(pObject)
-                            : pSetterControl.GetDelegate<T, decimal>(pObject);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, decimal?>(pObject)
+                            : pPropertyControl.GetDelegate<T, decimal>(pObject);
                         // Scaling is the reverse of the mapping side. With MultiplyBy 100, 12.34
                         // is sent as 1234.
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.Double:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, double?>(pObject)
-                            : pSetterControl.GetDelegate<T, double>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, double?>(pObject)
+                            : pPropertyControl.GetDelegate<T, double>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.Int16:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, short?>(pObject)
-                            : pSetterControl.GetDelegate<T, short>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, short?>(pObject)
+                            : pPropertyControl.GetDelegate<T, short>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.Int32:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, int?>(pObject)
-                            : pSetterControl.GetDelegate<T, int>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, int?>(pObject)
+                            : pPropertyControl.GetDelegate<T, int>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.Int64:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, long?>(pObject)
-                            : pSetterControl.GetDelegate<T, long>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, long?>(pObject)
+                            : pPropertyControl.GetDelegate<T, long>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.Object:
-                        result = pSetterControl.GetDelegate<T, object>(pObject);
+                        result = pPropertyControl.GetDelegate<T, object>(pObject);
                         break;
                     case TypeCode.SByte:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, sbyte?>(pObject)
-                            : pSetterControl.GetDelegate<T, sbyte>(pObject);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, sbyte?>(pObject)
+                            : pPropertyControl.GetDelegate<T, sbyte>(pObject);
                         break;
                     case TypeCode.Single:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, float?>(pObject)
-                            : pSetterControl.GetDelegate<T, float>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, float?>(pObject)
+                            : pPropertyControl.GetDelegate<T, float>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.String:
-                        result = pSetterControl.GetDelegate<T, string>(pObject);
+                        result = pPropertyControl.GetDelegate<T, string>(pObject);
                         break;
                     case TypeCode.UInt16:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, ushort?>(pObject)
-                            : pSetterControl.GetDelegate<T, ushort>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, ushort?>(pObject)
+                            : pPropertyControl.GetDelegate<T, ushort>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.UInt32:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, uint?>(pObject)
-                            : pSetterControl.GetDelegate<T, uint>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, uint?>(pObject)
+                            : pPropertyControl.GetDelegate<T, uint>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.UInt64:
-                        result = pSetterControl.IsNullableProperty
-                            ? pSetterControl.GetDelegate<T, ulong?>(pObject)
-                            : pSetterControl.GetDelegate<T, ulong>(pObject);
-                        result = AutoQueryMultiplyBy(pMap, pSetterControl, result);
+                        result = pPropertyControl.IsNullableProperty
+                            ? pPropertyControl.GetDelegate<T, ulong?>(pObject)
+                            : pPropertyControl.GetDelegate<T, ulong>(pObject);
+                        result = AutoQueryMultiplyBy(pMap, pPropertyControl, result);
                         break;
                     case TypeCode.DBNull:
                         result = System.DBNull.Value;

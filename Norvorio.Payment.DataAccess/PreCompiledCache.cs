@@ -251,7 +251,7 @@ namespace Norvorio.Payment.DataAccess
                         // the separator.
                         strValue = propControl.GetDelegate<T, String>(pEntity);
                         if (!string.IsNullOrEmpty(strValue))
-                            _sb.AppendLine(strValue.ToString());
+                            _sb.AppendLine(strValue);
                         break;
                     case TypeCode.UInt16:
                         if (propControl.IsNullableProperty)
@@ -350,7 +350,7 @@ namespace Norvorio.Payment.DataAccess
             // for every kept property, and a setter for those that have one; a property without a
             // setter gets none.
             Type _type = typeof(T);
-            Z _descriptionAttribute; PropertyControl _propertyControl; UInt32 _counter; PropertyInfo _propertyInfo; bool _isNullableProperty; Type _underlyingTypeTemp;
+            Z _descriptionAttribute; PropertyControl _propertyControl; UInt32 _counter; PropertyInfo _propertyInfo; bool _isNullableProperty; Type _propertyType;
             List<Tuple<Z, PropertyControl>> _extensionList = new List<Tuple<Z, PropertyControl>>();
             var _propertyInfos = _type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             {
@@ -367,10 +367,10 @@ namespace Norvorio.Payment.DataAccess
                         // whole list anyway.
                         _extensionList.Add(new Tuple<Z, PropertyControl>(_descriptionAttribute, _propertyControl));
                         _propertyControl.PropertyName = _propertyInfo.Name;
-                        _underlyingTypeTemp = _propertyInfo.PropertyType;
+                        _propertyType = _propertyInfo.PropertyType;
                         // Only Nullable<X> counts as nullable. Reference types such as string or
                         // classes keep the flag false even though they can hold null.
-                        _isNullableProperty = _underlyingTypeTemp.IsGenericType && _underlyingTypeTemp.GetGenericTypeDefinition() == typeof(Nullable<>);
+                        _isNullableProperty = _propertyType.IsGenericType && _propertyType.GetGenericTypeDefinition() == typeof(Nullable<>);
                         _propertyControl.IsNullableProperty = _isNullableProperty;
                         // For Nullable<X> the code of X is used, so int? and int both give Int32
                         // and are told apart only by IsNullableProperty.
@@ -670,13 +670,13 @@ namespace Norvorio.Payment.DataAccess
         /// Throws NullReferenceException when T and Z do not match the exact types the setter was
         /// built with, or when no setter was defined, because the "as" cast yields null.
         /// </summary>
-        public void SetDelegate<T, Z>(T pParamter1, Z pParamter2) { (_setDelegate as Action<T, Z>).Invoke(pParamter1, pParamter2); }
+        public void SetDelegate<T, Z>(T pTarget, Z pValue) { (_setDelegate as Action<T, Z>).Invoke(pTarget, pValue); }
 
         /// <summary>
         /// Same rule as SetDelegate. A mismatch of T or Z with the getter's built types makes the
         /// invoke fail on a null delegate.
         /// </summary>
-        public Z GetDelegate<T, Z>(T pParamter1) { return (_getDelegate as Func<T, Z>).Invoke(pParamter1); }
+        public Z GetDelegate<T, Z>(T pTarget) { return (_getDelegate as Func<T, Z>).Invoke(pTarget); }
 
         #endregion
 
