@@ -53,12 +53,11 @@ namespace Norvorio.Payment.Logs.Services
         /// </summary>
         public string MaskCreditCardNumber(string creditCardNumber)
         {
-            string number = creditCardNumber;
             string result = string.Empty;
 
-            for (int x = 0; x < number.Length; x++)
+            for (int x = 0; x < creditCardNumber.Length; x++)
             {
-                result += x > 6 && x <= 10 ? "*" : number[x].ToString();
+                result += x > 6 && x <= 10 ? "*" : creditCardNumber[x].ToString();
             }
 
             return result;
