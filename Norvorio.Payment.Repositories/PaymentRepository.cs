@@ -1,4 +1,4 @@
-#pragma warning disable RG1000 // Missing XML comments for publicly visible type or member
+#pragma warning disable CS1591 // Missing XML comments for publicly visible type or member
 using Norvorio.Payment.DataAccess;
 using Norvorio.Payment.Repositories.Entities;
 using Norvorio.Payment.Repositories.Interfaces;
@@ -334,25 +334,25 @@ namespace Norvorio.Payment.Repositories
         /// <summary>
         /// Updates the payment status by transaction id.
         /// </summary>
-        /// <param name="transaction"></param>
+        /// <param name="transactionId"></param>
         /// <param name="pIsPaid"></param>
         /// <returns></returns>
-        public bool UpdatePaymentStatusByTransactionId(string transaction, bool pIsPaid)
+        public bool UpdatePaymentStatusByTransactionId(string transactionId, bool pIsPaid)
         {
             bool result;
             using (BaseCommand cmd = new BaseCommand(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString, "PRC_UPDATESTATUSBYTRID", CommandType.StoredProcedure))
             {
                 cmd.AddVersionParameters(21001);
                 cmd.AddDefaultParameters();
-                cmd.AddInputParameter("P_TRANSACTIONID", Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, transaction, 128);
+                cmd.AddInputParameter("P_TRANSACTIONID", Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, transactionId, 128);
                 cmd.AddInputParameter("P_ISPAID", Oracle.ManagedDataAccess.Client.OracleDbType.Int16, (pIsPaid ? 1 : 0), 1);
 
                 cmd.ExecuteNonQuery();
-                int resul = cmd.GetParameterValue<int>("P_RESULT");
-                if (resul != 0)
+                int errorCode = cmd.GetParameterValue<int>("P_RESULT");
+                if (errorCode != 0)
                 {
                     result = false;
-                    throw new DataAccessException(resul, cmd.GetParameterValue("P_RESULT_MSG").ToString());
+                    throw new DataAccessException(errorCode, cmd.GetParameterValue("P_RESULT_MSG").ToString());
                 }
 
                 result = true;
@@ -711,25 +711,25 @@ namespace Norvorio.Payment.Repositories
         /// <summary>
         /// UpdatePaymentStatusByReferenceId
         /// </summary>
-        /// <param name="transaction"></param>
+        /// <param name="referenceId"></param>
         /// <param name="pIsPaid"></param>
         /// <returns></returns>
-        public bool UpdatePaymentStatusByReferenceId(string transaction, bool pIsPaid)
+        public bool UpdatePaymentStatusByReferenceId(string referenceId, bool pIsPaid)
         {
             bool result;
             using (BaseCommand cmd = new BaseCommand(ConfigurationManager.ConnectionStrings["PAYMENTSDB"].ConnectionString, "PRC_UPDATESTATUSBYREF", CommandType.StoredProcedure))
             {
                 cmd.AddVersionParameters(21001);
                 cmd.AddDefaultParameters();
-                cmd.AddInputParameter("P_SALETRANSACTIONID", Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, transaction, 128);
+                cmd.AddInputParameter("P_SALETRANSACTIONID", Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, referenceId, 128);
                 cmd.AddInputParameter("P_ISPAID", Oracle.ManagedDataAccess.Client.OracleDbType.Int16, (pIsPaid ? 1 : 0), 1);
 
                 cmd.ExecuteNonQuery();
-                int resul = cmd.GetParameterValue<int>("P_RESULT");
-                if (resul != 0)
+                int errorCode = cmd.GetParameterValue<int>("P_RESULT");
+                if (errorCode != 0)
                 {
                     result = false;
-                    throw new DataAccessException(resul, cmd.GetParameterValue("P_RESULT_MSG").ToString());
+                    throw new DataAccessException(errorCode, cmd.GetParameterValue("P_RESULT_MSG").ToString());
                 }
 
                 result = true;

@@ -59,18 +59,18 @@ namespace Norvorio.Payment.Repositories.Interfaces
     /// <summary>
     /// The returned bool tells whether the status change was applied.
     /// </summary>
-    bool UpdatePaymentStatusByTransactionId(string transaction, bool pIsPaid);
+    bool UpdatePaymentStatusByTransactionId(string transactionId, bool pIsPaid);
 
     Object GetExternalReference(string transactionId);
 
-    bool UpdatePaymentStatusByReferenceId(string transaction, bool pIsPaid);
+    bool UpdatePaymentStatusByReferenceId(string referenceId, bool pIsPaid);
 
     Object GetTransactionByReference(string externalReference);
 
     /// <summary>
     /// Dates are passed as strings, so their format is set by the implementation.
     /// </summary>
-    IEnumerable<Transaction> GenerateReport(string initDate, string endDate, long saleClient);
+    IEnumerable<Transaction> GenerateReport(string initDate, string endDate, long saleClientId);
 
     /// <summary>
     /// Returns the id of the log row that was written.
