@@ -227,16 +227,16 @@ namespace Norvorio.Payment.Services
 
         public void Update(TransactionNotification notification, ILogService logService = null)
         {
-            var transactionStone = _paymentRepository.GetPaymentByTransactionInformation(notification.OrderKey);
+            var transactions = _paymentRepository.GetPaymentByTransactionInformation(notification.OrderKey);
             // The empty case throws NoDataFoundException. SingleOrDefault then throws if more than
             // one record matches, so the null check below can only be reached when the lookup
             // yields a null entry.
-            if (!transactionStone.Any())
+            if (!transactions.Any())
             {
                 throw new NoDataFoundException(ErrorMessages.NoTransactionFoundFromNotification);
             }
 
-            var transaction = transactionStone.SingleOrDefault();
+            var transaction = transactions.SingleOrDefault();
             if (transaction == null)
             {
                 throw new StoneTransactionException(HttpStatusCode.NotFound, "NotFound", "Transação com a chave " + notification.OrderKey + " não foi encontrado.");
@@ -260,13 +260,13 @@ namespace Norvorio.Payment.Services
 
         public void UpdateStatus(TransactionNotification notification, ILogService logService = null)
         {
-            var transactionStone = _paymentRepository.GetPaymentByTransactionInformation(notification.OrderKey);
-            if (!transactionStone.Any())
+            var transactions = _paymentRepository.GetPaymentByTransactionInformation(notification.OrderKey);
+            if (!transactions.Any())
             {
                 throw new NoDataFoundException(ErrorMessages.NoTransactionFoundFromNotification);
             }
 
-            var transaction = transactionStone.SingleOrDefault();
+            var transaction = transactions.SingleOrDefault();
             if (transaction == null)
             {
                 throw new StoneTransactionException(HttpStatusCode.NotFound, "NotFound", "Transação com a chave " + notification.OrderKey + " não foi encontrado.");
@@ -274,7 +274,7 @@ namespace Norvorio.Payment.Services
 
 
             // Convert.ToInt16 throws when OrderStatus is not numeric or does not fit in a short.
-            transaction.TransactionStatusId = (int)Convert.ToInt16(notification.OrderStatus);
+            transaction.TransactionStatusId = Convert.ToInt16(notification.OrderStatus);
             // A denied, cancelled or aborted status marks the transaction failed; any other marks
             // it successful.
             transaction.Success = transaction.TransactionStatusId != (int)TransactionStatus.Denied && transaction.TransactionStatusId != (int)TransactionStatus.Canceled && transaction.TransactionStatusId != (int)TransactionStatus.Aborted;
@@ -383,7 +383,7 @@ namespace Norvorio.Payment.Services
 
                 // Status 8 is treated as the cancelled state; only then, and with every charge
                 // cancelled, is the transaction returned.
-                if (paymentTran.TransactionStatusId == 8 && !erroOnCancel)
+                if (paymentTran.TransactionStatusId == (int)TransactionStatus.Canceled && !erroOnCancel)
                 {
                     if (logService != null)
                     {

@@ -223,14 +223,13 @@ namespace Norvorio.Payment.Services
 
             #region Save Log Stone Request
 
-            PaymentInfomation Vpayload = paymentInfo;
             var vLogRequest = new ObjectModel();
             RestLogs vRequestLog = new RestLogs();
 
             vLogRequest.Header = "Iniciada transação da Stone";
             // The full payload is logged only when the logVerbose setting is exactly "1". Any
             // other value, including a missing setting, logs a fixed mask instead.
-            vLogRequest.Body = ConfigurationManager.AppSettings["logVerbose"] == "1" ? JsonConvert.SerializeObject(Vpayload) : "INFORMACOES SENSIVEIS";
+            vLogRequest.Body = ConfigurationManager.AppSettings["logVerbose"] == "1" ? JsonConvert.SerializeObject(paymentInfo) : "INFORMACOES SENSIVEIS";
 
             // The request row is saved first and its id is kept, so the response below updates the
             // same row.
@@ -244,10 +243,9 @@ namespace Norvorio.Payment.Services
 
             #region Save Log Stone Response
             var vLogResponse = new ObjectModel();
-            var vResponsePayload = vResult;
 
             vLogResponse.Header = "Recebendo resposta da transação da Stone";
-            vLogResponse.Body = JsonConvert.SerializeObject(vResponsePayload);
+            vLogResponse.Body = JsonConvert.SerializeObject(vResult);
 
             vRequestLog.updLog(vLogResponse, (short)LogLevel.INFO, vLogRequestId, 0);
             #endregion
@@ -436,9 +434,6 @@ namespace Norvorio.Payment.Services
         #region Create Sale Request Structure
 
         /// <summary>
-        /// Throws NoDataFoundException when the user or the address is missing.
-        /// </summary>
-        /// <summary>
         /// A registered transaction takes the result of the void that rolled its sale back, as a cancellation does.
         /// </summary>
         private void StoreRollback(HttpResponse<ManageSaleResponse> rollbackResult, string saleTransactionId)
@@ -452,6 +447,9 @@ namespace Norvorio.Payment.Services
             }
         }
 
+        /// <summary>
+        /// Throws NoDataFoundException when the user or the address is missing.
+        /// </summary>
         private CreateSaleRequest GetFromUserInformation(string userExternalId, PaymentTransaction paymentTransaction, SalesConfiguration configuration, string saleTransactionId, bool enableAntiFraud)
         {
             List<User> vUsers = _userRepository.GetUsers(userExternalId, null, null, null).ToList();
@@ -527,10 +525,9 @@ namespace Norvorio.Payment.Services
 
             #region Save Log Stone Response
             var vLogResponse = new ObjectModel();
-            var vResponsePayload = vResult;
 
             vLogResponse.Header = "Recebendo resposta de cancelamento da Stone";
-            vLogResponse.Body = JsonConvert.SerializeObject(vResponsePayload);
+            vLogResponse.Body = JsonConvert.SerializeObject(vResult);
 
             vRequestLog.updLog(vLogResponse, (short)LogLevel.INFO, vLogRequestId, 0);
             #endregion

@@ -12,10 +12,10 @@ namespace Norvorio.Payment.Services.Exceptions
         /// The first parameter is stored as ClientOrderId; together with SaleClientKey it
         /// identifies the duplicated order.
         /// </summary>
-        public TransactionAlreadyExistsException(string clientOrderOrderId, string saleClientKey, string message) 
+        public TransactionAlreadyExistsException(string clientOrderId, string saleClientKey, string message) 
             : base(message)
         {
-            ClientOrderId = clientOrderOrderId;
+            ClientOrderId = clientOrderId;
             SaleClientKey = saleClientKey;
         }
     }
