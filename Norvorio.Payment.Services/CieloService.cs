@@ -88,7 +88,7 @@ namespace Norvorio.Payment.Services
                 op2.Body = JsonConvert.SerializeObject(Response);
                 rl.updLog(op2, (int)LogType.s, ApcLogId, 0);
 
-                var transaction = _credit.GetTransactionStatusCielo(Convert.ToInt32(Response.Status)).AdaptTransactionFromCancelSaleResponse(Response.ReturnMessage, payment);
+                var transaction = _credit.GetTransactionStatusCielo(Response.Status).AdaptTransactionFromCancelSaleResponse(Response.ReturnMessage, payment);
                 _paymentRepository.UpdateTransaction(transaction);
             }
             catch (WebException webEx)
@@ -275,23 +275,22 @@ namespace Norvorio.Payment.Services
 
                     ObjectModel op = new ObjectModel();
                     RestLogs rl = new RestLogs();
-                    CieloRequest teste = cieloRequest;
 
                     string CardNum = card.CardNumber;
                     card.CardNumber = rl.MaskCreditCardNumber(card.CardNumber);
 
-                    string SeqCode = card.SecurityCode;
+                    string SecCode = card.SecurityCode;
                     card.SecurityCode = "***";
 
                     op.Header = salesConfiguration.AquirerUrl + "/1/sales/";
-                    op.Body = JsonConvert.SerializeObject(teste);
+                    op.Body = JsonConvert.SerializeObject(cieloRequest);
                     long ApcLogId = rl.saveLog(op, (int)LogType.s, 0, paymentTransaction.ApcId);
 
                     card.CardNumber = CardNum;
-                    card.SecurityCode = SeqCode;
+                    card.SecurityCode = SecCode;
 
                     CardNum = null;
-                    SeqCode = null;
+                    SecCode = null;
 
                     if (logService != null)
                         logService.AddToBatch(Log.CreateDebugLog("Json enviado pra cielo", op.Body, Layers.Services));
@@ -299,7 +298,7 @@ namespace Norvorio.Payment.Services
                     CieloReturn CreditPaymentResponse = _credit.RequestCielo2(JsonConvert.SerializeObject(cieloRequest), salesConfiguration);
 
                     CaptureReturn CaptureResponse = null;
-                    List<int> validStatus = new List<int> { 1, 6 };
+                    List<int> validStatus = new List<int> { (int)TransactionStatus.Authorized, (int)TransactionStatus.PaymentConfirmed };
 
                     if (validStatus.Contains(_credit.GetTransactionStatusCielo(CreditPaymentResponse.Payment.Status)))
                     {
@@ -345,11 +344,10 @@ namespace Norvorio.Payment.Services
 
                     ObjectModel op2 = new ObjectModel();
                     RestLogs rl2 = new RestLogs();
-                    CieloReturn teste2 = CreditPaymentResponse;
-                    if (teste2.Payment.CreditCard != null)
-                        teste2.Payment.CreditCard.CardNumber = rl2.MaskCreditCardNumber(teste2.Payment.CreditCard.CardNumber);
+                    if (CreditPaymentResponse.Payment.CreditCard != null)
+                        CreditPaymentResponse.Payment.CreditCard.CardNumber = rl2.MaskCreditCardNumber(CreditPaymentResponse.Payment.CreditCard.CardNumber);
                     op2.Header = salesConfiguration.AquirerUrl + "/1/sales/";
-                    op2.Body = JsonConvert.SerializeObject(teste2);
+                    op2.Body = JsonConvert.SerializeObject(CreditPaymentResponse);
                     rl2.updLog(op2, (int)LogType.s, ApcLogId, 0);
                 }
                 else
@@ -375,11 +373,11 @@ namespace Norvorio.Payment.Services
             switch (pPaymentMode)
             {
                 case "CreditCard":
-                    return 1;
+                    return PaymentMode.Credit;
                 case "DebitCard":
-                    return 2;
+                    return PaymentMode.Debit;
                 default:
-                    return 1;
+                    return PaymentMode.Credit;
             }
         }
 
@@ -676,8 +674,8 @@ namespace Norvorio.Payment.Services
 
                 CreditCielo _credit = new CreditCielo();
                 CancelReturn cancelReturn = _credit.Cancel(orderKey, salesConfiguration);
-                int saleStatus = _credit.GetTransactionStatusCielo(Convert.ToInt32(cancelReturn.Status));
-                var transaction = Convert.ToInt32(saleStatus).AdaptTransactionFromCancelSaleResponse(cancelReturn.ReturnMessage, payment);
+                int saleStatus = _credit.GetTransactionStatusCielo(cancelReturn.Status);
+                var transaction = saleStatus.AdaptTransactionFromCancelSaleResponse(cancelReturn.ReturnMessage, payment);
                 _paymentRepository.UpdateTransaction(transaction);
 
                 return new CancelTransaction
@@ -738,15 +736,13 @@ namespace Norvorio.Payment.Services
 
             //valida o cartão
             CreditCielo _credit = new CreditCielo();
-            ValidationReturn cieloZeroAuthResult = _credit.ZeroAuth(cardValidationInfo, salesConfiguration);
-            return cieloZeroAuthResult;
+            return _credit.ZeroAuth(cardValidationInfo, salesConfiguration);
         }
 
         public object RetryCapture(Array RequestIds, string saleClientId)
         {
             var salesConfiguration = _configurationRepository.GetConfiguration(saleClientId);
-            RetryCaptureReport rc;
-            rc = new RetryCaptureReport();
+            RetryCaptureReport rc = new RetryCaptureReport();
             rc.PaymentInfoIds = new List<long>();
 
             foreach (RequestItems ReqIt in RequestIds)

@@ -132,8 +132,6 @@ namespace Norvorio.Payment.Services.Cielo.Credit
                 using (Stream sendStream = ((System.Net.HttpWebResponse)req.GetResponse()).GetResponseStream())
                 {
                     jsonReturn = new StreamReader(sendStream).ReadToEnd();
-                    var serializer = new JavaScriptSerializer();
-                    var result = serializer.Deserialize<CaptureReturn>(jsonReturn);
 
                     // The response is parsed with JavaScriptSerializer, unlike the other calls,
                     // which use Json.NET.
@@ -148,7 +146,7 @@ namespace Norvorio.Payment.Services.Cielo.Credit
 
                 // An ArgumentException is thrown either way; only its message tells whether the
                 // void succeeded.
-                if(resultCancel.Status == (Int32)CieloReturn.PaymentStatus.Voided)
+                if(resultCancel.Status == CieloReturn.PaymentStatus.Voided)
                     throw new ArgumentException("Não foi possível realizar a captura da transação, portanto foi realizado o cancelamento. Tente novamente em alguns instantes.");
                 
                 throw new ArgumentException("Não foi possível realizar a captura da transação. Não foi possível realizar o cancelamento da transação " + pPaymentId + " | Status: " + resultCancel.Status);
@@ -289,7 +287,6 @@ namespace Norvorio.Payment.Services.Cielo.Credit
             string MerchantKey = pSalesConfiguration.MerchantKey;
             string MerchantId = pSalesConfiguration.AcquirerClientId;
 
-            string Json = JsonConvert.SerializeObject(pCardInfo);
             try
             {
                 var methodPath = "/1/card";
