@@ -354,10 +354,10 @@ namespace Norvorio.Payment.Services
                 switch (creditPaymentResponse.Status.ToUpper())
                 {
                     case "AUTHORIZED":
-                        transactionStatusId = 1;
+                        transactionStatusId = (int)TransactionStatus.Authorized;
                         break;
                     case "APPROVED":
-                        transactionStatusId = 6;
+                        transactionStatusId = (int)TransactionStatus.PaymentConfirmed;
                         break;
                     default:
                         break;
@@ -573,7 +573,7 @@ namespace Norvorio.Payment.Services
             throw new NotSupportedException();
         }
 
-        public bool CancelPaymentById(string transactionId, string saleClientId, long appLongId)
+        public bool CancelPaymentById(string transactionId, string saleClientId, long appLogId)
         {
             throw new NotSupportedException();
         }
@@ -657,12 +657,10 @@ namespace Norvorio.Payment.Services.Getnet.GetNet
         /// <returns>GetNetResponse</returns>
         public static GetNetResponse ConnectionToGetNet(string clienteId, string clientSecretKey)
         {
-            var secretKey = clientSecretKey;
-            var client_id = clienteId;
             var apiUrl = "";
             var getNetTimeOut = "";
             GetNetResponse _response = new GetNetResponse();
-            var _authorizationKey = client_id + ":" + secretKey;
+            var _authorizationKey = clienteId + ":" + clientSecretKey;
             var _chaveEncode = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(_authorizationKey));
             var client = new RestClient(apiUrl);
             var request = new RestRequest(Method.POST)
@@ -679,13 +677,12 @@ namespace Norvorio.Payment.Services.Getnet.GetNet
             System.Net.ServicePointManager.Expect100Continue = true;
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             var response = client.Execute(request);
-            var _scopeRequest = client_id;
             // An empty body is reported through Scope, which then carries the status and error
             // details instead of a token; the Authorization header is filtered out of the
             // parameters so the credentials are not echoed.
             if (response.Content == string.Empty)
             {
-                _response.Scope = "Cliente:" + _scopeRequest + request + "Parametros Enviados " + string.Join(",", request.Parameters.Where(p => !string.Equals(p.Name, "Authorization", StringComparison.OrdinalIgnoreCase))) + 
+                _response.Scope = "Cliente:" + clienteId + request + "Parametros Enviados " + string.Join(",", request.Parameters.Where(p => !string.Equals(p.Name, "Authorization", StringComparison.OrdinalIgnoreCase))) + 
                                   " " + response.StatusCode +" "+ response.ErrorMessage +" "+ response.StatusDescription;
                 return _response;
             }
@@ -696,7 +693,7 @@ namespace Norvorio.Payment.Services.Getnet.GetNet
             // callers must check access_token rather than Scope.
             if ((apiResult.SelectToken("error")) != null)
             {
-                _response.Scope = apiResult + " " + _scopeRequest;
+                _response.Scope = apiResult + " " + clienteId;
                 return _response;
             }
             _response.Scope = (apiResult.SelectToken("access_token")).ToString();
