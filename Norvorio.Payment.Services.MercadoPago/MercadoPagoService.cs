@@ -82,13 +82,13 @@ namespace Norvorio.Payment.Services.MercadoPago
                     logService.AddToBatch(Log.CreateDebugLog("GetPaymentConfirmationFromMP -> TransactionId: " + transactionId + " | SaleClient: " + saleClientId
                                         + " | SaleTransactionId: " + saleTransactionId, "", Layers.Services));
                 }
-                var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient();
-                return response.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault()?.status;
+                var apiClient = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient();
+                return apiClient.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault()?.status;
             }
             else
             {
-                var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(_configurationRepository.GetConfiguration(saleClientId), logService: logService);
-                return response.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault()?.status;
+                var apiClient = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(_configurationRepository.GetConfiguration(saleClientId), logService: logService);
+                return apiClient.RequestPaymentInfo(saleTransactionId).results.FirstOrDefault()?.status;
             }
         }
 
@@ -184,14 +184,14 @@ namespace Norvorio.Payment.Services.MercadoPago
                 lLogObject.Header = System.Configuration.ConfigurationManager.AppSettings["mpApiUrl"] + "/v1/payments";
                 lLogObject.Body = Newtonsoft.Json.JsonConvert.SerializeObject(lOrder);
                 RestLogs lLogManager = new RestLogs();
-                long idApp_Log = lLogManager.saveLog(lLogObject, 2, 0, paymentTransaction.ApcId);
+                long idApp_Log = lLogManager.saveLog(lLogObject, RestLogs.RequirerType.Acquirer, 0, paymentTransaction.ApcId);
 
-                var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(vConfiguration, logService: logService);
+                var apiClient = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(vConfiguration, logService: logService);
                 logService?.AddToBatch(Log.CreateDebugLog("passo 5.2 - Montado o obj de requisição para o Mercado Pago: " + Newtonsoft.Json.JsonConvert.SerializeObject(lOrder), "", Layers.Services));
                 // The provider's id and QR data from this response are copied into the transaction
                 // below, so a response without point_of_interaction.transaction_data cannot be
                 // stored.
-                var lPixOrderResponse = response.RequestOrder(lOrder);
+                var lPixOrderResponse = apiClient.RequestOrder(lOrder);
                 logService?.AddToBatch(Log.CreateDebugLog("passo 5.3 - Response do Mercado Pago: " + Newtonsoft.Json.JsonConvert.SerializeObject(lPixOrderResponse), "", Layers.Services));
 
                 if (logService != null)
@@ -204,7 +204,7 @@ namespace Norvorio.Payment.Services.MercadoPago
                 if (lTransaction == null)
                 {
                     logService?.AddToBatch(Log.CreateDebugLog("passo 5.4.1 - Transaction estava Nula ", "", Layers.Services));
-                    lTransaction = GenerateTransactionFromPixResponse(externalReference, vConfiguration);
+                    lTransaction = CreateTransaction(externalReference, vConfiguration);
                     // The transaction is recorded as Authorized with Success false. The paid state
                     // arrives later through the notification sent to notification_url.
                     lTransaction.Status = (char)TransactionPaymentStatus.Authorized;
@@ -277,7 +277,7 @@ namespace Norvorio.Payment.Services.MercadoPago
                 ObjectModel lLogObjectRetorno = new ObjectModel();
                 lLogObjectRetorno.Header = System.Configuration.ConfigurationManager.AppSettings["mpApiUrl"] + "/v1/payments";
                 lLogObjectRetorno.Body = Newtonsoft.Json.JsonConvert.SerializeObject(lPixOrderResponse);
-                lLogManager.updLog(lLogObjectRetorno, 2, idApp_Log, 0);
+                lLogManager.updLog(lLogObjectRetorno, RestLogs.RequirerType.Acquirer, idApp_Log, 0);
             }
             catch (Exception exception)
             {
@@ -309,15 +309,13 @@ namespace Norvorio.Payment.Services.MercadoPago
         /// MerchantKey receives the client's access token. SaleTransactionId receives the GUID
         /// reference, which is the key for notification lookups.
         /// </summary>
-        private Transaction GenerateTransactionFromPixResponse(string pSaleTransactionId, SalesConfiguration pConfiguration)
+        private Transaction CreateTransaction(string pSaleTransactionId, SalesConfiguration pConfiguration)
         {
-            var lTransaction = new Transaction
+            return new Transaction
             {
                 MerchantKey = pConfiguration.AccessToken,
                 SaleTransactionId = pSaleTransactionId
             };
-
-            return lTransaction;
         }
 
         #endregion Include
@@ -353,14 +351,14 @@ namespace Norvorio.Payment.Services.MercadoPago
             string transaction = "";
             if (saleClientId == "Confirmation")
             {
-                var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient();
-                externalReference = response.RequestExternalId(id).external_reference;
+                var apiClient = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient();
+                externalReference = apiClient.RequestExternalId(id).external_reference;
                 transaction = new PaymentRepository().GetTransactionByReference(externalReference).ToString();
             }
             else
             {
-                var response = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(_configurationRepository.GetConfiguration(saleClientId), logService: logService);
-                externalReference = response.RequestExternalId(id).external_reference;
+                var apiClient = new Norvorio.Payment.Services.MercadoPago.MercadoPago.ApiClient(_configurationRepository.GetConfiguration(saleClientId), logService: logService);
+                externalReference = apiClient.RequestExternalId(id).external_reference;
                 transaction = _paymentRepository.GetTransactionByReference(externalReference).ToString();
 
             }
@@ -379,8 +377,8 @@ namespace Norvorio.Payment.Services.MercadoPago
 
             if (saleClientId == "Confirmation")
             {
-                var rep = new ApiClient();
-                response = rep.RequestExternalId(id);
+                var apiClient = new ApiClient();
+                response = apiClient.RequestExternalId(id);
 
                 externalReference = response.external_reference;
 
@@ -390,8 +388,8 @@ namespace Norvorio.Payment.Services.MercadoPago
             }
             else
             {
-                var rep = new ApiClient(_configurationRepository.GetConfiguration(saleClientId), logService: logService);
-                response = rep.RequestExternalId(id);
+                var apiClient = new ApiClient(_configurationRepository.GetConfiguration(saleClientId), logService: logService);
+                response = apiClient.RequestExternalId(id);
 
                 externalReference = response.external_reference;
 
@@ -461,16 +459,16 @@ namespace Norvorio.Payment.Services.MercadoPago
                 RestLogs lLogManager = new RestLogs();
                 // This log entry is linked to the response through idApp_Log, as in Include. Here
                 // the update happens before any database write.
-                long idApp_Log = lLogManager.saveLog(lLogObject, 2, 0, paymentTransaction.ApcId);
+                long idApp_Log = lLogManager.saveLog(lLogObject, RestLogs.RequirerType.Acquirer, 0, paymentTransaction.ApcId);
 
-                var response = new ApiClient(configuration, logService: logService);
+                var apiClient = new ApiClient(configuration, logService: logService);
 
                 if (logService != null)
                 {
                     logService.AddToBatch(Log.CreateDebugLog("Enviando requisição de pagamento ao Mercado Pago ", Newtonsoft.Json.JsonConvert.SerializeObject(lApplicationRequest), Layers.Services));
                 }
 
-                var lApplicationResponse = response.RequestCheckout(lApplicationRequest);
+                var lApplicationResponse = apiClient.RequestCheckout(lApplicationRequest);
 
                 if (logService != null)
                 {
@@ -482,9 +480,9 @@ namespace Norvorio.Payment.Services.MercadoPago
                 ObjectModel lLogObjectRetorno = new ObjectModel();
                 lLogObjectRetorno.Header = System.Configuration.ConfigurationManager.AppSettings["mpApiUrl"] + "/v1/payments";
                 lLogObjectRetorno.Body = Newtonsoft.Json.JsonConvert.SerializeObject(lApplicationResponse);
-                lLogManager.updLog(lLogObjectRetorno, 2, idApp_Log, 0);
+                lLogManager.updLog(lLogObjectRetorno, RestLogs.RequirerType.Acquirer, idApp_Log, 0);
 
-                transaction = GenerateTransactionFromPixResponse(externalReference, configuration);
+                transaction = CreateTransaction(externalReference, configuration);
                 transaction.ClientOrderId = paymentTransaction.ClientOrderId;
                 transaction.SaleClientId = configuration.SaleClientId;
                 transaction.AmmountInCents = paymentTransaction.ValueInCents;
@@ -564,8 +562,8 @@ namespace Norvorio.Payment.Services.MercadoPago
             lMessage.PaymentStatus = "paid";
             if (!new PaymentRepository().GetPaymentByTransactionId(transactionId).Success)
             {
-                var response = new ApiClient();
-                if (!response.SendMessage(lMessage))
+                var apiClient = new ApiClient();
+                if (!apiClient.SendMessage(lMessage))
                 {
                     logService.AddToBatch(Log.CreateDebugLog("Não foi possível enviar a mensagem", "", Layers.Services));
                 }

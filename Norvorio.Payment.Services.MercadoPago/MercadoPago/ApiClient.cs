@@ -307,7 +307,7 @@ namespace Norvorio.Payment.Services.MercadoPago.MercadoPago
         public void LogWrite(string pLogMessage)
         {
             string lImpressaoTestesStr = "0";
-            string lProcessId = "log_" + DateTime.Now.ToString("yyyyMMddHH") + ".txt";
+            string lLogFileName = "log_" + DateTime.Now.ToString("yyyyMMddHH") + ".txt";
 
             if (!String.IsNullOrEmpty(ConfigurationManager.AppSettings["enableDebugLog"]))
                 lImpressaoTestesStr = ConfigurationManager.AppSettings["enableDebugLog"];
@@ -318,7 +318,7 @@ namespace Norvorio.Payment.Services.MercadoPago.MercadoPago
                 {
                     // The logs folder is not created here, so if it is missing AppendText throws
                     // and the catch drops the entry.
-                    using (StreamWriter lCurrentFile = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\logs\\" + lProcessId))
+                    using (StreamWriter lCurrentFile = File.AppendText(AppDomain.CurrentDomain.BaseDirectory + "\\logs\\" + lLogFileName))
                     {
                         LogText(pLogMessage, lCurrentFile);
                     }
