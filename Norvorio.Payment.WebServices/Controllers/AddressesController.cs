@@ -48,7 +48,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                     return NotFound();
                 }
 
-                var boleto = Mapper.Map<IEnumerable<AddressModel>>(result, options =>
+                var addressModels = Mapper.Map<IEnumerable<AddressModel>>(result, options =>
                 {
                     options.AfterMap((source, destination) =>
                     {
@@ -60,8 +60,8 @@ namespace Norvorio.Payment.WebServices.Controllers
                         }
                     });
                 });
-                _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.Controller, Categories.Success, $"Endereços obtidos com sucesso para o usuário ID {userId}", JsonConvert.SerializeObject(boleto)));
-                return Ok(boleto);
+                _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.Controller, Categories.Success, $"Endereços obtidos com sucesso para o usuário ID {userId}", JsonConvert.SerializeObject(addressModels)));
+                return Ok(addressModels);
             }
             catch (DataAccessException e)
             {

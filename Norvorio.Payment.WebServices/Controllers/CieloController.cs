@@ -96,7 +96,7 @@ namespace Norvorio.Payment.WebServices.Controllers
 
 
 
-                var saleResponse = Mapper.Map<PaymentTransaction>(fullPaymentModel.PaymentInformation);
+                var paymentTransaction = Mapper.Map<PaymentTransaction>(fullPaymentModel.PaymentInformation);
 
                 var validationHash = PaymentTransactionExtension.GetSaltHash(Convert.ToInt64(fullPaymentModel.PaymentInformation.CardNumber));
 
@@ -105,23 +105,23 @@ namespace Norvorio.Payment.WebServices.Controllers
                                   .FirstOrDefault(infomation => infomation.EvaluationData == validationHash);
                 if (paymentInformation == null)
                 {
-                    paymentInformation = saleResponse.AdaptPaymentInformationFromSaleResponse();
+                    paymentInformation = paymentTransaction.AdaptPaymentInformationFromSaleResponse();
                     _paymentInformationService.AddPaymentInfortmation(user.ExternalId, paymentInformation);
                 }
 
                 if (ConfigurationManager.AppSettings["logVerbose"] == "1")
                 {
-                    _logService.AddToBatch(ControllerContext.CreateLogFromContext(Layers.WebService, Categories.GeneralInformation, $"Iniciando solicitação de {(saleResponse.CardType == null ? "CreditCard" : saleResponse.CardType)} pela autorizadora {adquirentCode} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
+                    _logService.AddToBatch(ControllerContext.CreateLogFromContext(Layers.WebService, Categories.GeneralInformation, $"Iniciando solicitação de {(paymentTransaction.CardType == null ? "CreditCard" : paymentTransaction.CardType)} pela autorizadora {adquirentCode} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
                 }   
                 else
                 {
-                    _logService.AddToBatch(Log.CreateInformationLog( $"Iniciando solicitação de {(saleResponse.CardType == null ? "CreditCard" : saleResponse.CardType)} pela autorizadora {adquirentCode} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
+                    _logService.AddToBatch(Log.CreateInformationLog( $"Iniciando solicitação de {(paymentTransaction.CardType == null ? "CreditCard" : paymentTransaction.CardType)} pela autorizadora {adquirentCode} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
                 }
                     
                 
-                _paymentService.Include(adquirentCode, user, address, paymentInformation, saleResponse, _logService);
+                _paymentService.Include(adquirentCode, user, address, paymentInformation, paymentTransaction, _logService);
 
-                var paymentModel = Mapper.Map<PaymentModel>(saleResponse);
+                var paymentModel = Mapper.Map<PaymentModel>(paymentTransaction);
 
                 _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.BusinessLogic, Categories.GeneralInformation, "Transação finalizada com sucesso.", Newtonsoft.Json.JsonConvert.SerializeObject(paymentModel)));
 
@@ -137,7 +137,7 @@ namespace Norvorio.Payment.WebServices.Controllers
 
                 return Created
                     (
-                       $"api/users/{user.ExternalId}/payments/{saleResponse.TransactionId}",
+                       $"api/users/{user.ExternalId}/payments/{paymentTransaction.TransactionId}",
                         new InstantPaymentResponse
                         {
                             ClientOrderId = paymentModel.ClientOrderId,

@@ -62,8 +62,8 @@ namespace Norvorio.Payment.WebServices.Controllers
                     return this.Unauthorized(new AuthenticationHeaderValue[0]);
                 }
 
-                var type = this.Request.Headers.GetValues("Norvorio-Payment-Client").FirstOrDefault();
-                if (type == null)
+                var client = this.Request.Headers.GetValues("Norvorio-Payment-Client").FirstOrDefault();
+                if (client == null)
                 {
                     _logService.AddToBatch(this.ControllerContext.CreateLogFromContext(Layers.INTEGRATION, Categories.WARNING, "Mensagem não autorizada recebida"));
                     return this.Unauthorized(new AuthenticationHeaderValue[0]);
@@ -86,18 +86,18 @@ namespace Norvorio.Payment.WebServices.Controllers
                     _logService.AddToBatch(this.ControllerContext.CreateLogFromContext(
                         Layers.INTEGRATION, 
                         Categories.TRACE, 
-                        $"Iniciando solicitação de crédito pela autorizadora {type} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
+                        $"Iniciando solicitação de crédito pela autorizadora {client} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
                 }
                 else
                 {
-                    _logService.AddToBatch(Logs.Entities.Log.CreateInformationLog($"Iniciando solicitação de crédito pela autorizadora {type} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
+                    _logService.AddToBatch(Logs.Entities.Log.CreateInformationLog($"Iniciando solicitação de crédito pela autorizadora {client} para o usuário documento {fullPaymentModel.User.FiscalDocument}"));
                 }
 
-                var user = this._userService.GetUserByFiscalDocument(type, fullPaymentModel.User.FiscalDocument);
+                var user = this._userService.GetUserByFiscalDocument(client, fullPaymentModel.User.FiscalDocument);
                 if (user == null)
                 {
                     user = AutoMapper.Mapper.Map<User>(fullPaymentModel.User);
-                    this._userService.Include(type, user);
+                    this._userService.Include(client, user);
                 }
 
                 var address = this._addressService.GetAddressByZipCode(user.ExternalId, fullPaymentModel.Address.ZipCode);
@@ -119,7 +119,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                     this._paymentInformationService.AddPaymentInfortmation(user.ExternalId, paymentInformation);
                 }
 
-                this._paymentService.Include(type, user, address, paymentInformation, requestPayment, this._logService);
+                this._paymentService.Include(client, user, address, paymentInformation, requestPayment, this._logService);
 
                 var paymentResponse = AutoMapper.Mapper.Map<PaymentModel>(requestPayment);
 
@@ -129,7 +129,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                     "Transação finalizada com sucesso.", 
                     Newtonsoft.Json.JsonConvert.SerializeObject(paymentResponse)));
 
-                var responseTransaction = this._paymentService.GetPayment(type, user.ExternalId, paymentResponse.TransactionId);
+                var responseTransaction = this._paymentService.GetPayment(client, user.ExternalId, paymentResponse.TransactionId);
 
                 return this.Created(
                     $"api/users/{user.ExternalId}/payments/{requestPayment.TransactionId}",
@@ -203,8 +203,8 @@ namespace Norvorio.Payment.WebServices.Controllers
                     return this.Unauthorized(new AuthenticationHeaderValue[0]);
                 }
 
-                var type = this.Request.Headers.GetValues("Norvorio-Payment-Client").FirstOrDefault();
-                if (type == null)
+                var client = this.Request.Headers.GetValues("Norvorio-Payment-Client").FirstOrDefault();
+                if (client == null)
                 {
                     _logService.AddToBatch(this.ControllerContext.CreateLogFromContext(Layers.INTEGRATION, Categories.WARNING, "Mensagem não autorizada recebida"));
                     return this.Unauthorized(new AuthenticationHeaderValue[0]);
@@ -217,7 +217,7 @@ namespace Norvorio.Payment.WebServices.Controllers
 
                 var payment = AutoMapper.Mapper.Map<InstantPaymentResponse>(
                     this._paymentService.GetPayment(
-                        type,
+                        client,
                         null,
                         transactionId,
                         requestToAquirer: true));

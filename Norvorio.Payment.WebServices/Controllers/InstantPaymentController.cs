@@ -361,7 +361,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             fullPaymentModel.PaymentInformation.SecurityCode = "***";
             _ObjectModel.Header = Request.Headers.Host.ToString();
             _ObjectModel.Body = JsonConvert.SerializeObject(fullPaymentModel);
-            long _logID = RestLog.saveLog(_ObjectModel, (byte)1, consumerId, 0);
+            long _logID = RestLog.saveLog(_ObjectModel, RestLogs.RequirerType.Applicant, consumerId, 0);
             fullPaymentModel.PaymentInformation.CardNumber = cardnumbertemp;
             fullPaymentModel.PaymentInformation.SecurityCode = secCode;
             cardnumbertemp = null;
@@ -514,7 +514,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 ObjectModel_post.Header = $"api/users/{user.ExternalId}/payments/{paymentTransaction.TransactionId}";
                 ObjectModel_post.Body = result.ClientOrderId + " / " + model.SaleTransactionId + " / " + model.TransactionStatusId + " / " + model.RegistrationDate +
                     " / " + model.OrderKey + " / " + model.CtfNsu + " / " + model.CardIdInstantBuy + " / " + changed  + " / " + changed + " / " + model.PaymentModeCode;
-                RestLog.updLog(ObjectModel_post, 1, 0, _logID);
+                RestLog.updLog(ObjectModel_post, RestLogs.RequirerType.Applicant, 0, _logID);
 
                 LogWrite("Processado com sucesso.");
                 return Created($"api/users/{user.ExternalId}/payments/{paymentTransaction.TransactionId}",
@@ -765,7 +765,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             var RestLog = new Norvorio.Payment.Logs.Services.RestLogs();
             _ObjectModel.Header = Request.Headers.Host.ToString();
             _ObjectModel.Body = "Endpoint de Cancelamento";
-            long _logID = RestLog.saveLog(_ObjectModel, (byte)1, consumerId, 0);
+            long _logID = RestLog.saveLog(_ObjectModel, RestLogs.RequirerType.Applicant, consumerId, 0);
             try
             {
                 if (!Request.Headers.Contains(Constants.SaleConfigurationKeyHeaderName))
@@ -794,14 +794,14 @@ namespace Norvorio.Payment.WebServices.Controllers
                 LogWrite($"Iniciando solicitação de cancelamento de crédito pela autorizadora {authorizerKey} para o orderkey {transactionId}");
                 _logService.AddToBatch(ControllerContext.CreateLogFromContext(Logs.Entities.Enums.Layers.WebService, Logs.Entities.Enums.Categories.Information, $"Iniciando solicitação de cancelamento de crédito pela autorizadora {authorizerKey} para o orderkey {transactionId}"));
                                 
-                var teste = new PaymentRepository().GetPayment(transactionId);
+                var payment = new PaymentRepository().GetPayment(transactionId);
 
-                if (teste == null)
+                if (payment == null)
                 {
                     return NotFound();
                 }
 
-                if (teste.IsLocked)
+                if (payment.IsLocked)
                 {
                     return StatusCode(HttpStatusCode.Accepted);
                 }
@@ -814,7 +814,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 ObjectModel.Header = Request.Headers.Host.ToString();
                 ObjectModel.Body = HttpStatusCode.Accepted.ToString();
 
-                RestLog.updLog(ObjectModel, 1, 0, _logID);
+                RestLog.updLog(ObjectModel, RestLogs.RequirerType.Applicant, 0, _logID);
 
                 return StatusCode(HttpStatusCode.Accepted);
             }

@@ -117,8 +117,8 @@ namespace Norvorio.Payment.WebServices.Controllers
                 om.Header = Request.Headers.Host.ToString() + "/api/mercadopago/pix";
                 om.Body = Newtonsoft.Json.JsonConvert.SerializeObject(paymentTransaction);
                 RestLogs rl = new RestLogs();
-                long objektId = rl.saveLog(om, 1, cId, 0);
-                paymentTransaction.ApcId = objektId;
+                long logId = rl.saveLog(om, RestLogs.RequirerType.Applicant, cId, 0);
+                paymentTransaction.ApcId = logId;
                 // ** FIM - Salva o objeto de entrada no banco de logs **
                _logService.AddToBatch(Log.CreateDebugLog("passo 5 - Iniciando a transação:  ", "", Layers.WebService, null));
 
@@ -139,7 +139,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 ObjectModel om2 = new ObjectModel();
                 om2.Header = Request.Headers.Host.ToString() + "/api/mercadopago/pix";
                 om2.Body = Newtonsoft.Json.JsonConvert.SerializeObject(result);
-                rl.updLog(om2, 1, 0, objektId);
+                rl.updLog(om2, RestLogs.RequirerType.Applicant, 0, logId);
                 // ** FIM **
                 return Created(string.Format("api/mercadopago/pix/{0}/{1}", paymentTransaction.TerminalId,
                     paymentTransaction.TransactionId), result);
@@ -429,8 +429,8 @@ namespace Norvorio.Payment.WebServices.Controllers
                 om.Header = Request.Headers.Host.ToString() + "/api/mercadopago/mpcheckout";
                 om.Body = Newtonsoft.Json.JsonConvert.SerializeObject(paymentTransaction);
                 RestLogs rl = new RestLogs();
-                long objektId = rl.saveLog(om, 1, cId, 0);
-                paymentTransaction.ApcId = objektId;
+                long logId = rl.saveLog(om, RestLogs.RequirerType.Applicant, cId, 0);
+                paymentTransaction.ApcId = logId;
                 // ** FIM - Salva o objeto de entrada no banco de logs **
 
                 var transaction = _paymentService.Register(paymentTransaction, client, _logService);
@@ -447,7 +447,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 ObjectModel om2 = new ObjectModel();
                 om2.Header = Request.Headers.Host.ToString() + "/api/mercadopago/mpcheckout";
                 om2.Body = Newtonsoft.Json.JsonConvert.SerializeObject(result);
-                rl.updLog(om2, 1, 0, objektId);
+                rl.updLog(om2, RestLogs.RequirerType.Applicant, 0, logId);
                 // ** FIM - Salva o objeto de saída no banco de logs **
 
                 return Created(string.Format("api/mercadopago/mpcheckout"), result);

@@ -378,7 +378,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                     _paymentInformationService.AddInstantBuy(user, address, paymentInformation, databaseTransaction.CardIdInstantBuy);
                 }
 
-                if (databaseTransaction.TransactionStatusId == 6)
+                if (databaseTransaction.TransactionStatusId == (int)TransactionStatus.PaymentConfirmed)
                 {
                     _logService.AddToBatch(ControllerContext.CreateLogWithResponse(Layers.ExternalWs, Categories.Success, databaseTransaction.AquirerMessage, JsonConvert.SerializeObject(transaction)));
                 }

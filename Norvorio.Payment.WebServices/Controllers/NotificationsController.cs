@@ -51,11 +51,11 @@ namespace Norvorio.Payment.WebServices.Controllers
                     "Retornado OK para a Stone."));
                 return Ok("OK");
             }
-            catch (NoDataFoundException No)
+            catch (NoDataFoundException noDataFoundException)
             {
                 _logService.AddToBatch(this.ControllerContext.CreateFailureLogFromContext(Layers.Web,
                     "Falha genérica ao atualizar status da transação recebida via notificação",
-                    No));
+                    noDataFoundException));
                 return NotFound();
             }
             catch (StoneTransactionException st)

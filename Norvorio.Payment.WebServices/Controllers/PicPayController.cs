@@ -83,7 +83,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                     CPF = paymentModel.CPF,
                 };
 
-                var businessId = _configurationRepository.GetConfiguration(acquirerCode).ConsumerId;
+                var consumerId = _configurationRepository.GetConfiguration(acquirerCode).ConsumerId;
 
                 //iniciar log...
                 var objModel = new ObjectModel();
@@ -91,7 +91,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 objModel.Body = JsonConvert.SerializeObject(transaction);
 
                 var restLog = new RestLogs();
-                long logId = restLog.saveLog(objModel, 1, businessId, 0);
+                long logId = restLog.saveLog(objModel, RestLogs.RequirerType.Applicant, consumerId, 0);
                 transaction.ApcId = logId;
 
                 var clientMessage = _paymentService.GetLinkAndQR(transaction, acquirerCode, _logService);
@@ -108,7 +108,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                                       clientMessage.SaleTransactionId + " / " +
                                       clientMessage.PaymentModeCode;
 
-                restLog.updLog(objModelUpdate, 1, 0, logId);
+                restLog.updLog(objModelUpdate, RestLogs.RequirerType.Applicant, 0, logId);
 
                 return Created("api/picpay/getpaymenturl", responseMessage);
 
@@ -161,7 +161,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                     CPF = paymentModel.CPF,
                 };
 
-                var businessId = _configurationRepository.GetConfiguration(acquirerCode).ConsumerId;
+                var consumerId = _configurationRepository.GetConfiguration(acquirerCode).ConsumerId;
 
                 //iniciar log...
                 var objModel = new ObjectModel();
@@ -169,7 +169,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 objModel.Body = JsonConvert.SerializeObject(transaction);
 
                 var restLog = new RestLogs();
-                long logId = restLog.saveLog(objModel, 1, businessId, 0);
+                long logId = restLog.saveLog(objModel, RestLogs.RequirerType.Applicant, consumerId, 0);
                 transaction.ApcId = logId;
 
                 var clientMessage = _paymentService.GetLinkAndQR(transaction, acquirerCode, _logService);
@@ -191,7 +191,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                                       " / " +
                                       clientMessage.PaymentModeCode;
 
-                restLog.updLog(objModelUpdate, 1, 0, logId);
+                restLog.updLog(objModelUpdate, RestLogs.RequirerType.Applicant, 0, logId);
 
                 return Created("api/picpay/getpaymentqrcode", responseMessage);
             }
@@ -211,7 +211,7 @@ namespace Norvorio.Payment.WebServices.Controllers
         public IHttpActionResult CancelPayment([FromBody]StatusModel payment)
         {
             var acquirerCode = Request.Headers.TryGetValues("Norvorio-Payment-Client", out var acquirerCodes) ? acquirerCodes.FirstOrDefault() : null;
-            var businessId = _configurationRepository.GetConfiguration(acquirerCode)?.ConsumerId ?? 0;
+            var consumerId = _configurationRepository.GetConfiguration(acquirerCode)?.ConsumerId ?? 0;
 
             //iniciar log...
             var objModel = new ObjectModel();
@@ -219,7 +219,7 @@ namespace Norvorio.Payment.WebServices.Controllers
             objModel.Body = "TransactionID: " + payment?.TransactionId;
 
             var restLog = new RestLogs();
-            long logId = restLog.saveLog(objModel, 1, businessId, 0);
+            long logId = restLog.saveLog(objModel, RestLogs.RequirerType.Applicant, consumerId, 0);
 
             PaymentRepository paymentRepository = new PaymentRepository();
             var paymentDto = paymentRepository.GetPaymentByTransactionId(payment?.TransactionId);
@@ -256,7 +256,7 @@ namespace Norvorio.Payment.WebServices.Controllers
                 objModelUpdate.Header = Request.Headers.Host.ToString() + "/cancelpayment";
                 objModelUpdate.Body = result ? "Cancelamento efetuado" : "Cancelamento não feito";
 
-                restLog.updLog(objModelUpdate, 1, 0, logId);
+                restLog.updLog(objModelUpdate, RestLogs.RequirerType.Applicant, 0, logId);
 
                 if (result)
                 {

@@ -27,10 +27,10 @@ namespace Norvorio.Payment.WebServices.Controllers
 
         private readonly IUserService _userService;
 
-        public UsersController(IUserService userService, ILogService service)
+        public UsersController(IUserService userService, ILogService logService)
         {
             _userService = userService;
-            _logService = service;
+            _logService = logService;
         }
 
 

@@ -63,7 +63,7 @@ namespace Norvorio.Payment.Services.PicPay
             // The request log points at the caller's log (ApcId); the answer is added to it at the end.
             var logObject = new ObjectModel { Header = configuration.AquirerUrl + "/payments", Body = JsonConvert.SerializeObject(request) };
             var logManager = new RestLogs();
-            long idApp_Log = logManager.saveLog(logObject, 2, 0, transactionRequest.ApcId);
+            long idApp_Log = logManager.saveLog(logObject, RestLogs.RequirerType.Acquirer, 0, transactionRequest.ApcId);
 
             // POST {AquirerUrl}/payments
             var json = Send(configuration, HttpMethod.Post, "/payments", request);
@@ -102,7 +102,7 @@ namespace Norvorio.Payment.Services.PicPay
             }
             _paymentRepository.RegisterTransaction(transaction);
 
-            logManager.updLog(new ObjectModel { Header = logObject.Header, Body = json }, 2, idApp_Log, 0);
+            logManager.updLog(new ObjectModel { Header = logObject.Header, Body = json }, RestLogs.RequirerType.Acquirer, idApp_Log, 0);
             return transaction;
         }
 
@@ -145,10 +145,10 @@ namespace Norvorio.Payment.Services.PicPay
 
             var logObject = new ObjectModel { Header = configuration.AquirerUrl + path, Body = JsonConvert.SerializeObject(request) };
             var logManager = new RestLogs();
-            long idApp_Log = logManager.saveLog(logObject, 2, 0, appLogId);
+            long idApp_Log = logManager.saveLog(logObject, RestLogs.RequirerType.Acquirer, 0, appLogId);
             // POST {AquirerUrl}/payments/{referenceId}/cancellations
             var json = Send(configuration, HttpMethod.Post, path, request);
-            logManager.updLog(new ObjectModel { Header = logObject.Header, Body = json }, 2, idApp_Log, 0);
+            logManager.updLog(new ObjectModel { Header = logObject.Header, Body = json }, RestLogs.RequirerType.Acquirer, idApp_Log, 0);
 
             return !string.IsNullOrEmpty(JsonConvert.DeserializeObject<CancellationResponse>(json)?.cancellationId);
         }
