@@ -295,7 +295,7 @@ namespace Norvorio.Payment.Services
                     if (logService != null)
                         logService.AddToBatch(Log.CreateDebugLog("Json enviado pra cielo", op.Body, Layers.Services));
 
-                    CieloReturn CreditPaymentResponse = _credit.RequestCielo2(JsonConvert.SerializeObject(cieloRequest), salesConfiguration);
+                    CieloReturn CreditPaymentResponse = _credit.RequestCieloJson(JsonConvert.SerializeObject(cieloRequest), salesConfiguration);
 
                     CaptureReturn CaptureResponse = null;
                     List<int> validStatus = new List<int> { (int)TransactionStatus.Authorized, (int)TransactionStatus.PaymentConfirmed };
@@ -440,7 +440,7 @@ namespace Norvorio.Payment.Services
                 };
 
 
-                CreditPaymentResponse = _credit.RequestCielo2(JsonConvert.SerializeObject(cieloRequest), salesConfiguration);
+                CreditPaymentResponse = _credit.RequestCieloJson(JsonConvert.SerializeObject(cieloRequest), salesConfiguration);
 
                 if (_credit.GetTransactionStatusCielo(CreditPaymentResponse.Payment.Status) == (int)TransactionStatus.Authorized)
                 {
@@ -551,7 +551,7 @@ namespace Norvorio.Payment.Services
             };
 
 
-            CreditPaymentResponse = _credit.RequestCielo2(JsonConvert.SerializeObject(cieloRequest), salesConfiguration);
+            CreditPaymentResponse = _credit.RequestCieloJson(JsonConvert.SerializeObject(cieloRequest), salesConfiguration);
 
             if (_credit.GetTransactionStatusCielo(CreditPaymentResponse.Payment.Status) == (int)TransactionStatus.Authorized)
             {

@@ -75,7 +75,7 @@ namespace Norvorio.Payment.Services.Cielo.Credit
         /// Posts a body that is already serialized JSON, unchanged, and rethrows any WebException
         /// to the caller.
         /// </summary>
-        public CieloReturn RequestCielo2(string pCieloRequest, SalesConfiguration pSalesConfiguration)
+        public CieloReturn RequestCieloJson(string pCieloRequest, SalesConfiguration pSalesConfiguration)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
